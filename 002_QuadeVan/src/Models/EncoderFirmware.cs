@@ -1,0 +1,15 @@
+namespace QuadeVan.Models
+{
+    public class EncoderFirmware
+    {
+    
+        #region CONSTRUCTORS
+
+        public EncoderFirmware()
+        {
+
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuadeVan.Models
+{
+    class LockFirmware
+    {
+
+    }
+}

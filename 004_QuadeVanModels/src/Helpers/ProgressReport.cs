@@ -1,0 +1,3 @@
+namespace QuadeVan.Models.Helpers
+{
+}

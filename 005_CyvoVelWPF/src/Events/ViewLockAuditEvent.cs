@@ -1,0 +1,25 @@
+using QuadeVan.Locks;
+using QuadeVan.Models.API;
+
+namespace CyvoVel.WPF.Events {
+    public class ViewLockAuditEvent : LockEventBase {
+        private int _auditId;
+        private int _max;
+
+        /// <summary>
+        /// Max comes before lockAudit; both are ints, so swapped arguments still compile.
+        /// </summary>
+        public ViewLockAuditEvent(ILockMeta lockMeta, IDalvoTor dalvotor, int max, int lockAudit) : base(AppEventTypes.VIEW_LOCK_AUDIT, lockMeta, dalvotor) {
+            _auditId = lockAudit;
+            _max = max;
+        }
+
+        public int Max {
+            get { return _max; }
+        }
+
+        public int LockAuditId {
+            get { return _auditId; }
+        }
+    }
+}
