@@ -10,7 +10,9 @@ namespace QuadeVan.Models.HW
         Lock,
         Knob,
         Fob,
-        Unknown
+        Unknown,
+        GenI,
+        NoDevice
     }
     public interface DeviceInfo
     {
