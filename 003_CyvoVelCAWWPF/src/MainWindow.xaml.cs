@@ -15,7 +15,7 @@ using CyvoVel.WPF.Exceptions;
 using QuadeVan.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Syroot.KnownFolders;
+using Syroot.Windows.IO;
 using QuadeVan.Encoders;
 using QuadeVan.HID;
 using QuadeVan.Models.Helpers;
@@ -138,6 +138,7 @@ namespace CyvoVel.CAW.WPF
 
                 // update error
                 ((ConnectPage)GetCurrentPage()).ErrorMessage = error;
+                RefreshBindings((Page)GetCurrentPage());
 
                 // update footer
                 UpdateFooter(CyvoVel.WPF.Properties.Resources.copyright_footer);
@@ -248,6 +249,7 @@ namespace CyvoVel.CAW.WPF
                 fobInfoPage.FobInfo = fobInfo;
                 fobInfoPage.FobMeta = fobMeta;
                 fobInfoPage.ContactMeta = contact;
+                RefreshBindings(fobInfoPage);
             }));
         }
 
@@ -261,6 +263,7 @@ namespace CyvoVel.CAW.WPF
                 LockInfoPage lockInfoPage = (LockInfoPage)GetCurrentPage();
                 lockInfoPage.DalvoTor = dalvotor;
                 lockInfoPage.LockMeta = lockMeta;
+                RefreshBindings(lockInfoPage);
             }));
         }
 
@@ -278,6 +281,7 @@ namespace CyvoVel.CAW.WPF
                     (CheckBatteryStartPage)GetCurrentPage();
                 checkBatteryStartPage.DalvoTor = dalvotor;
                 checkBatteryStartPage.LockMeta = lockMeta;
+                RefreshBindings(checkBatteryStartPage);
             }));
             
         }
@@ -294,6 +298,7 @@ namespace CyvoVel.CAW.WPF
                 BatteryResultsPage newBatteryResultsPage = (BatteryResultsPage)GetCurrentPage();
                 newBatteryResultsPage.TestResult = testResult;
                 newBatteryResultsPage.DalvoTor = dalvotor;
+                RefreshBindings(newBatteryResultsPage);
             }));
         }
 
@@ -311,6 +316,7 @@ namespace CyvoVel.CAW.WPF
                 batteryMoreInfoPage.TestResult = testResult;
                 batteryMoreInfoPage.TestResultType = moreInfoType;
                 batteryMoreInfoPage.DalvoTor = dalvotor;
+                RefreshBindings(batteryMoreInfoPage);
             }));
         }
 
@@ -422,7 +428,7 @@ namespace CyvoVel.CAW.WPF
 
         /// <summary>
         /// Runs the encoder firmware update once, finds the device type, then routes to the GenI
-        /// prompt, the connect-encoder prompt or a retry page.
+        /// prompt, the connect-encoder prompt, the fob or lock sync or a retry page.
         /// </summary>
         public async Task StartSync()
         {
@@ -484,6 +490,12 @@ namespace CyvoVel.CAW.WPF
                 await HandleAppEvent(
                     new AppEvent(AppEventTypes.ShowConnectEncoder));
             }
+            else if (deviceType == DeviceTypes.Fob) {
+                await HandleAppEvent(new AppEvent(AppEventTypes.ACTION_FOB_SYNC));
+            }
+            else if (deviceType == DeviceTypes.Lock) {
+                await HandleAppEvent(new AppEvent(AppEventTypes.SyncLock));
+            }
             else {
                 // show sync button
                 // but don't add to back stack. it's sync-related page
@@ -492,6 +504,16 @@ namespace CyvoVel.CAW.WPF
                     actionText, infos,
                 new AppEvent(AppEventTypes.GetBatteryStatus), false);
             }
+        }
+
+        /// <summary>
+        /// The pages bind to themselves without change notification, and their data is set after
+        /// the page is built, so the bindings read it only when the DataContext is set again.
+        /// </summary>
+        private static void RefreshBindings(Page page)
+        {
+            page.DataContext = null;
+            page.DataContext = page;
         }
 
         private object GetCurrentPage()

@@ -89,7 +89,7 @@ namespace CyvoVel.CAW.WPF
                 var sda = new ServerDataAccess2();
                 var uri = newSettings.ServerURL;
                 // Get the string without the URL path.
-                uri = Util.GetURLWithoutPath(uri);
+                uri = QuadeVan.Models.Helpers.Util.getURLWithoutPath(uri);
                 // Strip off the protocol.
                 if (uri.StartsWith("https://"))
                 {

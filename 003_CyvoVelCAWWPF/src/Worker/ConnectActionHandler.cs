@@ -12,7 +12,7 @@ using QuadeVan.Models.HW;
 using CyvoVel.WPF;
 using CyvoVel.WPF.Events;
 using CyvoVel.WPF.Exceptions;
-using CyvoVel.WPF.Prompt;
+using static CyvoVel.WPF.Prompt;
 using CyvoVel.WPF.Worker;
 using System;
 using System.Collections.Generic;

@@ -38,7 +38,7 @@ namespace CyvoVel.CAW.WPF.Worker
             string text = Resources.device_communication_err;
             string text2 = Resources.retry_lbl;
             List<string> message2 = new List<string> { text };
-            mWorkerListener.ShowInfoAction(message, showCancel: true, showHandled: true, text2, message2, appEvent);
+            mWorkerListener.ShowInfoAction(message, showAction: true, showBack: true, text2, message2, appEvent);
         }
 
         /// <summary>

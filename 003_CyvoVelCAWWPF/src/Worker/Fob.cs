@@ -393,7 +393,7 @@ namespace CyvoVel.CAW.WPF.Worker
             MasterMeta masterMeta = syncFobResponse.ServerMaster;
             MasterMeta masterMeta2 = syncFobResponse.CurrentMaster;
             System.Collections.Generic.List<byte[]> configFiles = new System.Collections.Generic.List<byte[]>();
-            byte[] array = syncFobResponse.ConfigFileTypesFound;
+            System.Collections.Generic.List<byte> array = syncFobResponse.ConfigFileTypesFound;
             foreach (byte type in array)
             {
                 byte[] content = syncFobResponse.GetFile(type).GetFile();

@@ -83,13 +83,14 @@ namespace CyvoVel.CAW.WPF.Worker
         }
 
         /// <summary>
-        /// setMpw is passed straight through; what it changes is decided by FobHelper.VerifyFobMPW.
+        /// forceMatch is passed straight through as setMPW; what it changes is decided by
+        /// FobHelper.VerifyFobMPW.
         /// </summary>
-        public async Task<bool> VerifyMasterPwAsync(MasterMeta fobMaster, bool setMpw)
+        public async Task<bool> VerifyMasterPwAsync(MasterMeta fobMaster, bool forceMatch = false)
         {
             return await Task.Run(() =>
             {
-                return FobHelper.VerifyFobMPW(mEncoder, fobMaster, setMpw);
+                return FobHelper.VerifyFobMPW(mEncoder, fobMaster, forceMatch);
             });
         }
 
