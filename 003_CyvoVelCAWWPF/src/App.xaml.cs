@@ -99,8 +99,9 @@ namespace CyvoVel.CAW.WPF
                         }
                     }
 
-                    // A bare host gets a scheme so that Uri can parse it. Only the Host is kept,
-                    // so "host/path" becomes "host".
+                    // A bare host gets a scheme so that Uri can parse it. Only the host and a
+                    // port, if given, are kept, so "host:8443/path" becomes "host:8443", as the
+                    // settings window keeps it.
                     if (!server.StartsWith("http"))
                     {
                         server = "https://" + server;
@@ -108,14 +109,14 @@ namespace CyvoVel.CAW.WPF
 
                     Uri uri = new Uri(server);
                     var ads = new ServerDataAccess2();
-                    var sd = ads.Get(uri.Host, account, "");
+                    var sd = ads.Get(uri.Authority, account, "");
 
                     if (sd == null)
                     {
                         // An empty account name marks the server's default account.
                         sd = new ServerData
                         {
-                            Uri = uri.Host,
+                            Uri = uri.Authority,
                             AccountName = account,
                             IsDefault = account == string.Empty
                         };
