@@ -39,8 +39,8 @@ namespace QuadeVan.Models.Helpers
         }
 
         /// <summary>
-        /// Upper-case hex of bytes[offset .. offset + length), the whole array when offset or
-        /// length is negative; with a separator the bytes are split by spaces.
+        /// Upper-case hex of bytes[offset .. offset + length): a negative offset starts at 0 and a
+        /// negative length runs to the end; with a separator the bytes are split by spaces.
         /// </summary>
         public static string bytes2hex(byte[] bytes, bool separator = false, int offset = -1, int length = -1)
         {
