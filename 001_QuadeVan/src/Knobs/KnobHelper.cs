@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using QuadeVan.Common;
 using QuadeVan.HID;
 using QuadeVan.Knobs.Exceptions;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using QuadeVan.Common;
 using QuadeVan.Helpers;
 using QuadeVan.HID;
