@@ -4,8 +4,10 @@ namespace QuadeVan.Properties
 {
     /// <summary>
     /// The library's user settings. ConfigReader reads and writes them by name, so each property
-    /// is named after its key in <see cref="QuadeVan.Common.Constants"/>.
+    /// is named after its key in <see cref="QuadeVan.Common.Constants"/>. They are kept in the
+    /// user's app data folder (see <see cref="SettingsFileProvider"/>).
     /// </summary>
+    [SettingsProvider(typeof(SettingsFileProvider))]
     public sealed class Settings : ApplicationSettingsBase
     {
         private static Settings defaultInstance = (Settings)Synchronized(new Settings());

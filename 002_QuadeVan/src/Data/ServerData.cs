@@ -49,7 +49,7 @@ namespace QuadeVan.Data
             return servs.Where(s => s.IsDefault).FirstOrDefault();
         }
 
-        public void Update(string uri, string token, string accountGuid ="", string accountName ="", bool isDefault = false)
+        public void Update(string uri, string accountName = "", string accountGuid = "", string token = "", bool isDefault = false)
         {
             ServerDataList servs = JsonConvert.DeserializeObject<ServerDataList>(ReadDataFile());
             var servList = servs.Servers.Where(s => s.Uri == uri);

@@ -14,7 +14,7 @@ namespace QuadeVan.Data
         /// </summary>
         public static string GetUserAppDataPath()
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuadeVan");
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "QuadeVan");
             Directory.CreateDirectory(path);
             return path;
         }
