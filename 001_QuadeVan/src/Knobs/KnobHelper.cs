@@ -199,7 +199,7 @@ namespace QuadeVan.Knobs {
             }
             MemoryStream ms = new MemoryStream(128 + lenRecs * cFLEventSize);
             ushort addr;
-            ushort eventOffset = 0; // 10-byte event offset
+            int eventOffset = 0; // 10-byte event offset
             byte sectNumber;
             byte sectOffset = 0;
 
@@ -215,7 +215,7 @@ namespace QuadeVan.Knobs {
                 if (subsequent)
                 {
                     sectNumber = sectOffset;
-                    addr = eventOffset;
+                    addr = (ushort)eventOffset;
                 }
                 else
                 {

@@ -401,7 +401,7 @@ namespace QuadeVan.Locks
             }
             MemoryStream ms = new MemoryStream(128 + lenRecs * cFLEventSize);
             ushort addr;
-            ushort eventOffset = 0; // 10-byte event offset
+            int eventOffset = 0; // 10-byte event offset
             byte sectNumber;
             byte sectOffset = 0;
 
@@ -418,7 +418,7 @@ namespace QuadeVan.Locks
                 {
 
                     sectNumber = sectOffset;
-                    addr = eventOffset;
+                    addr = (ushort)eventOffset;
                 }
                 else
                 {

@@ -1,0 +1,54 @@
+using EncoderDevice;
+using QuadeVan.Fobs;
+using QuadeVan.Knobs;
+using QuadeVan.Locks;
+using Xunit;
+
+namespace QuadeVan.Tests.Hid
+{
+    public class EventsAndClockTests
+    {
+        /// <summary>
+        /// Events past the first 64 KB come from page 1 of the event store.
+        /// </summary>
+        [Theory]
+        [InlineData("lock", 7000)]
+        [InlineData("knob", 7000)]
+        [InlineData("fob", 7000)]
+        public void EventsAreReadWhole(string device, int events)
+        {
+            Bench bench = Bench.With(device == "fob" ? "fob" : "lock");
+            DeviceUnit unit = device == "knob" ? bench.Device.Knob : bench.Device.Device;
+            byte[] stored = Bench.Bytes(events * 10, 2);
+            unit.Events.AddRange(stored);
+
+            byte[] read = device == "lock" ? LockHelper.GetLockEventsBytes(bench.Encoder)
+                : device == "knob" ? KnobHelper.GetKnobEventsBytes(bench.Encoder)
+                : FobHelper.GetFobEventsBytes(bench.Encoder);
+
+            Assert.Equal(stored, read);
+        }
+
+        /// <summary>
+        /// The clock goes out in BCD, seconds first, the timezone with the DST bit; a date the
+        /// device cannot take is not confirmed.
+        /// </summary>
+        [Theory]
+        [InlineData("knob", 12, true)]
+        [InlineData("fob", 12, true)]
+        [InlineData("knob", 13, false)]
+        [InlineData("fob", 13, false)]
+        public void ClockIsSet(string device, int month, bool set)
+        {
+            Bench bench = Bench.With(device == "fob" ? "fob" : "lock");
+            DeviceUnit unit = device == "knob" ? bench.Device.Knob : bench.Device.Device;
+            byte[] before = unit.Clock;
+
+            bool done = device == "knob" ? KnobHelper.SetKnobClock(bench.Encoder, Bench.ServerTime(month))
+                : FobHelper.SetFobClock(bench.Encoder, Bench.ServerTime(month));
+
+            Assert.Equal(set, done);
+            Assert.Equal(set ? new byte[] { 0x56, 0x34, 0x12, 0x25, 0x12, 3, 0x28, 68 | 0x80 } : before, unit.Clock);
+        }
+    }
+}
