@@ -121,12 +121,13 @@ namespace EncoderDevice
                 return new Reply(cStatusWrongDevice);
 
             // fob commands are 0x10-0x1F, knob 0x20-0x2F, lock 0x30-0x3F; a device left
-            // unaddressed does not answer
+            // unaddressed does not answer. A FlashBox has no knob and takes the knob's
+            // settings (clock, beep) itself.
             DeviceUnit unit = null;
             if (family == 1 && Device.Kind == UnitKind.Fob || family == 3 && Device.IsLock)
                 unit = Device;
             else if (family == 2)
-                unit = Knob;
+                unit = Knob != null || Device.Kind != UnitKind.FlashBox || (cmd & 0x0F) != 0 ? Knob : Device;
             if (unit == null)
                 return new Reply(cStatusNoAnswer);
             return unit.Answer(cmd, subCmd, param, data, encoderFour);

@@ -169,8 +169,8 @@ namespace QuadeVan.Fobs
 
                     // The encoder returns the next offset to send, or a negative value on failure.
                     // The loop advances only by that value.
+                    offsetTotal += sendFirmwarePacketResult.IntResponse - offset;
                     offset = sendFirmwarePacketResult.IntResponse;
-                    offsetTotal += offset;
                     if ( offset < 0 )
                     {
                         string msg = "loading a config file failed, offset: " + offset.ToString();

@@ -31,21 +31,22 @@ namespace QuadeVan.Tests.Hid
 
         /// <summary>
         /// The clock goes out in BCD, seconds first, the timezone with the DST bit; a date the
-        /// device cannot take is not confirmed.
+        /// device cannot take is not confirmed. A FlashBox takes the knob's clock command.
         /// </summary>
         [Theory]
         [InlineData("knob", 12, true)]
         [InlineData("fob", 12, true)]
         [InlineData("knob", 13, false)]
         [InlineData("fob", 13, false)]
+        [InlineData("box", 12, true)]
         public void ClockIsSet(string device, int month, bool set)
         {
-            Bench bench = Bench.With(device == "fob" ? "fob" : "lock");
+            Bench bench = Bench.With(device == "knob" ? "lock" : device);
             DeviceUnit unit = device == "knob" ? bench.Device.Knob : bench.Device.Device;
             byte[] before = unit.Clock;
 
-            bool done = device == "knob" ? KnobHelper.SetKnobClock(bench.Encoder, Bench.ServerTime(month))
-                : FobHelper.SetFobClock(bench.Encoder, Bench.ServerTime(month));
+            bool done = device == "fob" ? FobHelper.SetFobClock(bench.Encoder, Bench.ServerTime(month))
+                : KnobHelper.SetKnobClock(bench.Encoder, Bench.ServerTime(month));
 
             Assert.Equal(set, done);
             Assert.Equal(set ? new byte[] { 0x56, 0x34, 0x12, 0x25, 0x12, 3, 0x28, 68 | 0x80 } : before, unit.Clock);

@@ -103,6 +103,18 @@ namespace QuadeVan.Tests.Hid
         }
 
         [Fact]
+        public void ProcessConfigFilesSendsEachFileAndCountsProgressOverAll()
+        {
+            Bench bench = Bench.With("fob");
+            List<byte[]> files = new List<byte[]> { Bench.Bytes(700, 1), Bench.Bytes(30, 2) };
+
+            Assert.True(FobHelper.ProcessConfigFiles(bench.Encoder, files, bench).Success);
+
+            Assert.Equal(files, bench.Device.Device.Files);
+            Assert.Equal(100, bench.LastPercent);
+        }
+
+        [Fact]
         public void ProcessConfigFileSendsAFileInPackets()
         {
             Bench bench = Bench.With("lock");
