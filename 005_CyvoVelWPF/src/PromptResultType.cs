@@ -4,6 +4,10 @@ namespace CyvoVel.WPF {
     /// </summary>
     public enum PromptResultType {
         OK,
-        CANCEL
+        CANCEL,
+        // The same two outcomes under the names other callers use.
+        Ok = OK,
+        Cancel = CANCEL,
+        CANCELED = CANCEL
     }
 }

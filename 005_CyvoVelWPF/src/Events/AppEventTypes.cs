@@ -59,7 +59,41 @@ namespace CyvoVel.WPF.Events {
         CHANGE_BATTERY,
         CHANGE_BATTERY_DONE,
 
-        CHECK_FOR_UPDATES
+        CHECK_FOR_UPDATES,
 
+        // The names the CAW handlers switch on where this edition had none.
+        CHECK_CONNECTION,
+        CONNECT,
+        DISCONNECT,
+        RESET_CONNECTION,
+        UpgradeEncoder,
+        ACTION_FOB_SYNC,
+        ACTION_FOB_WRITE_SETTINGS,
+        SyncLock,
+        SyncLockOnline,
+        ShowHomePage,
+        ShowGenIPrompt,
+        ShowConnectEncoder,
+
+        // The CAW names: each raised name is its handler's name (aliases add no new values).
+        ConnectPageConnectButtonClick = CONNECT,
+        GetServerInfo = CHECK_CONNECTION,
+        Disconnect = DISCONNECT,
+        UpdateEncoderFirmware = UpgradeEncoder,
+        GetBatteryStatus = SYNC_START,
+        StartFobResync = ACTION_FOB_WRITE_SETTINGS,
+        StartFlResync = SyncLockOnline,
+        DownloadLockEvents = DOWNLOAD_LOCK,
+        CheckBatteryStart = START_CHECK_BATTERY,
+        ChangeBattery = CHANGE_BATTERY,
+        CheckBattery = CHECK_BATTERY,
+        BatteryMoreInfo = SHOW_BATTERY_MORE_INFO,
+        BatteryReplaced = BATTERY_REPLACED,
+        ChangeBatteryDone = CHANGE_BATTERY_DONE,
+        ACTION_RESET = ShowHomePage,
+        Default = ShowHomePage,
+        GoDownloadSuccessfulPage = ShowHomePage,
+        Back = BACK,
+        Cancel = CANCEL
     }
 }
