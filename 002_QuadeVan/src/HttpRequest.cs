@@ -33,7 +33,7 @@ namespace QuadeVan
         {
             /* Use old SSL/TLS Protocols */
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3  | SecurityProtocolType.Tls
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
 
@@ -61,7 +61,7 @@ namespace QuadeVan
 
             string[] certInfo = CawContext.TrustedCertInfo.Split('\t');
             string certHash = cert.GetCertHashString();
-            string serverURL = Util.getURLWithoutPath(((HttpWebRequest)sender).Address.Host);
+            string serverURL = Util.getURLWithoutPath(((HttpRequestMessage)sender).RequestUri.Host);
 
             if (certInfo.Length == 2 && certInfo[0] == serverURL)
             {
@@ -167,7 +167,7 @@ namespace QuadeVan
                     _httpRequest._httpContent = content;
                 }
 
-                _httpRequest._httpClient = GetHttpClient(_httpRequest._cookieContainer);
+                _httpRequest._httpClient = GetHttpClient(_httpRequest._cookieContainer, _httpRequest.ValidateServerCertificate);
                 foreach (string k in _httpRequest._headers.Keys) {
                     _httpRequest._httpClient.DefaultRequestHeaders.Add(k, _httpRequest._headers[k]);
                 }
@@ -175,11 +175,12 @@ namespace QuadeVan
             }
         }
 
-        private static HttpClient GetHttpClient(CookieContainer cookieContainer)
+        private static HttpClient GetHttpClient(CookieContainer cookieContainer, System.Net.Security.RemoteCertificateValidationCallback validate)
         {
             return new HttpClient(new HttpClientHandler
             {
                 CookieContainer = cookieContainer,
+                ServerCertificateCustomValidationCallback = (request, cert, chain, errors) => validate(request, cert, chain, errors),
                 Proxy = null,
                 AllowAutoRedirect = false
             });
