@@ -1,0 +1,104 @@
+using System.IO;
+using System.Threading.Tasks;
+using QuadeVan.Access;
+using QuadeVan.Context;
+using Xunit;
+
+namespace QuadeVan.Tests.Server
+{
+    [Collection("CawServer")]
+    public class ConnectTests
+    {
+        [Fact]
+        public async Task ConnectIssuesFinishesAndAuthenticates()
+        {
+            using (var server = new StandInServer())
+            {
+                var sync = new SyncAccess();
+                var update = new UpdateAccess();
+
+                SyncResponse status = await sync.GetStatus(StandInServer.None);
+                Assert.Equal("ISSUE_COMMUNICATOR", status.Action);
+                Assert.False(string.IsNullOrEmpty(CawContext.Session));
+
+                UpdateResponse wrong = await update.IssueCommunicator(StandInServer.None, "99999999");
+                Assert.False(wrong.IsSuccessful);
+                Assert.Equal("invalid_issue_number", wrong.Error.Code);
+                Assert.Equal("", CawContext.Token);
+
+                UpdateResponse issued = await update.IssueCommunicator(StandInServer.None, "55443322");
+                Assert.True(issued.IsSuccessful);
+                string token = CawContext.Token;
+                Assert.Equal(64, token.Length);
+
+                Assert.Equal("FINISH_ISSUE_COMMUNICATOR", (await sync.GetStatus(StandInServer.None)).Action);
+                // A communicator that lost its token fetches it again before finishing the issue.
+                CawContext.Token = "";
+                Assert.True((await update.GetAuthToken(StandInServer.None)).IsSuccessful);
+                Assert.Equal(token, CawContext.Token);
+                Assert.True((await update.FinishIssueCommunicator(StandInServer.None)).IsSuccessful);
+
+                status = await sync.GetStatus(StandInServer.None);
+                Assert.Equal("AUTHENTICATE", status.Action);
+                Assert.False((await update.Authenticate(StandInServer.None, "0000")).IsSuccessful);
+
+                status = await sync.GetStatus(StandInServer.None);
+                UpdateResponse auth = await update.Authenticate(StandInServer.None, status.Nonce);
+                Assert.Equal("CONNECTED", auth.Action);
+                Assert.Equal(server.State.Accounts[0].Guid, auth.GetJsonProperty<string>("account_guid"));
+                Assert.True(auth.GetJsonProperty<bool>("is_default"));
+                Assert.Equal("CONNECTED", (await sync.GetStatus(StandInServer.None)).Action);
+            }
+        }
+
+        [Fact]
+        public async Task ServerPropertiesNameTheDownload()
+        {
+            using (var server = new StandInServer())
+            {
+                var sync = new SyncAccess();
+                ServerProperties properties = await sync.GetServerProperties(StandInServer.None);
+                Assert.Equal("2.5.0", properties.caw_version);
+                Assert.Equal("9.1.0", properties.dalvotorAssistantVer);
+
+                string file = Path.Combine(Path.GetTempPath(), "caw-download-" + System.Guid.NewGuid());
+                await sync.DownloadFileToLocation(StandInServer.None, properties.dalvotorAssistantPath, file);
+                Assert.Equal("DalvoTor Assistant 9.1.0 (stand-in download)\n", File.ReadAllText(file));
+                File.Delete(file);
+                await Assert.ThrowsAnyAsync<System.Exception>(() => sync.DownloadFileToLocation(StandInServer.None, "/downloads/none.zip", file));
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public async Task DisconnectEndsTheSession()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                CawContext.Instance.Connected = true;
+                var sync = new SyncAccess();
+                SyncResponse response = await sync.Disconnect(StandInServer.None);
+                Assert.Equal("DISCONNECTED", response.Action);
+                Assert.False(CawContext.Instance.Connected);
+                Assert.Equal("", CawContext.Session);
+
+                Assert.Equal("AUTHENTICATE", (await sync.GetStatus(StandInServer.None)).Action);
+                Assert.Equal("not_authenticated", (await sync.SyncLock(StandInServer.None, "4203010000A1B2C3", "")).Error.Code);
+            }
+        }
+
+        [Fact]
+        public async Task AccountWithoutTheModuleIsRefused()
+        {
+            using (var server = new StandInServer())
+            {
+                CawContext.AccountName = "nomodule";
+                SyncResponse status = await new SyncAccess().GetStatus(StandInServer.None);
+                Assert.False(status.IsSuccessful);
+                Assert.Null(status.Action);
+                Assert.Contains("dalvotor_unsupported", status.Error.Code);
+            }
+        }
+    }
+}

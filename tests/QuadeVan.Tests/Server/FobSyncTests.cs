@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using QuadeVan.Access;
+using QuadeVan.Models;
+using QuadeVan.Models.API;
+using QuadeVan.Models.Helpers;
+using QuadeVan.Models.HW;
+using QuadeVan.Fobs;
+using QuadeVan.Tests.Hid;
+using Xunit;
+
+namespace QuadeVan.Tests.Server
+{
+    [Collection("CawServer")]
+    public class FobSyncTests
+    {
+        [Fact]
+        public async Task FobSyncReportsFirmwareStatusAndConfiguration()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                var sync = new SyncAccess();
+                var update = new UpdateAccess();
+                FobInfo fob = FobHelper.ReadFobInfo(Bench.With("fob").Encoder);
+                string serial = server.Seed("fob", Util.bytes2hex(fob.Configure.vid.getEight()));
+
+                SyncResponse first = await sync.SyncFob(StandInServer.None, serial);
+                Assert.Equal("FIRMWARE", first.Action);
+                Assert.Equal(Util.parseHex("464F424657000102"), first.GetFile(SyncFile.FOB_FIRMWARE).GetFile());
+                Assert.Equal("Sam Keyholder", first.Owner);
+                Assert.Null(first.CurrentMaster.MasterPW);
+                Assert.Equal(Util.parseHex("1122334455667788"), first.ServerMaster.MasterPW);
+
+                Assert.True((await update.ReportFobFirmware(StandInServer.None, fob, new FobFirmwareResult { IsLoaded = true })).IsSuccessful);
+                Assert.Equal("SYNC", (await sync.SyncFob(StandInServer.None, serial)).Action);
+
+                // A new fob (config id 0) reports its events: the server sends its configuration.
+                var meta = new FobMeta { FobConfigId = 0, AccessId = 0 };
+                SyncResponse report = await sync.ReportFobStatus(StandInServer.None, new byte[20], fob, meta);
+                Assert.True(report.NeedsConfigure);
+                Assert.False(report.KnownFob);
+                Assert.Equal("2027-12-31", report.Expires);
+                Assert.Equal(21, report.ConfigID);
+                Assert.Equal(new List<byte> { SyncFile.ACCESSLIST }, report.ConfigFileTypesFound);
+
+                var configured = new FobConfigurationResult(serial, report.ConfigID);
+                configured.setSuccess(true);
+                Assert.True((await update.ReportFobConfig(StandInServer.None, configured)).IsSuccessful);
+                meta = new FobMeta { FobConfigId = 21, AccessId = 42 };
+                report = await sync.ReportFobStatus(StandInServer.None, new byte[0], fob, meta);
+                Assert.Equal("SYNC", report.Action);
+                Assert.True((await sync.SyncFob(StandInServer.None, serial)).KnownFob);
+            }
+        }
+
+        [Fact]
+        public async Task FobWithoutConfigurationIsReportedMissing()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                FobInfo fob = FobHelper.ReadFobInfo(Bench.With("fob").Encoder);
+                server.State.Devices.Find(d => d.Kind == "fob").ConfigId = 0;
+                server.Seed("fob", Util.bytes2hex(fob.Configure.vid.getEight()));
+                SyncResponse report = await new SyncAccess().ReportFobStatus(StandInServer.None, new byte[0], fob, new FobMeta());
+                Assert.Equal("missing_data", report.Error.Code);
+                Assert.Contains("configuration not found", report.Error.Message);
+            }
+        }
+
+        [Fact]
+        public async Task EncoderSyncSendsItsFirmware()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                Bench bench = Bench.With("fob");
+                // The serial as AbstractActionHandler.UpgradeEncoder sends it.
+                string serial = server.Seed("encoder", Util.bytes2hex(bench.Encoder.GetEncoderVID().getEight(), false));
+                var sync = new SyncAccess();
+                SyncResponse response = await sync.SyncEncoder(StandInServer.None, serial);
+                Assert.Equal("FIRMWARE", response.Action);
+                Assert.Equal(Util.parseHex("454E43465700010203040506070809"), response.GetFile(SyncFile.ENCODER_FIRMWARE).GetFile());
+
+                var firmware = new EncoderFirmwareResult();
+                firmware.setLoaded(true);
+                Assert.True((await new UpdateAccess().ReportEncoderFirmware(StandInServer.None, firmware, bench.Encoder)).IsSuccessful);
+                response = await sync.SyncEncoder(StandInServer.None, serial);
+                Assert.Equal("SYNC", response.Action);
+                Assert.Empty(response.Files);
+            }
+        }
+    }
+}

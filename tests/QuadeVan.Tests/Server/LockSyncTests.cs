@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using QuadeVan.Access;
+using QuadeVan.Context;
+using QuadeVan.Locks;
+using QuadeVan.Models;
+using QuadeVan.Models.API;
+using QuadeVan.Models.Helpers;
+using QuadeVan.Tests.Hid;
+using Xunit;
+
+namespace QuadeVan.Tests.Server
+{
+    [Collection("CawServer")]
+    public class LockSyncTests
+    {
+        [Fact]
+        public async Task LockSyncSendsFirmwareFilesAndAccessCodes()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                var sync = new SyncAccess();
+                IDalvoTor box = LockHelper.GetDalvoTor(Bench.With("box").Encoder);
+                string serial = server.Seed("lock", Util.bytes2hex(box.GetLockHwSerialBytes()));
+
+                SyncResponse first = await sync.SyncLock(StandInServer.None, serial, "");
+                Assert.Equal("FIRMWARE", first.Action);
+                Assert.Equal(Util.parseHex("4C4F434B4657000102030405060708090A0B"), first.GetFile(SyncFile.LOCK_FIRMWARE).GetFile());
+                Assert.Equal(Util.parseHex("4B4E4F42465700010203"), first.GetFile(SyncFile.KNOB_FIRMWARE).GetFile());
+                // Access codes come encrypted for this session and token; decrypted they are the stored bytes.
+                Assert.Equal(Util.parseHex("1122334455667788"), first.ServerMaster.MasterPW);
+                Assert.Equal(BitConverter.GetBytes(42u), first.ServerMaster.AccessIDBytes);
+                Assert.Equal(Util.parseHex("A1A2A3A4A5A6A7A8"), first.CurrentMaster.MasterPW);
+                Assert.Equal("Front door", first.Name);
+                Assert.Equal("2026-03-01", first.DateBatteryReplaced);
+
+                var firmware = new LockFirmwareResult();
+                firmware.setLockFWLoaded(true);
+                Assert.True((await new UpdateAccess().ReportLockFirmware(StandInServer.None, box, firmware)).IsSuccessful);
+                SyncResponse second = await sync.SyncLock(StandInServer.None, serial, "");
+                Assert.Equal("FIRMWARE", second.Action);
+                Assert.Null(second.GetFile(SyncFile.LOCK_FIRMWARE));
+                Assert.NotNull(second.GetFile(SyncFile.KNOB_FIRMWARE));
+
+                // The lock reports the old configuration and access id: the server asks to configure.
+                var meta = new LockMeta { LockConfigId = 11, AccessID = 7 };
+                SyncResponse report = await sync.ReportLockStatus(StandInServer.None, box, meta);
+                Assert.True(report.NeedsConfigure);
+                Assert.Equal(12, report.ConfigID);
+                Assert.Equal(new List<byte> { SyncFile.FLASHCODES, SyncFile.SCHEDULES }, report.ConfigFileTypesFound);
+                Assert.Equal(new List<long> { 5, 9, 0, 0, 0, 0, 0, 0 }, report.GroupIDs);
+                Assert.Equal(DateTime.UtcNow.Year, report.ServerTimeJson.Value<int>("Year"));
+                Assert.Equal(-5, report.Timezone);
+
+                var configured = new LockConfigurationResult(serial, report.ConfigID);
+                configured.setSuccess(true);
+                Assert.True((await new UpdateAccess().ReportLockConfig(StandInServer.None, configured)).IsSuccessful);
+                meta = new LockMeta { LockConfigId = 12, AccessID = 42, GroupIds = new List<uint> { 5, 9 } };
+                report = await sync.ReportLockStatus(StandInServer.None, box, meta);
+                Assert.Equal("SYNC", report.Action);
+                Assert.Empty(report.Files);
+            }
+        }
+
+        [Fact]
+        public async Task UnknownLockIsAddedWithALoginNumber()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                var update = new UpdateAccess();
+                SyncResponse missing = await new SyncAccess().SyncLock(StandInServer.None, "4203010000000001", "");
+                Assert.Equal("missing_lock", missing.Error.Code);
+
+                Assert.StartsWith("555", (await update.AddFobOrLock(StandInServer.None, "00000000", "4203010000000001")).Error.Message);
+                Assert.StartsWith("434", (await update.AddFobOrLock(StandInServer.None, "87654321", "4203010000000001")).Error.Message);
+                Assert.True((await update.AddFobOrLock(StandInServer.None, "12345678", "4203010000000001")).IsSuccessful);
+                Assert.True((await new SyncAccess().SyncLock(StandInServer.None, "4203010000000001", "")).IsSuccessful);
+            }
+        }
+
+        [Fact]
+        public async Task LockEventsAreUploadedWithTheStatus()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                IDalvoTor box = LockHelper.GetDalvoTor(Bench.With("box").Encoder);
+                server.Seed("lock", Util.bytes2hex(box.GetLockHwSerialBytes()));
+                byte[] events = new byte[30];
+                byte[] knobEvents = new byte[10];
+                var meta = new LockMeta { LockConfigId = 12, AccessID = 42 };
+
+                SyncResponse result = await new SyncAccess().DownloadLockEvents(StandInServer.None, events, knobEvents, box, meta);
+                Assert.True(result.IsSuccessful);
+                Assert.Equal(3, result.GetJsonProperty<int>("events_received"));
+                Assert.Equal(1, result.GetJsonProperty<int>("knob_events_received"));
+            }
+        }
+
+        [Fact]
+        public async Task BatteryReplacedCheckedAndChanged()
+        {
+            using (var server = new StandInServer())
+            {
+                await server.Connect();
+                var update = new UpdateAccess();
+                Bench bench = Bench.With("box");
+                bench.Device.Device.OpenCode = Util.parseHex("A1A2A3A4A5A6A7A8");
+                string serial = server.Seed("lock", Util.bytes2hex(LockHelper.GetDalvoTor(bench.Encoder).GetLockHwSerialBytes()));
+
+                UpdateResponse replaced = await update.UpdateBatteryReplacedDate(StandInServer.None, serial, "", 3.1);
+                Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), replaced.DateBatteryReplaced);
+                Assert.True(replaced.DateBatteryReplacedTs > 0);
+
+                // Three 10-byte events, two of them opening or closing (types 1 and 2).
+                byte[] events = new byte[30];
+                events[0] = 1;
+                events[10] = 9;
+                events[20] = 2;
+                UpdateResponse check = await update.CheckBatteryOpenCloseEvents(StandInServer.None, serial, events);
+                Assert.Equal(3, check.TotalEvents);
+                Assert.Equal(2, check.NumOpenCloseEvents);
+                Assert.Equal(replaced.DateBatteryReplacedTs, check.DateBatteryReplacedTs);
+
+                UpdateResponse change = await update.ChangeBattery(StandInServer.None, serial);
+                // As LockActionHandler.ChangeBattery opens the lock with the decrypted code.
+                byte[] code = Util.decryptCode(change.GeneralAccessCode, CawContext.Session, CawContext.Token);
+                byte[] commSerial = Util.parseHex(CawContext.CommSerial.Substring(1));
+                Assert.True(LockHelper.OpenLock(bench.Encoder, commSerial, code, change.ServerTime));
+                Assert.Equal(1, bench.Device.Device.OpenCount);
+            }
+        }
+    }
+}
