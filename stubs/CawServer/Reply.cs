@@ -24,7 +24,7 @@ namespace CawServer
             body.Write(jsonBytes);
             foreach (SeedFile file in files ?? Enumerable.Empty<SeedFile>())
             {
-                byte[] content = Convert.FromHexString(file.Hex);
+                byte[] content = file.Bytes();
                 body.WriteByte(file.Type);
                 body.Write(BitConverter.GetBytes((uint)content.Length));
                 body.Write(content);

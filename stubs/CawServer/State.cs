@@ -92,6 +92,16 @@ namespace CawServer
     {
         public byte Type { get; set; }
         public string Hex { get; set; }
+        // When set, the file is Hex padded with 0xFF to this many bytes (firmware images have a fixed size).
+        public int Length { get; set; }
+
+        public byte[] Bytes()
+        {
+            byte[] head = Convert.FromHexString(Hex);
+            byte[] file = Enumerable.Repeat((byte)0xFF, Math.Max(Length, head.Length)).ToArray();
+            head.CopyTo(file, 0);
+            return file;
+        }
     }
 
     public class Device

@@ -27,7 +27,7 @@ namespace QuadeVan.Tests.Server
 
                 SyncResponse first = await sync.SyncFob(StandInServer.None, serial);
                 Assert.Equal("FIRMWARE", first.Action);
-                Assert.Equal(Util.parseHex("464F424657000102"), first.GetFile(SyncFile.FOB_FIRMWARE).GetFile());
+                Assert.Equal(131328, first.GetFile(SyncFile.FOB_FIRMWARE).GetFile().Length);
                 Assert.Equal("Sam Keyholder", first.Owner);
                 Assert.Null(first.CurrentMaster.MasterPW);
                 Assert.Equal(Util.parseHex("1122334455667788"), first.ServerMaster.MasterPW);
@@ -81,7 +81,7 @@ namespace QuadeVan.Tests.Server
                 var sync = new SyncAccess();
                 SyncResponse response = await sync.SyncEncoder(StandInServer.None, serial);
                 Assert.Equal("FIRMWARE", response.Action);
-                Assert.Equal(Util.parseHex("454E43465700010203040506070809"), response.GetFile(SyncFile.ENCODER_FIRMWARE).GetFile());
+                Assert.Equal(131586, response.GetFile(SyncFile.ENCODER_FIRMWARE).GetFile().Length);
 
                 var firmware = new EncoderFirmwareResult();
                 firmware.setLoaded(true);

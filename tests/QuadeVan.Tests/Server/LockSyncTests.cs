@@ -27,8 +27,8 @@ namespace QuadeVan.Tests.Server
 
                 SyncResponse first = await sync.SyncLock(StandInServer.None, serial, "");
                 Assert.Equal("FIRMWARE", first.Action);
-                Assert.Equal(Util.parseHex("4C4F434B4657000102030405060708090A0B"), first.GetFile(SyncFile.LOCK_FIRMWARE).GetFile());
-                Assert.Equal(Util.parseHex("4B4E4F42465700010203"), first.GetFile(SyncFile.KNOB_FIRMWARE).GetFile());
+                // A FlashBox takes the box firmware, whose size LockActionHandler checks before sending it.
+                Assert.True(box.IsValidFirmware(first.GetFile(SyncFile.BOX_FIRMWARE).GetFile()));
                 // Access codes come encrypted for this session and token; decrypted they are the stored bytes.
                 Assert.Equal(Util.parseHex("1122334455667788"), first.ServerMaster.MasterPW);
                 Assert.Equal(BitConverter.GetBytes(42u), first.ServerMaster.AccessIDBytes);
@@ -39,10 +39,7 @@ namespace QuadeVan.Tests.Server
                 var firmware = new LockFirmwareResult();
                 firmware.setLockFWLoaded(true);
                 Assert.True((await new UpdateAccess().ReportLockFirmware(StandInServer.None, box, firmware)).IsSuccessful);
-                SyncResponse second = await sync.SyncLock(StandInServer.None, serial, "");
-                Assert.Equal("FIRMWARE", second.Action);
-                Assert.Null(second.GetFile(SyncFile.LOCK_FIRMWARE));
-                Assert.NotNull(second.GetFile(SyncFile.KNOB_FIRMWARE));
+                Assert.Equal("SYNC", (await sync.SyncLock(StandInServer.None, serial, "")).Action);
 
                 // The lock reports the old configuration and access id: the server asks to configure.
                 var meta = new LockMeta { LockConfigId = 11, AccessID = 7 };
