@@ -83,7 +83,10 @@ namespace QuadeVan.Tests.Server
                 Assert.False(CawContext.Instance.Connected);
                 Assert.Equal("", CawContext.Session);
 
+                // A session the server no longer knows is replaced by the one the server sets.
+                CawContext.Session = "5E55104E0000";
                 Assert.Equal("AUTHENTICATE", (await sync.GetStatus(StandInServer.None)).Action);
+                Assert.True(server.State.Sessions.ContainsKey(CawContext.Session));
                 Assert.Equal("not_authenticated", (await sync.SyncLock(StandInServer.None, "4203010000A1B2C3", "")).Error.Code);
             }
         }
