@@ -1,6 +1,6 @@
 // Stand-in for the USB encoder device: one unit (the encoder itself, a fob, a knob, a DalvoTor
 // lock or a FlashBox) with its configuration, status and event bytes, the files it received and
-// its master password, answering the commands the encoder passes to it.
+// its master password and settings switches, answering the commands the encoder passes to it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,6 +48,10 @@ namespace EncoderDevice
         const int cReadConfig_Sta = 0, cGetUnitID_Sta = 2, cReadStatus_Sta = 6;
         const int cRemoveEvent_Cfg = 9, cSetConfigID_Cfg = 12, cSetGroupID_Cfg = 13;
         const int cSetMasterPW_Cfg = 0x32, cSetRealTime_Cfg = 0x40, cResetFobID_Cfg = 85;
+        const int cSetSpringBWard_Cfg = 15, cClearConfig_Cfg = 0x11, cUnblockFob_Cfg = 0x34;
+        const int cControlBeep_Cfg = 69, cControlFOpenBeep_Cfg = 70, cEnablePadLockMode_Cfg = 86;
+        const int cDisablePadLockMode_Cfg = 87, cControlCloseEvent_Cfg = 90, cControlLockBLoad_Cfg = 91;
+        const int cControlHBFlash_Cfg = 93;
         const int cOpenlock_Acc = 0, cVerifyMPW_Acc = 1;
 
         public UnitKind Kind;
@@ -58,6 +62,8 @@ namespace EncoderDevice
         /// <summary>The code that opens a lock (OpenLock); OpenCount counts the openings.</summary>
         public byte[] OpenCode;
         public int OpenCount;
+        /// <summary>A FlashBox's heartbeat LED flash, which no configuration field holds.</summary>
+        public bool LedFlashOff;
         /// <summary>The last complete firmware (boot file) and the config files received.</summary>
         public byte[] Firmware;
         public List<byte[]> Files = new List<byte[]>();
@@ -118,6 +124,11 @@ namespace EncoderDevice
         int AccessIdOffset
         {
             get { return IsLock ? 56 : 8; }
+        }
+
+        int OperationOffset
+        {
+            get { return Kind == UnitKind.Knob ? 8 : 16; }
         }
 
         int ConfigIdOffset
@@ -183,12 +194,39 @@ namespace EncoderDevice
         }
 
         /// <summary>
-        /// Sets (or clears) bits of the operation word at configuration offset 16.
+        /// Sets (or clears) bits of the operation word (configuration offset 8 on a knob, 16 on
+        /// the others).
         /// </summary>
         public void SetOperationBits(uint bits, bool on)
         {
-            uint word = Util.uint32_from_LE(Config, 16);
-            Util.uint32_to_LE(on ? word | bits : word & ~bits, Config, 16);
+            uint word = Util.uint32_from_LE(Config, OperationOffset);
+            Util.uint32_to_LE(on ? word | bits : word & ~bits, Config, OperationOffset);
+        }
+
+        /// <summary>
+        /// The operation bit a settings switch turns on or off on this kind of unit; 0 when the
+        /// unit has no such switch. A FlashBox holds its knob's switches itself.
+        /// </summary>
+        uint SettingBit(int subCmd)
+        {
+            switch ((Kind, subCmd))
+            {
+                case (UnitKind.Fob, cSetSpringBWard_Cfg): return (uint)FobOperationBitPosition.fSpringBWard;
+                case (UnitKind.Fob, cUnblockFob_Cfg): return (uint)FobOperationBitPosition.fBlocked;
+                case (UnitKind.Knob, cSetSpringBWard_Cfg): return (uint)KnobOperationBitPosition.kSpringBWard;
+                case (UnitKind.Knob, cControlBeep_Cfg): return (uint)KnobOperationBitPosition.kDisableBeep;
+                case (UnitKind.Knob, cControlFOpenBeep_Cfg): return (uint)KnobOperationBitPosition.kDisFOBeep;
+                case (UnitKind.DalvoTor, cEnablePadLockMode_Cfg):
+                case (UnitKind.DalvoTor, cDisablePadLockMode_Cfg): return (uint)LockOperationBitPosition.lPadlockMode;
+                case (UnitKind.DalvoTor, cControlCloseEvent_Cfg): return (uint)LockOperationBitPosition.lSaveCloseEvent;
+                case (UnitKind.DalvoTor, cControlLockBLoad_Cfg): return (uint)LockOperationBitPosition.lMaster;
+                case (UnitKind.FlashBox, cSetSpringBWard_Cfg): return (uint)FlashBoxOperationBitPosition.lSpringBWard;
+                case (UnitKind.FlashBox, cControlBeep_Cfg): return (uint)FlashBoxOperationBitPosition.lDisableBeep;
+                case (UnitKind.FlashBox, cControlFOpenBeep_Cfg): return (uint)FlashBoxOperationBitPosition.lDisFOBeep;
+                case (UnitKind.FlashBox, cControlCloseEvent_Cfg): return (uint)FlashBoxOperationBitPosition.lSaveCloseEvent;
+                case (UnitKind.FlashBox, cControlLockBLoad_Cfg): return (uint)FlashBoxOperationBitPosition.lMaster;
+            }
+            return 0;
         }
 
         void SetVerified(bool verified)
@@ -288,8 +326,28 @@ namespace EncoderDevice
 
         Reply Configure(int subCmd, int param, byte[] data)
         {
+            uint settingBit = SettingBit(subCmd);
+            if (settingBit != 0 || subCmd == cControlHBFlash_Cfg && Kind == UnitKind.FlashBox)
+            {
+                // a switch takes 1 (on) or 0 (off) as its parameter; the padlock mode and the
+                // unblock commands set their bit by themselves
+                if (param > 1)
+                    return Done(null, cConfirmBadValue);
+                bool on = subCmd == cEnablePadLockMode_Cfg
+                    || subCmd != cDisablePadLockMode_Cfg && subCmd != cUnblockFob_Cfg && param == 1;
+                if (settingBit == 0)
+                    LedFlashOff = on;
+                SetOperationBits(settingBit, on);
+                return Done(null);
+            }
             switch (subCmd)
             {
+                case cClearConfig_Cfg when Kind == UnitKind.Fob:
+                    // back to a new fob: all but the 8-byte id is cleared, the master password
+                    // with it
+                    Array.Clear(Config, 8, Config.Length - 8);
+                    SetVerified(false);
+                    return Done(null);
                 case cSetRealTime_Cfg:
                     if (RtcOffset < 0 || data.Length != 8)
                         return new Reply(EncoderStandIn.cStatusRefused);
