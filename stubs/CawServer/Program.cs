@@ -37,6 +37,7 @@ namespace CawServer
             WebApplication app = builder.Build();
             SyncRoutes.Map(app, state);
             UpdateRoutes.Map(app, state);
+            WebRoutes.Map(app, state);
             return app;
         }
     }

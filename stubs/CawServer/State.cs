@@ -22,6 +22,8 @@ namespace CawServer
         public int EventSize { get; set; } = 10;
         public List<int> OpenCloseEventTypes { get; set; } = new List<int>();
         public Dictionary<string, Session> Sessions { get; } = new Dictionary<string, Session>();
+        // The web service's own part (WebService/WebState.cs).
+        public WebState Web { get; set; } = new WebState();
 
         public static readonly JsonSerializerOptions Json = new JsonSerializerOptions
         {
