@@ -211,7 +211,9 @@ namespace CawServer
                 Device device = call.State.FindDevice(call.Caw, call.P("serial][" + i));
                 if (device == null)
                     return Reply.Error("missing_device", "Device " + call.P("serial][" + i) + " not found.");
-                List<string> names = call.P("FORCE_UPGRADE") == "true" ? call.Web.Firmware.GetValueOrDefault(device.Kind) ?? new List<string>() : device.Firmware;
+                // A FlashBox (product byte 'B') is a lock with box firmware.
+                string kind = device.Kind == "lock" && device.Serial.StartsWith("42") ? "box" : device.Kind;
+                List<string> names = call.P("FORCE_UPGRADE") == "true" ? call.Web.Firmware.GetValueOrDefault(kind) ?? new List<string>() : device.Firmware;
                 files.AddRange(names.Select(name => call.State.Files[name]));
                 serials.Add(new JsonObject { ["serial"] = device.Serial, ["files"] = names.Count });
             }

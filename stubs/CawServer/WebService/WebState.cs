@@ -19,8 +19,9 @@ namespace CawServer
         public List<WebUser> Users { get; set; } = new List<WebUser>();
         public List<WebContact> Contacts { get; set; } = new List<WebContact>();
         // Device serial -> what the web service shows of it beside the CAW device.
-        public Dictionary<string, WebDevice> Devices { get; set; } = new Dictionary<string, WebDevice>(StringComparer.OrdinalIgnoreCase);
-        // Device kind -> names of the State.Files of its newest firmware (sent on a forced upgrade).
+        public Dictionary<string, WebDevice> Devices { get; set; } = new Dictionary<string, WebDevice>();
+        // Device kind ("box" for a FlashBox) -> names of the State.Files of its newest firmware
+        // (sent on a forced upgrade).
         public Dictionary<string, List<string>> Firmware { get; set; } = new Dictionary<string, List<string>>();
         public List<AuditEvent> Audit { get; set; } = new List<AuditEvent>();
         public int NextId { get; set; } = 1;
