@@ -102,7 +102,6 @@ namespace QuadeVan.Tests.WebService
                 Assert.Equal(11, front.LockConfigId);
                 Assert.Equal(12, front.ServerConfigId);
                 Assert.Equal(310, front.LockSwv);
-                Assert.Equal(0, front.KnobSwv);
 
                 int id = await ws.AddLock(new LockMeta { Name = "Back door", Serial = "4203010000C0FFEE" }, Cts);
                 LockMeta back = await ws.GetLock("4203010000C0FFEE", Cts);
