@@ -109,13 +109,6 @@ namespace CyvoVel.CAW.WPF.Worker
                 SupportLog.log(tce);
                 OnCancelled(appEvent);
             }
-            catch (Exception e)
-            {
-                // Device command errors and the rest reach the handler's retry page too.
-                SupportLog.log("AppEvent: " + appEvent.EventType.ToString(), true);
-                SupportLog.log(e);
-                OnException(e, appEvent);
-            }
             finally
             {
                 if (encoder != null)

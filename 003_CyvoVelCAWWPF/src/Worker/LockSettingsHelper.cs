@@ -247,7 +247,7 @@ namespace CyvoVel.CAW.WPF.Worker
         private async Task<bool> VerifyKnobBeep()
         {
             int tries = 0;
-            // Loop condition and write both pass true; the same retry rule applies.
+            // Turns the knob's master beep off, with the same retry rule.
             while (!mDalvotor.GetDisableBeep())
             {
                 tries++;
@@ -255,7 +255,7 @@ namespace CyvoVel.CAW.WPF.Worker
                 {
                     if (await Task.Run(() =>
                     {
-                        return KnobHelper.SetKnobMasterBeep(mEncoder, true);
+                        return KnobHelper.SetKnobMasterBeep(mEncoder, false);
                     }))
                         break;
                 }

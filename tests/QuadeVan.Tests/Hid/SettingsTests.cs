@@ -48,13 +48,13 @@ namespace QuadeVan.Tests.Hid
             Assert.False(dalvotor.NeedsMPWToBootload());
             Assert.True(LockHelper.setLockBLoadMPW(bench.Encoder, true));
             Assert.False(dalvotor.GetDisableBeep());
-            Assert.True(KnobHelper.SetKnobMasterBeep(bench.Encoder, true));
+            Assert.True(KnobHelper.SetKnobMasterBeep(bench.Encoder, false));
 
             dalvotor = LockHelper.GetDalvoTor(bench.Encoder);
             Assert.Equal(dalvotor.IsPadLock(), dalvotor.IsInPadLockMode());
             Assert.True(dalvotor.IsSaveLockCloseEvent());
             Assert.True(dalvotor.NeedsMPWToBootload());
-            Assert.False(dalvotor.GetDisableBeep());
+            Assert.True(dalvotor.GetDisableBeep());
             Assert.True(dalvotor.IsVerified());
 
             // SetClock, then UpdateLockConfig
