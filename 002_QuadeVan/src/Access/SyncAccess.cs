@@ -15,7 +15,6 @@ using QuadeVan.Locks;
 using QuadeVan.Models.API;
 using QuadeVan.Models.Helpers;
 using QuadeVan.Models.HW;
-using QuadeVan.Models.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,6 +1,5 @@
 using QuadeVan.Common;
 using QuadeVan.Models.Helpers;
-using QuadeVan.Models.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
