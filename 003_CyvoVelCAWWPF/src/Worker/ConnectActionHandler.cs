@@ -86,7 +86,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     if (!confirmResult)
                     {
                         string message = Properties.Resources.untrusted_certificate_title;
-                        string details = Properties.Resources.untrusted_certificate_msg;
+                        string details = String.Format(Properties.Resources.untrusted_certificate_msg, uce.serverShortURL);
                         string retryText = Properties.Resources.retry_lbl;
 
                         var linkTitles = new List<string>
