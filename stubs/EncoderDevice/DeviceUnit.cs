@@ -59,7 +59,8 @@ namespace EncoderDevice
         public byte[] Status = new byte[64];
         /// <summary>Stored events, 10 bytes each, oldest first.</summary>
         public List<byte> Events = new List<byte>();
-        /// <summary>The code that opens a lock (OpenLock); OpenCount counts the openings.</summary>
+        /// <summary>The code that opens a lock (OpenLock), else its master password; OpenCount
+        /// counts the openings.</summary>
         public byte[] OpenCode;
         public int OpenCount;
         /// <summary>A FlashBox's heartbeat LED flash, which no configuration field holds.</summary>
@@ -301,9 +302,11 @@ namespace EncoderDevice
                 bool verified;
                 if ((Util.uint32_from_LE(data, 20) & setNewBit) != 0 && !IsProgrammed)
                 {
-                    // no master password yet: the one sent becomes it
+                    // no master password yet: the one sent becomes it, with its access id (a
+                    // lock keeps it as its own access id too, which its status report reads)
                     Array.Copy(code, 0, Config, cMasterPWOffset, 8);
                     Array.Copy(accessId, 0, Config, AccessIdOffset, 4);
+                    Array.Copy(accessId, 0, Config, 8, 4);
                     if (Kind == UnitKind.Fob)
                         SetOperationBits((uint)FobOperationBitPosition.fMasterPW, true);
                     verified = true;
@@ -315,8 +318,9 @@ namespace EncoderDevice
             }
             if (subCmd == cOpenlock_Acc && IsLock)
             {
-                // a lock given a wrong code stays shut and does not answer
-                if (OpenCode == null || !code.SequenceEqual(OpenCode))
+                // a lock given a wrong code stays shut and does not answer; with no code of
+                // its own it opens with its master password
+                if (!code.SequenceEqual(OpenCode ?? MasterPW))
                     return new Reply(EncoderStandIn.cStatusNoAnswer);
                 OpenCount++;
                 return Done(null);

@@ -498,8 +498,8 @@ namespace CyvoVel.CAW.WPF.Worker
 
         /// <summary>
         /// Tries the current master first, then the server master, and finally forces the server
-        /// master into the fob. Device errors are swallowed and the loop retries, so it only ends
-        /// on success, a null read, or the fob becoming verified or unprogrammed.
+        /// master into the fob; false when that fails too or a read gives null. Device errors are
+        /// swallowed and the loop retries.
         /// </summary>
         private async Task<bool> VerifyAccessCode(MasterMeta currentMaster, MasterMeta serverMaster)
         {
@@ -547,6 +547,8 @@ namespace CyvoVel.CAW.WPF.Worker
                             mFobInfo = readFobInfo;
                             return true;
                         }
+
+                        return false;
                     }
                 }
                 catch (DeviceCmdFailedEx)

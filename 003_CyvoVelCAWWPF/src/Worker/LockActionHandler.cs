@@ -982,6 +982,7 @@ namespace CyvoVel.CAW.WPF.Worker
                 dalvotor = await Task.Run(() => LockHelper.GetDalvoTor(encoder));
                 configurationResult.setDalvoTor(dalvotor);
                 configurationResult.setReset(reset);
+                configurationResult.setDelete(delete);
                 configurationResult.setSuccess(true);
 
                 mWorkerListener.ShowProgress(Resources.reporting_lock_status, "");

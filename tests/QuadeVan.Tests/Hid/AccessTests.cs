@@ -61,6 +61,27 @@ namespace QuadeVan.Tests.Hid
             Assert.False(LockHelper.ReadLockInfo(bench.Encoder).IsProgrammed());
         }
 
+        /// <summary>
+        /// A lock holding another master is cleared with that master (not with a wrong one) and
+        /// then takes the server's, as the lock sync updates its access code.
+        /// </summary>
+        [Fact]
+        public void ClearLockMPWLetsTheLockTakeTheServerMaster()
+        {
+            Bench bench = Bench.With("lock");
+            MasterMeta current = Bench.Master(40);
+            MasterMeta server = Bench.Master(45);
+            LockHelper.VerifyLockMPW(bench.Encoder, current, true);
+            Util.uint16_to_LE(5, bench.Device.Device.Config, 40); // fob ids loaded: programmed
+
+            Assert.False(LockHelper.ClearLockMPW(bench.Encoder, server));
+            Assert.True(LockHelper.ClearLockMPW(bench.Encoder, current));
+            Assert.True(LockHelper.VerifyLockMPW(bench.Encoder, server, true));
+            QuadeVan.Models.HW.LockConfigureType configure = LockHelper.ReadLockInfo(bench.Encoder).Configure;
+            Assert.Equal(server.MasterPW, configure.masterPW);
+            Assert.Equal(server.AccessIDBytes, configure.masterFobIDBytes);
+        }
+
         [Theory]
         [InlineData(60, true)]
         [InlineData(61, false)]
