@@ -41,6 +41,13 @@ namespace CyvoVel.CAW.WPF
                 Settings.Default.Save();
             }
 
+            // Nothing else makes this communicator's serial, which every request sends and the
+            // issue gives to the server: made once and kept, a letter and 8 hex digits (4 bytes).
+            if (string.IsNullOrEmpty(CawContext.CommSerial))
+            {
+                CawContext.CommSerial = "C" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpper();
+            }
+
             if (e.Args.Length > 0)
             {
                 string file = e.Args[0];

@@ -69,7 +69,10 @@ namespace CyvoVel.CAW.WPF.Worker
 
         protected override async void OnHttpException(HttpRequestException e, AppEvent appEvent)
         {
-            base.OnHttpException(e, appEvent);
+            // An untrusted certificate gets its own page below. A network error page shown first
+            // would stay instead, since ShowInfoAction keeps an info action page already shown.
+            if (!(e is UntrustedCertificateException))
+                base.OnHttpException(e, appEvent);
             if (e is UntrustedCertificateException)
             {
                 UntrustedCertificateException uce = e as UntrustedCertificateException;
