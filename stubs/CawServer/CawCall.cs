@@ -3,38 +3,29 @@
 using System;
 using System.Linq;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
 namespace CawServer
 {
-    public class CawCall
+    public class CawCall : FormCall
     {
-        public State State;
-        public IFormCollection Form;
         public Account Account;
         public string SessionId;
         public Session Session;
         public Communicator Comm;
         public string CommSerial;
 
-        public string P(string name)
+        /// <summary>
+        /// Maps a sync or update route: each request is resolved to its account and session first.
+        /// </summary>
+        public static void Map(WebApplication app, string path, State state, Func<CawCall, IResult> handle)
         {
-            return Form["param[" + name + "]"].ToString();
-        }
-
-        public bool Has(string name)
-        {
-            return Form.ContainsKey("param[" + name + "]");
-        }
-
-        public byte[] FileBytes(string name)
-        {
-            IFormFile file = Form.Files[name];
-            if (file == null)
-                return new byte[0];
-            var ms = new System.IO.MemoryStream();
-            file.CopyTo(ms);
-            return ms.ToArray();
+            MapPost(app, path, state, (http, form) =>
+            {
+                CawCall call;
+                return Begin(http, state, form, out call) ?? handle(call);
+            });
         }
 
         /// <summary>

@@ -13,29 +13,12 @@ namespace CawServer
     {
         public static void Map(WebApplication app, State state)
         {
-            app.MapPost("/endpoint/services/dalvotor/sync", async (HttpContext http) =>
-            {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    CawCall call;
-                    return CawCall.Begin(http, state, form, out call) ?? Sync(call);
-                }
-            });
+            CawCall.Map(app, "/endpoint/services/dalvotor/sync", state, Sync);
             app.MapPost("/CyberAuditWeb/services/cellnode/getServerProperties.do", () =>
             {
                 lock (state)
                 {
                     return Results.Json(state.Properties);
-                }
-            });
-            app.MapPost("/endpoint/services/dalvotor/", () =>
-            {
-                lock (state)
-                {
-                    string version;
-                    state.Properties.TryGetValue("caw_version", out version);
-                    return Results.Json(new { service = "dalvotor", version });
                 }
             });
             app.MapGet("/CyberAuditWeb/{**path}", (string path) =>
@@ -137,16 +120,12 @@ namespace CawServer
 
             if (call.P("status][lock_download") == "true" || call.Form.Files["events"] != null)
             {
-                byte[] events = call.FileBytes("events");
                 byte[] knobEvents = call.FileBytes("knob_events");
-                device.Events.Add(Convert.ToHexString(events));
+                device.Events.Add(Convert.ToHexString(call.FileBytes("events")));
                 if (knobEvents.Length > 0)
                     device.Events.Add(Convert.ToHexString(knobEvents));
-                JsonObject received = call.Answer("SYNC");
-                received["events_received"] = events.Length / call.State.EventSize;
-                received["knob_events_received"] = knobEvents.Length / call.State.EventSize;
                 if (device.Kind == "lock")
-                    return Reply.Body(received);
+                    return Reply.Body(call.Answer("SYNC"));
             }
             if (device.Kind == "fob" && device.ConfigId == 0)
                 return Reply.Error("missing_data", "Fob configuration not found.");

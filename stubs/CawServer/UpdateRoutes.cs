@@ -13,15 +13,7 @@ namespace CawServer
     {
         public static void Map(WebApplication app, State state)
         {
-            app.MapPost("/endpoint/services/dalvotor/update", async (HttpContext http) =>
-            {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    CawCall call;
-                    return CawCall.Begin(http, state, form, out call) ?? Update(call, form["command"].ToString());
-                }
-            });
+            CawCall.Map(app, "/endpoint/services/dalvotor/update", state, call => Update(call, call.Form["command"].ToString()));
         }
 
         private static IResult Update(CawCall call, string command)
@@ -81,7 +73,6 @@ namespace CawServer
                             return call.P("success") == "true";
                         return type == 2 ? call.P("knob_loaded") == "true" : call.P("lock_loaded") == "true";
                     });
-                    json["firmware_pending"] = device.Firmware.Count;
                     return Reply.Body(json);
                 case "CONFIGURE":
                     if (call.P("success") != "true")

@@ -16,26 +16,15 @@ namespace CawServer
     {
         public static void Map(WebApplication app, State state)
         {
-            app.MapPost("/wp-login.php", async (HttpContext http) =>
+            FormCall.MapPost(app, "/wp-login.php", state, (http, form) => Login(http, state.Web, form));
+            FormCall.MapPost(app, "/wp-admin/admin-ajax.php", state, (http, form) =>
             {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    return Login(http, state.Web, form);
-                }
-            });
-            app.MapPost("/wp-admin/admin-ajax.php", async (HttpContext http) =>
-            {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    WebCall call = new WebCall { State = state, Web = state.Web, Form = form, Http = http };
-                    call.SessionCookie = http.Request.Cookies.FirstOrDefault(c => c.Key.StartsWith("wordpress_logged_in_")
-                        && state.Web.Sessions.ContainsKey(c.Value));
-                    string login = call.SessionCookie.Key == null ? null : state.Web.Sessions[call.SessionCookie.Value];
-                    call.User = state.Web.Users.FirstOrDefault(u => u.Login == login);
-                    return Ajax(call, form["action"].ToString(), form["command"].ToString());
-                }
+                WebCall call = new WebCall { State = state, Web = state.Web, Form = form, Http = http };
+                call.SessionCookie = http.Request.Cookies.FirstOrDefault(c => c.Key.StartsWith("wordpress_logged_in_")
+                    && state.Web.Sessions.ContainsKey(c.Value));
+                string login = call.SessionCookie.Key == null ? null : state.Web.Sessions[call.SessionCookie.Value];
+                call.User = state.Web.Users.FirstOrDefault(u => u.Login == login);
+                return Ajax(call, form["action"].ToString(), form["command"].ToString());
             });
         }
 
@@ -245,36 +234,14 @@ namespace CawServer
     /// <summary>
     /// One admin-ajax request: the signed-in user and the account it works on.
     /// </summary>
-    public class WebCall
+    public class WebCall : FormCall
     {
-        public State State;
         public WebState Web;
-        public IFormCollection Form;
         public HttpContext Http;
         public KeyValuePair<string, string> SessionCookie;
         public WebUser User;
         public WebAccount Account;
         public Account Caw;
-
-        public string P(string name)
-        {
-            return Form["param[" + name + "]"].ToString();
-        }
-
-        public bool Has(string name)
-        {
-            return Form.ContainsKey("param[" + name + "]");
-        }
-
-        public byte[] FileBytes(string name)
-        {
-            IFormFile file = Form.Files[name];
-            if (file == null)
-                return new byte[0];
-            var ms = new System.IO.MemoryStream();
-            file.CopyTo(ms);
-            return ms.ToArray();
-        }
 
         /// <summary>
         /// The account the request works on: param[account] when it names one above 0, else the
