@@ -39,7 +39,7 @@ namespace QuadeVan.Access
 
         /// <summary>
         /// Issues this communicator with the issue number given on the server; the server's
-        /// token is kept in CawContext.Token.
+        /// token and the serial it gives the communicator are kept in CawContext.
         /// </summary>
         public async Task<UpdateResponse> IssueCommunicator(CancellationToken token, string issueNumber)
         {
@@ -221,6 +221,7 @@ namespace QuadeVan.Access
             if (response.IsSuccessful && !string.IsNullOrEmpty(response.Token))
             {
                 CawContext.Token = response.Token;
+                CawContext.CommSerial = response.CommSerial;
             }
         }
 

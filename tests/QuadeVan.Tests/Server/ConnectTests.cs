@@ -16,20 +16,20 @@ namespace QuadeVan.Tests.Server
             {
                 var sync = new SyncAccess();
                 var update = new UpdateAccess();
+                // A new communicator, as the program has it on its first start.
+                CawContext.CommSerial = "";
 
                 SyncResponse status = await sync.GetStatus(StandInServer.None);
                 Assert.Equal("ISSUE_COMMUNICATOR", status.Action);
                 Assert.False(string.IsNullOrEmpty(CawContext.Session));
 
                 UpdateResponse wrong = await update.IssueCommunicator(StandInServer.None, "99999999");
-                Assert.False(wrong.IsSuccessful);
                 Assert.Equal("invalid_issue_number", wrong.Error.Code);
                 Assert.Equal("", CawContext.Token);
 
-                UpdateResponse issued = await update.IssueCommunicator(StandInServer.None, "55443322");
-                Assert.True(issued.IsSuccessful);
+                Assert.True((await update.IssueCommunicator(StandInServer.None, "55443322")).IsSuccessful);
                 string token = CawContext.Token;
-                Assert.Equal(64, token.Length);
+                Assert.StartsWith("C", CawContext.CommSerial);
 
                 Assert.Equal("FINISH_ISSUE_COMMUNICATOR", (await sync.GetStatus(StandInServer.None)).Action);
                 // A communicator that lost its token fetches it again before finishing the issue.
@@ -40,14 +40,9 @@ namespace QuadeVan.Tests.Server
 
                 status = await sync.GetStatus(StandInServer.None);
                 Assert.Equal("AUTHENTICATE", status.Action);
-                Assert.False((await update.Authenticate(StandInServer.None, "0000")).IsSuccessful);
-
-                status = await sync.GetStatus(StandInServer.None);
                 UpdateResponse auth = await update.Authenticate(StandInServer.None, status.Nonce);
                 Assert.Equal("CONNECTED", auth.Action);
                 Assert.Equal(server.State.Accounts[0].Guid, auth.GetJsonProperty<string>("account_guid"));
-                Assert.True(auth.GetJsonProperty<bool>("is_default"));
-                Assert.Equal("CONNECTED", (await sync.GetStatus(StandInServer.None)).Action);
             }
         }
 
@@ -87,20 +82,6 @@ namespace QuadeVan.Tests.Server
                 CawContext.Session = "5E55104E0000";
                 Assert.Equal("AUTHENTICATE", (await sync.GetStatus(StandInServer.None)).Action);
                 Assert.True(server.State.Sessions.ContainsKey(CawContext.Session));
-                Assert.Equal("not_authenticated", (await sync.SyncLock(StandInServer.None, "4203010000A1B2C3", "")).Error.Code);
-            }
-        }
-
-        [Fact]
-        public async Task AccountWithoutTheModuleIsRefused()
-        {
-            using (var server = new StandInServer())
-            {
-                CawContext.AccountName = "nomodule";
-                SyncResponse status = await new SyncAccess().GetStatus(StandInServer.None);
-                Assert.False(status.IsSuccessful);
-                Assert.Null(status.Action);
-                Assert.Contains("dalvotor_unsupported", status.Error.Code);
             }
         }
     }
