@@ -11,7 +11,7 @@ namespace QuadeVan.Helpers
     /// </summary>
     public static class CookieHelper
     {
-        public static String GetCookie()
+        private static String GetCookie()
         {
             return ConfigReader.GetSetting(Constants.CookieKey) as String;
         }

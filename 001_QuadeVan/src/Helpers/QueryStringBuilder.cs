@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
 
@@ -9,8 +8,8 @@ namespace QuadeVan.Helpers
     /// <summary>
     /// Builds a urlencoded form body from the public properties of an object, in the order they
     /// are declared. A dictionary property becomes bracketed fields, e.g. param = { serial: "A1" }
-    /// gives "param[serial]=A1"; a list gives "name[0]=..", "name[1]=..". Names and values are
-    /// escaped, the brackets are kept as they are, and a null value is sent as empty.
+    /// gives "param[serial]=A1". Names and values are escaped, the brackets are kept as they
+    /// are, and a null value is sent as empty.
     /// </summary>
     public static class QueryStringBuilder
     {
@@ -31,14 +30,6 @@ namespace QuadeVan.Helpers
                 foreach (DictionaryEntry entry in dictionary)
                 {
                     AppendField(sb, name + "[" + Uri.EscapeDataString(Convert.ToString(entry.Key)) + "]", entry.Value, separator);
-                }
-            }
-            else if (value is IEnumerable list && !(value is String))
-            {
-                int i = 0;
-                foreach (object item in list)
-                {
-                    AppendField(sb, name + "[" + i++ + "]", item, separator);
                 }
             }
             else
