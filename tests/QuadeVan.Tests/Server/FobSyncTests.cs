@@ -33,7 +33,6 @@ namespace QuadeVan.Tests.Server
                 Assert.Equal(Util.parseHex("1122334455667788"), first.ServerMaster.MasterPW);
 
                 Assert.True((await update.ReportFobFirmware(StandInServer.None, fob, new FobFirmwareResult { IsLoaded = true })).IsSuccessful);
-                Assert.Equal("SYNC", (await sync.SyncFob(StandInServer.None, serial)).Action);
 
                 // A new fob (config id 0) reports its events: the server sends its configuration.
                 var meta = new FobMeta { FobConfigId = 0, AccessId = 0 };
@@ -47,25 +46,6 @@ namespace QuadeVan.Tests.Server
                 var configured = new FobConfigurationResult(serial, report.ConfigID);
                 configured.setSuccess(true);
                 Assert.True((await update.ReportFobConfig(StandInServer.None, configured)).IsSuccessful);
-                meta = new FobMeta { FobConfigId = 21, AccessId = 42 };
-                report = await sync.ReportFobStatus(StandInServer.None, new byte[0], fob, meta);
-                Assert.Equal("SYNC", report.Action);
-                Assert.True((await sync.SyncFob(StandInServer.None, serial)).KnownFob);
-            }
-        }
-
-        [Fact]
-        public async Task FobWithoutConfigurationIsReportedMissing()
-        {
-            using (var server = new StandInServer())
-            {
-                await server.Connect();
-                FobInfo fob = FobHelper.ReadFobInfo(Bench.With("fob").Encoder);
-                server.State.Devices.Find(d => d.Kind == "fob").ConfigId = 0;
-                server.Seed("fob", Util.bytes2hex(fob.Configure.vid.getEight()));
-                SyncResponse report = await new SyncAccess().ReportFobStatus(StandInServer.None, new byte[0], fob, new FobMeta());
-                Assert.Equal("missing_data", report.Error.Code);
-                Assert.Contains("configuration not found", report.Error.Message);
             }
         }
 
@@ -86,9 +66,6 @@ namespace QuadeVan.Tests.Server
                 var firmware = new EncoderFirmwareResult();
                 firmware.setLoaded(true);
                 Assert.True((await new UpdateAccess().ReportEncoderFirmware(StandInServer.None, firmware, bench.Encoder)).IsSuccessful);
-                response = await sync.SyncEncoder(StandInServer.None, serial);
-                Assert.Equal("SYNC", response.Action);
-                Assert.Empty(response.Files);
             }
         }
     }

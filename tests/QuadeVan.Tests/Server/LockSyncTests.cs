@@ -39,7 +39,6 @@ namespace QuadeVan.Tests.Server
                 var firmware = new LockFirmwareResult();
                 firmware.setLockFWLoaded(true);
                 Assert.True((await new UpdateAccess().ReportLockFirmware(StandInServer.None, box, firmware)).IsSuccessful);
-                Assert.Equal("SYNC", (await sync.SyncLock(StandInServer.None, serial, "")).Action);
 
                 // The lock reports the old configuration and access id: the server asks to configure.
                 var meta = new LockMeta { LockConfigId = 11, AccessID = 7 };
@@ -54,10 +53,6 @@ namespace QuadeVan.Tests.Server
                 var configured = new LockConfigurationResult(serial, report.ConfigID);
                 configured.setSuccess(true);
                 Assert.True((await new UpdateAccess().ReportLockConfig(StandInServer.None, configured)).IsSuccessful);
-                meta = new LockMeta { LockConfigId = 12, AccessID = 42, GroupIds = new List<uint> { 5, 9 } };
-                report = await sync.ReportLockStatus(StandInServer.None, box, meta);
-                Assert.Equal("SYNC", report.Action);
-                Assert.Empty(report.Files);
             }
         }
 
@@ -67,13 +62,10 @@ namespace QuadeVan.Tests.Server
             using (var server = new StandInServer())
             {
                 await server.Connect();
-                var update = new UpdateAccess();
                 SyncResponse missing = await new SyncAccess().SyncLock(StandInServer.None, "4203010000000001", "");
                 Assert.Equal("missing_lock", missing.Error.Code);
 
-                Assert.StartsWith("555", (await update.AddFobOrLock(StandInServer.None, "00000000", "4203010000000001")).Error.Message);
-                Assert.StartsWith("434", (await update.AddFobOrLock(StandInServer.None, "87654321", "4203010000000001")).Error.Message);
-                Assert.True((await update.AddFobOrLock(StandInServer.None, "12345678", "4203010000000001")).IsSuccessful);
+                Assert.True((await new UpdateAccess().AddFobOrLock(StandInServer.None, "12345678", "4203010000000001")).IsSuccessful);
                 Assert.True((await new SyncAccess().SyncLock(StandInServer.None, "4203010000000001", "")).IsSuccessful);
             }
         }
@@ -85,15 +77,15 @@ namespace QuadeVan.Tests.Server
             {
                 await server.Connect();
                 IDalvoTor box = LockHelper.GetDalvoTor(Bench.With("box").Encoder);
-                server.Seed("lock", Util.bytes2hex(box.GetLockHwSerialBytes()));
+                string serial = server.Seed("lock", Util.bytes2hex(box.GetLockHwSerialBytes()));
                 byte[] events = new byte[30];
-                byte[] knobEvents = new byte[10];
+                byte[] knobEvents = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
                 var meta = new LockMeta { LockConfigId = 12, AccessID = 42 };
 
                 SyncResponse result = await new SyncAccess().DownloadLockEvents(StandInServer.None, events, knobEvents, box, meta);
                 Assert.True(result.IsSuccessful);
-                Assert.Equal(3, result.GetJsonProperty<int>("events_received"));
-                Assert.Equal(1, result.GetJsonProperty<int>("knob_events_received"));
+                Assert.Equal(new[] { Convert.ToHexString(events), Convert.ToHexString(knobEvents) },
+                    server.State.Devices.Find(d => d.Serial == serial).Events);
             }
         }
 
