@@ -129,7 +129,6 @@ namespace CawServer
         public List<string> Firmware { get; set; } = new List<string>();
         public List<string> ConfigFiles { get; set; } = new List<string>();
         public List<string> Events { get; set; } = new List<string>();
-        public Dictionary<string, string> Status { get; set; } = new Dictionary<string, string>();
     }
 
     public class Session

@@ -107,14 +107,13 @@ namespace CawServer
         }
 
         /// <summary>
-        /// A status report (with events when uploaded): kept, and answered with the clock and,
-        /// when the device's configuration or access id differ from the server's, CONFIGURE with
-        /// the configuration and its files.
+        /// A status report (with events when uploaded): the configuration and access id the device
+        /// holds and its events are kept, and it is answered with the clock and, when the device's
+        /// configuration or access id differ from the server's, CONFIGURE with the configuration
+        /// and its files.
         /// </summary>
         private static IResult Report(CawCall call, Device device)
         {
-            foreach (string key in call.Form.Keys.Where(k => k.StartsWith("param[status]")))
-                device.Status[key.Substring(13).Trim('[', ']')] = call.Form[key].ToString();
             device.DeviceConfigId = long.Parse(call.P("status][config_id"));
             device.DeviceAccessId = uint.Parse(call.P("status][access_id"));
 

@@ -90,7 +90,6 @@ namespace CawServer
                     return Reply.Body(json);
                 case "BATTERY_REPLACED":
                     device.BatteryChanged = now;
-                    device.Status["voltage"] = call.P("voltage");
                     return Reply.Body(Battery(json, device));
                 case "CHECK_BATTERY":
                     byte[] events = call.FileBytes("events");

@@ -67,7 +67,6 @@ namespace CawServer
                         l.ConfigId = call.Caw.NextConfigId++;
                     return Results.Json(new { lost = web.Lost });
                 case "fl_manage_pointers RESET":
-                    web.KeycodePointer = 0;
                     device.WantReset = true;
                     return Results.Json(new { lockID = web.Id, want_reset = true });
                 case "fl_manage_conf GET":
@@ -77,7 +76,6 @@ namespace CawServer
                     if (!long.TryParse(call.P("configID"), out configId))
                         return Reply.Error("invalid_config", "Configuration id " + call.P("configID") + " is not valid.");
                     device.DeviceConfigId = configId;
-                    web.Battery = call.P("battery");
                     return Results.Json(new { config_id = device.ConfigId, up_to_date = device.DeviceConfigId == device.ConfigId });
                 case "fl_manage_conf FIRMWARE_UPDATE":
                     return FirmwareUpdate(call, device, web);
@@ -172,13 +170,12 @@ namespace CawServer
         }
 
         /// <summary>
-        /// Keeps the uploaded events and battery voltage, and answers with the binary body: the
+        /// Keeps the uploaded events, and answers with the binary body: the
         /// server's configuration id, and its files when the device holds another one (for a lock,
         /// with the account's lost fobs as a LOSTFOBS file); a device being disabled gets none.
         /// </summary>
         private static IResult Configuration(WebCall call, Device device, WebDevice web)
         {
-            web.Battery = call.P("battery");
             byte[] events = call.FileBytes("events");
             JsonObject json = new JsonObject
             {
@@ -232,7 +229,6 @@ namespace CawServer
             bool knobOnly = call.Has("knob_serial") && !call.Has("knob_swv");
             if (call.Has("knob_serial"))
             {
-                web.KnobSerial = call.P("knob_serial");
                 web.KnobSwv = int.Parse(knobOnly ? call.P("swv") : call.P("knob_swv"));
                 web.KnobBuild = int.Parse(knobOnly ? call.P("build") : call.P("knob_build"));
                 device.Firmware.RemoveAll(name => call.State.Files[name].Type == 2);

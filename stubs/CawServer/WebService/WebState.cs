@@ -128,13 +128,10 @@ namespace CawServer
         public bool Lost { get; set; }
         // The lock's own access password (hex); none means the account's is used.
         public string AccessPassword { get; set; }
-        public long KeycodePointer { get; set; }
         public int Swv { get; set; }
         public int Build { get; set; }
-        public string KnobSerial { get; set; }
         public int KnobSwv { get; set; }
         public int KnobBuild { get; set; }
-        public string Battery { get; set; }
     }
 
     public class AuditEvent
