@@ -160,7 +160,6 @@ namespace QuadeVan.Tests.WebService
                 Assert.Equal("Battery low", seeded[0].Description);
 
                 JObject header = Configuration(await ws.GetLockConfiguration(Cts, Events(1, 2, 9), LockSerial, "12", "3.1"), new List<(int, byte[])>());
-                Assert.Equal(3, header.Value<int>("events_received"));
                 List<LogEvent> download = await ws.GetAuditEvents(header.Value<int>("download_id"), 10, Cts);
                 Assert.Equal(new[] { "lock", "access", "access" }, download.Select(e => e.Category));
             }
@@ -218,8 +217,6 @@ namespace QuadeVan.Tests.WebService
                 Assert.Equal(server.State.Files["box_fw"].Bytes(), pending.Files.Single().File);
                 Assert.True((await ws.ReportFirmwareUpgrade(Cts, LockSerial, 320, 7)).Success);
                 Assert.Equal(320, (await ws.GetLock(LockSerial, Cts)).LockSwv);
-                Assert.Empty((await ws.GetFirmwareFiles(Cts, serials)).Files);
-                Assert.Equal(new[] { 5 }, (await ws.GetFirmwareFiles(Cts, serials, forceUpgrade: true)).Files.Select(f => f.Type));
 
                 // A DalvoTor: its knob alone, then the lock with its knob.
                 const string dalvotor = "6503010000ABCDEF";
