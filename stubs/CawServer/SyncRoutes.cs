@@ -13,29 +13,12 @@ namespace CawServer
     {
         public static void Map(WebApplication app, State state)
         {
-            app.MapPost("/endpoint/services/dalvotor/sync", async (HttpContext http) =>
-            {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    CawCall call;
-                    return CawCall.Begin(http, state, form, out call) ?? Sync(call);
-                }
-            });
+            CawCall.Map(app, "/endpoint/services/dalvotor/sync", state, Sync);
             app.MapPost("/CyberAuditWeb/services/cellnode/getServerProperties.do", () =>
             {
                 lock (state)
                 {
                     return Results.Json(state.Properties);
-                }
-            });
-            app.MapPost("/endpoint/services/dalvotor/", () =>
-            {
-                lock (state)
-                {
-                    string version;
-                    state.Properties.TryGetValue("caw_version", out version);
-                    return Results.Json(new { service = "dalvotor", version });
                 }
             });
             app.MapGet("/CyberAuditWeb/{**path}", (string path) =>
@@ -124,29 +107,24 @@ namespace CawServer
         }
 
         /// <summary>
-        /// A status report (with events when uploaded): kept, and answered with the clock and,
-        /// when the device's configuration or access id differ from the server's, CONFIGURE with
-        /// the configuration and its files.
+        /// A status report (with events when uploaded): the configuration and access id the device
+        /// holds and its events are kept, and it is answered with the clock and, when the device's
+        /// configuration or access id differ from the server's, CONFIGURE with the configuration
+        /// and its files.
         /// </summary>
         private static IResult Report(CawCall call, Device device)
         {
-            foreach (string key in call.Form.Keys.Where(k => k.StartsWith("param[status]")))
-                device.Status[key.Substring(13).Trim('[', ']')] = call.Form[key].ToString();
             device.DeviceConfigId = long.Parse(call.P("status][config_id"));
             device.DeviceAccessId = uint.Parse(call.P("status][access_id"));
 
             if (call.P("status][lock_download") == "true" || call.Form.Files["events"] != null)
             {
-                byte[] events = call.FileBytes("events");
                 byte[] knobEvents = call.FileBytes("knob_events");
-                device.Events.Add(Convert.ToHexString(events));
+                device.Events.Add(Convert.ToHexString(call.FileBytes("events")));
                 if (knobEvents.Length > 0)
                     device.Events.Add(Convert.ToHexString(knobEvents));
-                JsonObject received = call.Answer("SYNC");
-                received["events_received"] = events.Length / call.State.EventSize;
-                received["knob_events_received"] = knobEvents.Length / call.State.EventSize;
                 if (device.Kind == "lock")
-                    return Reply.Body(received);
+                    return Reply.Body(call.Answer("SYNC"));
             }
             if (device.Kind == "fob" && device.ConfigId == 0)
                 return Reply.Error("missing_data", "Fob configuration not found.");

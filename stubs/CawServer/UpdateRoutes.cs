@@ -13,15 +13,7 @@ namespace CawServer
     {
         public static void Map(WebApplication app, State state)
         {
-            app.MapPost("/endpoint/services/dalvotor/update", async (HttpContext http) =>
-            {
-                IFormCollection form = await http.Request.ReadFormAsync();
-                lock (state)
-                {
-                    CawCall call;
-                    return CawCall.Begin(http, state, form, out call) ?? Update(call, form["command"].ToString());
-                }
-            });
+            CawCall.Map(app, "/endpoint/services/dalvotor/update", state, call => Update(call, call.Form["command"].ToString()));
         }
 
         private static IResult Update(CawCall call, string command)
@@ -33,9 +25,10 @@ namespace CawServer
                 case "ISSUE_COMMUNICATOR":
                     Communicator issue = call.State.Communicators.FirstOrDefault(c => c.Account == account.Name
                         && c.CommSerial == null && c.IssueNumber == call.P("issue_number"));
-                    if (issue == null || string.IsNullOrEmpty(call.CommSerial))
+                    if (issue == null)
                         return Reply.Error("invalid_issue_number", "Issue number " + call.P("issue_number") + " is not valid.");
-                    issue.CommSerial = call.CommSerial;
+                    // A communicator that has no serial yet is given one with its token.
+                    issue.CommSerial = string.IsNullOrEmpty(call.CommSerial) ? "C" + Reply.RandomHex(4) : call.CommSerial;
                     issue.Token = Reply.RandomHex(32);
                     return Reply.Body(Token(call, issue));
                 case "GET_COMMUNICATOR_TOKEN":
@@ -81,7 +74,6 @@ namespace CawServer
                             return call.P("success") == "true";
                         return type == 2 ? call.P("knob_loaded") == "true" : call.P("lock_loaded") == "true";
                     });
-                    json["firmware_pending"] = device.Firmware.Count;
                     return Reply.Body(json);
                 case "CONFIGURE":
                     if (call.P("success") != "true")
@@ -98,7 +90,6 @@ namespace CawServer
                     return Reply.Body(json);
                 case "BATTERY_REPLACED":
                     device.BatteryChanged = now;
-                    device.Status["voltage"] = call.P("voltage");
                     return Reply.Body(Battery(json, device));
                 case "CHECK_BATTERY":
                     byte[] events = call.FileBytes("events");
@@ -122,6 +113,7 @@ namespace CawServer
         {
             JsonObject json = call.Answer("FINISH_ISSUE_COMMUNICATOR");
             json["token"] = comm.Token;
+            json["comm_serial"] = comm.CommSerial;
             json["account_name"] = call.Account.Name;
             json["account_guid"] = call.Account.Guid;
             return json;
