@@ -25,10 +25,9 @@ namespace CawServer
                 case "ISSUE_COMMUNICATOR":
                     Communicator issue = call.State.Communicators.FirstOrDefault(c => c.Account == account.Name
                         && c.CommSerial == null && c.IssueNumber == call.P("issue_number"));
-                    if (issue == null)
+                    if (issue == null || string.IsNullOrEmpty(call.CommSerial))
                         return Reply.Error("invalid_issue_number", "Issue number " + call.P("issue_number") + " is not valid.");
-                    // A communicator that has no serial yet is given one with its token.
-                    issue.CommSerial = string.IsNullOrEmpty(call.CommSerial) ? "C" + Reply.RandomHex(4) : call.CommSerial;
+                    issue.CommSerial = call.CommSerial;
                     issue.Token = Reply.RandomHex(32);
                     return Reply.Body(Token(call, issue));
                 case "GET_COMMUNICATOR_TOKEN":
@@ -113,7 +112,6 @@ namespace CawServer
         {
             JsonObject json = call.Answer("FINISH_ISSUE_COMMUNICATOR");
             json["token"] = comm.Token;
-            json["comm_serial"] = comm.CommSerial;
             json["account_name"] = call.Account.Name;
             json["account_guid"] = call.Account.Guid;
             return json;

@@ -39,7 +39,7 @@ namespace QuadeVan.Access
 
         /// <summary>
         /// Issues this communicator with the issue number given on the server; the server's
-        /// token and the serial it gives the communicator are kept in CawContext.
+        /// token is kept in CawContext.Token.
         /// </summary>
         public async Task<UpdateResponse> IssueCommunicator(CancellationToken token, string issueNumber)
         {
@@ -221,7 +221,6 @@ namespace QuadeVan.Access
             if (response.IsSuccessful && !string.IsNullOrEmpty(response.Token))
             {
                 CawContext.Token = response.Token;
-                CawContext.CommSerial = response.CommSerial;
             }
         }
 

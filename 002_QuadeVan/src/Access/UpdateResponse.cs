@@ -23,14 +23,6 @@ namespace QuadeVan.Access
         }
 
         /// <summary>
-        /// The serial the server gave the communicator, sent with its token.
-        /// </summary>
-        public string CommSerial
-        {
-            get { return GetJsonProperty<string>("comm_serial"); }
-        }
-
-        /// <summary>
         /// The encrypted access code that opens the lock for a battery change, or null.
         /// </summary>
         public byte[] GeneralAccessCode

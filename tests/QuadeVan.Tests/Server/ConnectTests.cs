@@ -16,8 +16,8 @@ namespace QuadeVan.Tests.Server
             {
                 var sync = new SyncAccess();
                 var update = new UpdateAccess();
-                // A new communicator, as the program has it on its first start.
-                CawContext.CommSerial = "";
+                // The serial the program makes on its first start.
+                CawContext.CommSerial = "C1A2B3C4D";
 
                 SyncResponse status = await sync.GetStatus(StandInServer.None);
                 Assert.Equal("ISSUE_COMMUNICATOR", status.Action);
@@ -29,7 +29,7 @@ namespace QuadeVan.Tests.Server
 
                 Assert.True((await update.IssueCommunicator(StandInServer.None, "55443322")).IsSuccessful);
                 string token = CawContext.Token;
-                Assert.StartsWith("C", CawContext.CommSerial);
+                Assert.Equal(64, token.Length);
 
                 Assert.Equal("FINISH_ISSUE_COMMUNICATOR", (await sync.GetStatus(StandInServer.None)).Action);
                 // A communicator that lost its token fetches it again before finishing the issue.
