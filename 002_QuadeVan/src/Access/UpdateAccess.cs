@@ -125,11 +125,11 @@ namespace QuadeVan.Access
 
         public async Task<UpdateResponse> ReportEncoderFirmware(CancellationToken token, EncoderFirmwareResult result, HID.Encoder encoder)
         {
-            FenmenexLongId vid = await Task.Run(() => encoder.GetEncoderVID());
+            string serial = await Task.Run(() => encoder.serialNumber);
             return await Update(token, new Dictionary<string, object>
             {
                 {"command", Constants.CawFirmware},
-                {"param[serial]", Util.bytes2hex(vid.getEight(), false)},
+                {"param[serial]", serial},
                 {"param[success]", result.isLoaded() ? "true" : "false"}
             });
         }
