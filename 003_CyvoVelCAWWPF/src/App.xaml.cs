@@ -142,6 +142,10 @@ namespace CyvoVel.CAW.WPF
                     SupportLog.log(string.Format("Cannot open launch file: {0}", file), true);
                     SupportLog.log(ex);
                 }
+                catch (UriFormatException ex)
+                {
+                    SupportLog.log(ex);
+                }
             }
         }
     }

@@ -65,6 +65,7 @@ namespace CawServer
         public uint AccessId { get; set; }
         public Dictionary<string, string> AccessCodes { get; set; } = new Dictionary<string, string>();
         public List<User> Users { get; set; } = new List<User>();
+        // The RTC zone index the devices take: 64 is UTC, a step 15 minutes (44 is UTC-5).
         public int Timezone { get; set; }
         public int Dst { get; set; }
         public bool DstReversed { get; set; }

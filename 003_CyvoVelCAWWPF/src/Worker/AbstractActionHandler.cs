@@ -97,6 +97,12 @@ namespace CyvoVel.CAW.WPF.Worker
                 SupportLog.log(e);
                 OnException(e, appEvent);
             }
+            catch (InvalidOperationException e)
+            {
+                SupportLog.log("AppEvent: " + appEvent.EventType.ToString(), true);
+                SupportLog.log(e);
+                OnException(e, appEvent);
+            }
             catch (CancelException ce)
             {
                 SupportLog.log("AppEvent: " + appEvent.EventType.ToString(), true);

@@ -60,8 +60,8 @@ namespace CawServer
                     Category = openClose ? "access" : "lock", Icon = openClose ? "door" : "lock", Level = "info",
                     Description = (openClose ? "Open/close event " : "Lock event ") + events[i],
                     Message = Convert.ToHexString(events, i, state.EventSize), Timestamp = now,
-                    Offset = caw.Timezone * 3600, Dst = caw.Dst != 0,
-                    LocalTime = DateTimeOffset.FromUnixTimeSeconds(now + caw.Timezone * 3600).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss")
+                    Offset = (caw.Timezone - 64) * 900, Dst = caw.Dst != 0,
+                    LocalTime = DateTimeOffset.FromUnixTimeSeconds(now + (caw.Timezone - 64) * 900).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss")
                 });
             }
             return downloadId;

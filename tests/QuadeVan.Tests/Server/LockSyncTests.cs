@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using QuadeVan.Access;
 using QuadeVan.Context;
+using QuadeVan.Knobs;
 using QuadeVan.Locks;
 using QuadeVan.Models;
 using QuadeVan.Models.API;
@@ -22,7 +23,8 @@ namespace QuadeVan.Tests.Server
             {
                 await server.Connect();
                 var sync = new SyncAccess();
-                IDalvoTor box = LockHelper.GetDalvoTor(Bench.With("box").Encoder);
+                Bench bench = Bench.With("box");
+                IDalvoTor box = LockHelper.GetDalvoTor(bench.Encoder);
                 string serial = server.Seed("lock", Util.bytes2hex(box.GetLockHwSerialBytes()));
 
                 SyncResponse first = await sync.SyncLock(StandInServer.None, serial, "");
@@ -48,7 +50,12 @@ namespace QuadeVan.Tests.Server
                 Assert.Equal(new List<byte> { SyncFile.FLASHCODES, SyncFile.SCHEDULES }, report.ConfigFileTypesFound);
                 Assert.Equal(new List<long> { 5, 9, 0, 0, 0, 0, 0, 0 }, report.GroupIDs);
                 Assert.Equal(DateTime.UtcNow.Year, report.ServerTimeJson.Value<int>("Year"));
-                Assert.Equal(-5, report.Timezone);
+                // The clock as LockActionHandler.SetClock writes it: the account's UTC-5 with DST reads back as UTC-4.
+                var clock = report.ServerTimeJson;
+                clock.Add("UserTimezone", report.Timezone);
+                clock.Add("IsDST", report.DST);
+                Assert.True(KnobHelper.SetKnobClock(bench.Encoder, clock));
+                Assert.Equal(-4, LockHelper.GetDalvoTor(bench.Encoder).GetTimezoneOffset());
 
                 var configured = new LockConfigurationResult(serial, report.ConfigID);
                 configured.setSuccess(true);
