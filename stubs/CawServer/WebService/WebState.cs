@@ -51,6 +51,7 @@ namespace CawServer
         {
             int downloadId = NextId++;
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            int offset = (caw.Timezone - 64) * 900;
             for (int i = 0; i + state.EventSize <= events.Length; i += state.EventSize)
             {
                 bool openClose = state.OpenCloseEventTypes.Contains(events[i]);
@@ -60,8 +61,8 @@ namespace CawServer
                     Category = openClose ? "access" : "lock", Icon = openClose ? "door" : "lock", Level = "info",
                     Description = (openClose ? "Open/close event " : "Lock event ") + events[i],
                     Message = Convert.ToHexString(events, i, state.EventSize), Timestamp = now,
-                    Offset = (caw.Timezone - 64) * 900, Dst = caw.Dst != 0,
-                    LocalTime = DateTimeOffset.FromUnixTimeSeconds(now + (caw.Timezone - 64) * 900).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss")
+                    Offset = offset, Dst = caw.Dst != 0,
+                    LocalTime = DateTimeOffset.FromUnixTimeSeconds(now + offset).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss")
                 });
             }
             return downloadId;
