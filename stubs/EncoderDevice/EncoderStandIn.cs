@@ -25,6 +25,8 @@ namespace EncoderDevice
         /// go out with a damaged byte.</summary>
         public int DropReplies;
         public int CorruptReplies;
+        /// <summary>Replies to this command go out with no payload, as from a damaged store.</summary>
+        public int EmptyRepliesTo = -1;
         /// <summary>The device held against the encoder is of a kind the encoder cannot serve.</summary>
         public bool WrongDevice;
         /// <summary>Requests received whole.</summary>
@@ -105,6 +107,8 @@ namespace EncoderDevice
             int param = Util.uint16_from_LE(header, 4);
             Reply reply = Answer(header[0], header[1], param, mData.ToArray());
             reply.Addr = param;
+            if (header[0] == EmptyRepliesTo)
+                reply.Payload = new byte[0];
             Send(header[0], header[3], reply);
         }
 

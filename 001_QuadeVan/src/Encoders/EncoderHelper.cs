@@ -114,7 +114,10 @@ namespace QuadeVan.Encoders
                             return new LockInfo(lc, ls);
                         }
                         else
+                        {
+                            numOfTries--;
                             continue; // unknown lock id, ask again
+                        }
                     }
                     // Reached for the fob command, and also for a lock reply when explicit lock
                     // probing has fallen through.

@@ -123,7 +123,7 @@ namespace QuadeVan.Fobs
             {
                 // Sector count is eventCount divided by 409, rounded up, with a minimum of 1. For
                 // example, 1000 events gives 1000/409 = 2, and 2*409 = 818 ≠ 1000, so 3 sectors.
-                if ( fi.Status.eventCount > cFlashEventPSector )
+                if ( fi.Status != null && fi.Status.eventCount > cFlashEventPSector )
                 {
                     size = fi.Status.eventCount / cFlashEventPSector;
                     if ( size * cFlashEventPSector != fi.Status.eventCount )
@@ -332,6 +332,8 @@ namespace QuadeVan.Fobs
         public static byte[] GetFobEventsBytes(HID.Encoder encoder)
         {
             FobInfo fobInf = FobHelper.ReadFobInfo(encoder);
+            if ( fobInf == null || fobInf.Status == null )
+                throw new FobReadException("Cannot read fob status");
             int eventCount = fobInf.Status.eventCount;
             // An out-of-range count returns a 1-byte array instead of throwing. Callers get no
             // other sign of failure.
@@ -363,7 +365,7 @@ namespace QuadeVan.Fobs
                 bytesRead /= cFLEventSize;
                 eventsRead += bytesRead; // return events read.
                 
-                if ( bytesRead < 0 ) 
+                if ( bytesRead <= 0 ) 
                     throw new FobReadException("Invalid payload length");                
 
                 // dump to output stream

@@ -192,7 +192,12 @@ namespace QuadeVan.Knobs {
 
         public static byte[] GetKnobEventsBytes(Encoder encoder)
         {
-            short lenRecs = ReadKnobInfo(encoder).Status.eventCount;
+            KnobInfo knobInfo = ReadKnobInfo(encoder);
+            if (knobInfo == null)
+            {
+                throw new KnobReadException("Cannot read knob status");
+            }
+            short lenRecs = knobInfo.Status.eventCount;
             if (lenRecs < 0 || lenRecs > 22904)
             {
                 return null;
@@ -234,7 +239,7 @@ namespace QuadeVan.Knobs {
 
                 recLeftToRead -= nEventsReceivedInSect;
 
-                if (nEventsReceivedInSect < 0)
+                if (nEventsReceivedInSect <= 0)
                 {
                     return null;
                 }

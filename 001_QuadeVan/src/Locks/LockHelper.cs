@@ -202,6 +202,10 @@ namespace QuadeVan.Locks
         public static bool VerifyLockMPW(Encoder encoder, MasterMeta masterMeta, bool setMPW)
         {
             LockInfo lockInfo = ReadLockInfo(encoder);
+            if (lockInfo == null)
+            {
+                throw new LockReadException("Cannot read lock status");
+            }
             if (lockInfo.IsDalvoTor())
             {
                 if (lockInfo.Configure.vid.firmwareMajor < 3)
@@ -215,7 +219,7 @@ namespace QuadeVan.Locks
             // calculate the subcommand
             //     see FlashCmd.C_encoder_do_cmd()
             //     this ensures that we have a matched set of command requests and responses
-            ushort iCmdID = (ushort)(new Random(short.MaxValue).Next());
+            ushort iCmdID = (ushort)System.Security.Cryptography.RandomNumberGenerator.GetInt32(0x10000);
             Byte[] cmdSubCmd = new Byte[6];
             cmdSubCmd[0] = cFLCReadLockStatus;      // cmd byte
             cmdSubCmd[1] = cGetUnitID_Sta;          // subcmd
@@ -265,6 +269,10 @@ namespace QuadeVan.Locks
             encoder.doCmd(cFLCAccessLock, cVerifyMPW_Acc, 0, parameters);
 
             lockInfo = ReadLockInfo(encoder);
+            if (lockInfo == null)
+            {
+                throw new LockReadException("Cannot read lock status");
+            }
             return lockInfo.Status.statusBits.masterPWVerified;
         }
 
@@ -286,6 +294,10 @@ namespace QuadeVan.Locks
         public static bool OpenLock(Encoder encoder, byte[] commSerialBytes, byte[] accessPw, JObject serverTime)
         {
             LockInfo lockInfo = ReadLockInfo(encoder);
+            if (lockInfo == null)
+            {
+                throw new LockReadException("Cannot read lock status");
+            }
             if (lockInfo.IsDalvoTor())
             {
                 if (lockInfo.Configure.vid.firmwareMajor < 3)
@@ -299,7 +311,7 @@ namespace QuadeVan.Locks
             // calculate the subcommand
             //     see FlashCmd.C_encoder_do_cmd()
             //     this ensures that we have a matched set of command requests and responses
-            ushort iCmdID = (ushort)(new Random(short.MaxValue).Next());
+            ushort iCmdID = (ushort)System.Security.Cryptography.RandomNumberGenerator.GetInt32(0x10000);
             Byte[] cmdSubCmd = new Byte[6];
             cmdSubCmd[0] = cFLCReadLockStatus;      // cmd byte
             cmdSubCmd[1] = cGetUnitID_Sta;          // subcmd
@@ -394,7 +406,12 @@ namespace QuadeVan.Locks
         // reads all the configure and event block of a lock
         public static byte[] GetLockEventsBytes(Encoder encoder)
         {
-            short lenRecs = ReadLockInfo(encoder).Status.eventCount;
+            LockInfo lockInfo = ReadLockInfo(encoder);
+            if (lockInfo == null)
+            {
+                throw new LockReadException("Cannot read lock status");
+            }
+            short lenRecs = lockInfo.Status.eventCount;
             if (lenRecs < 0 || lenRecs > 22904)
             {
                 return null;
@@ -438,9 +455,9 @@ namespace QuadeVan.Locks
 
                 recLeftToRead -= nEventsReceivedInSect;
 
-                if (nEventsReceivedInSect < 0)
+                if (nEventsReceivedInSect <= 0)
                 {
-                    return null;
+                    throw new LockReadException("Cannot read lock event bytes");
                 }
 
                 int i = 0;

@@ -82,6 +82,44 @@ namespace QuadeVan.Tests.Hid
             Assert.Equal(server.AccessIDBytes, configure.masterFobIDBytes);
         }
 
+        /// <summary>
+        /// Each access request is scrambled with a seed of its own, so none is sent twice.
+        /// </summary>
+        [Fact]
+        public void EachLockAccessHasItsOwnSeed()
+        {
+            Recorder device = new Recorder(Bench.DalvoTor(), Bench.Knob());
+            Bench bench = new Bench(device);
+            MasterMeta master = Bench.Master(40);
+
+            LockHelper.VerifyLockMPW(bench.Encoder, master, true);
+            LockHelper.VerifyLockMPW(bench.Encoder, master, false);
+            LockHelper.OpenLock(bench.Encoder, new byte[] { 1, 2, 3, 4 }, master.MasterPW, Bench.ServerTime());
+            LockHelper.OpenLock(bench.Encoder, new byte[] { 1, 2, 3, 4 }, master.MasterPW, Bench.ServerTime());
+
+            // the seed requests: lock status (0x31), get unit id (2); the seed is the parameter
+            List<int> seeds = device.Reports.Where(r => r[0] == 0x31 && r[1] == 2).Select(r => r[4] | r[5] << 8).ToList();
+            Assert.Equal(4, seeds.Count);
+            Assert.NotEqual(seeds[0], seeds[1]);
+            Assert.NotEqual(seeds[2], seeds[3]);
+            Assert.Equal(2, device.Device.OpenCount);
+        }
+
+        class Recorder : EncoderStandIn
+        {
+            public List<byte[]> Reports = new List<byte[]>();
+
+            public Recorder(DeviceUnit device, DeviceUnit knob) : base(0xE0C0DE01, device, knob)
+            {
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Reports.Add(buffer.Skip(offset + 1).Take(count - 1).ToArray());
+                base.Write(buffer, offset, count);
+            }
+        }
+
         [Theory]
         [InlineData(60, true)]
         [InlineData(61, false)]
@@ -109,12 +147,16 @@ namespace QuadeVan.Tests.Hid
             Assert.Equal(1234, dalvotor.GetConfigID());
         }
 
+        /// <summary>
+        /// A fob below firmware 3.00 reports no event count: one sector is cleared.
+        /// </summary>
         [Theory]
-        [InlineData(400)]
-        [InlineData(1000)]
-        public void ClearFobEventsRemovesEveryEvent(int events)
+        [InlineData(400, 3)]
+        [InlineData(1000, 3)]
+        [InlineData(400, 2)]
+        public void ClearFobEventsRemovesEveryEvent(int events, int firmwareMajor)
         {
-            Bench bench = Bench.With("fob");
+            Bench bench = new Bench(new DeviceUnit(UnitKind.Fob, 0x12C, firmwareMajor, 2));
             bench.Device.Device.Events.AddRange(Bench.Bytes(events * 10, 1));
 
             Assert.True(FobHelper.ClearFobEvents(bench.Encoder));

@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using EncoderDevice;
 using Newtonsoft.Json.Linq;
 using QuadeVan.Common;
 using QuadeVan.HID;
 using QuadeVan.Models.API;
 using QuadeVan.Models.Helpers;
+using Xunit;
 
 namespace QuadeVan.Tests.Hid
 {
@@ -19,9 +21,13 @@ namespace QuadeVan.Tests.Hid
         public int LastPercent = -1;
         private bool mCancelled;
 
-        public Bench(DeviceUnit device, DeviceUnit knob = null)
+        public Bench(DeviceUnit device, DeviceUnit knob = null) : this(new EncoderStandIn(0xE0C0DE01, device, knob))
         {
-            Device = new EncoderStandIn(0xE0C0DE01, device, knob);
+        }
+
+        public Bench(EncoderStandIn device)
+        {
+            Device = device;
             Encoder = new Encoder(new HIDConnection(Device), this);
         }
 
@@ -82,6 +88,20 @@ namespace QuadeVan.Tests.Hid
         {
             return JObject.Parse("{\"Year\":2024,\"Month\":" + month + ",\"Day\":25,\"Hour\":12,\"Minute\":34," +
                 "\"Second\":56,\"DayOfWeek\":3,\"UserTimezone\":68,\"IsDST\":1}");
+        }
+
+        /// <summary>
+        /// Runs a device job that must end by itself: one still running after five seconds is
+        /// cancelled at its next command, and the test fails.
+        /// </summary>
+        public T Ends<T>(Func<T> job)
+        {
+            Task<T> run = Task.Run(job);
+            bool ended = ((IAsyncResult)run).AsyncWaitHandle.WaitOne(5000);
+            if (!ended)
+                ForceCancel();
+            Assert.True(ended, "the device job did not end");
+            return run.GetAwaiter().GetResult();
         }
 
         public void CheckCancel(int maxWaitMillis = 0)

@@ -1,8 +1,11 @@
 using System;
+using EncoderDevice;
 using QuadeVan.Encoders;
 using QuadeVan.Fobs;
 using QuadeVan.Fobs.Exceptions;
 using QuadeVan.HID;
+using QuadeVan.Knobs;
+using QuadeVan.Knobs.Exceptions;
 using QuadeVan.Locks;
 using QuadeVan.Locks.Exceptions;
 using Xunit;
@@ -48,6 +51,38 @@ namespace QuadeVan.Tests.Hid
 
             Assert.Throws<DeviceCmdFailedEx>(() => EncoderHelper.getDeviceInfo(bench.Encoder, "fob", bench));
             Assert.Equal(6, bench.Device.Requests);
+        }
+
+        /// <summary>
+        /// A lock of no known kind is asked for as often as a missing one, then not found.
+        /// </summary>
+        [Fact]
+        public void ALockOfUnknownKindIsNotFound()
+        {
+            Bench bench = Bench.With("lock");
+            bench.Device.Device.Config[0] = (byte)'X';
+
+            Assert.Throws<DeviceCmdFailedEx>(() => bench.Ends(() => EncoderHelper.getDeviceInfo(bench.Encoder, "lock", bench)));
+        }
+
+        /// <summary>
+        /// A status read that comes back empty, or a fob below firmware 3.00 that has none,
+        /// raises the helper's read exception.
+        /// </summary>
+        [Fact]
+        public void AnEmptyStatusIsAReadError()
+        {
+            Bench oldFob = new Bench(new DeviceUnit(UnitKind.Fob, 0x12C, 2, 9));
+            Assert.Throws<FobReadException>(() => FobHelper.GetFobEventsBytes(oldFob.Encoder));
+
+            Bench bench = Bench.With("lock");
+            bench.Device.EmptyRepliesTo = 0x21;
+            Assert.Throws<KnobReadException>(() => KnobHelper.GetKnobEventsBytes(bench.Encoder));
+
+            bench.Device.EmptyRepliesTo = 0x31;
+            Assert.Throws<LockReadException>(() => LockHelper.VerifyLockMPW(bench.Encoder, Bench.Master(40), true));
+            Assert.Throws<LockReadException>(() => LockHelper.OpenLock(bench.Encoder, new byte[4], new byte[8], Bench.ServerTime()));
+            Assert.Throws<LockReadException>(() => LockHelper.GetLockEventsBytes(bench.Encoder));
         }
 
         /// <summary>

@@ -1,7 +1,9 @@
 using EncoderDevice;
 using QuadeVan.Fobs;
+using QuadeVan.Fobs.Exceptions;
 using QuadeVan.Knobs;
 using QuadeVan.Locks;
+using QuadeVan.Locks.Exceptions;
 using Xunit;
 
 namespace QuadeVan.Tests.Hid
@@ -27,6 +29,29 @@ namespace QuadeVan.Tests.Hid
                 : FobHelper.GetFobEventsBytes(bench.Encoder);
 
             Assert.Equal(stored, read);
+        }
+
+        /// <summary>
+        /// A device whose status counts events that its event reads do not give ends the read:
+        /// the lock and fob raise their read exception, the knob gives no events.
+        /// </summary>
+        [Theory]
+        [InlineData("lock", 0x37)]
+        [InlineData("knob", 0x27)]
+        [InlineData("fob", 0x17)]
+        public void AnEmptyEventReplyEndsTheRead(string device, int readEvents)
+        {
+            Bench bench = Bench.With(device == "fob" ? "fob" : "lock");
+            DeviceUnit unit = device == "knob" ? bench.Device.Knob : bench.Device.Device;
+            unit.Events.AddRange(Bench.Bytes(50, 2));
+            bench.Device.EmptyRepliesTo = readEvents;
+
+            if (device == "lock")
+                Assert.Throws<LockReadException>(() => bench.Ends(() => LockHelper.GetLockEventsBytes(bench.Encoder)));
+            else if (device == "knob")
+                Assert.Null(bench.Ends(() => KnobHelper.GetKnobEventsBytes(bench.Encoder)));
+            else
+                Assert.Throws<FobReadException>(() => bench.Ends(() => FobHelper.GetFobEventsBytes(bench.Encoder)));
         }
 
         /// <summary>
