@@ -86,7 +86,7 @@ namespace QuadeVan.Models.HW
                 return ToShortId('e');
             else if (IsFobId()) return ToShortId('F');
 
-            throw new InvalidOperationException("Invalid product ID: " + Convert.ToString(Eight));
+            throw new InvalidOperationException("Invalid product ID: " + Util.bytes2hex(Eight));
         }
 
         public FenmenexLongId ChangeProductID(char productID)
