@@ -35,7 +35,6 @@ namespace QuadeVan
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
 
             // Create the request message
             HttpRequestMessage request = new HttpRequestMessage(_method, _baseUrl);

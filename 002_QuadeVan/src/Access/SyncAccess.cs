@@ -182,10 +182,10 @@ namespace QuadeVan.Access
                 // If we are successful, save the session token, which we will use to make future requests.
                 if (response.IsSuccessful) {
                     // The last cookie on the request is taken as the session key. If there are no
-                    // cookies, LastOrDefault gives null and .Value throws, which the catch logs
-                    // and rethrows.
+                    // cookies, the stored session key is left as it is.
                     var sessionCookie = req.GetCookies().Cast<System.Net.Cookie>().LastOrDefault();
-                    ConfigReader.SaveSetting("session_key", sessionCookie.Value);
+                    if (sessionCookie != null)
+                        ConfigReader.SaveSetting("session_key", sessionCookie.Value);
                 }
 
                 return response;

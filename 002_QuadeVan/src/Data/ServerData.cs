@@ -61,6 +61,10 @@ namespace QuadeVan.Data
                 data = servList.Where(s => s.AccountName == accountName).FirstOrDefault();
             if(data == null)
                 data = servList.Where(s => s.IsDefault).FirstOrDefault();
+            if(data == null) {
+                Add(uri, accountName, accountGuid, token, isDefault);
+                return;
+            }
 
             if (!string.IsNullOrEmpty(token))
                 data.Token = token;

@@ -69,8 +69,8 @@ namespace QuadeVan.Data
             // ignore case. A null accountName throws here.
             accountName = accountName.ToLower();
             var serverDataList = ReadDataFile();
-            // Data Clean up - remove ones without a token
-            serverDataList.Servers.RemoveAll(s => s.Token == string.Empty && serverDataList.Servers.Count(a => a.Uri == s.Uri && a.AccountName.ToLower() == s.AccountName.ToLower()) > 1);
+            // Data Clean up - remove ones without a token where the same account has one with a token
+            serverDataList.Servers.RemoveAll(s => s.Token == string.Empty && serverDataList.Servers.Any(a => a.Uri == s.Uri && a.AccountName.ToLower() == s.AccountName.ToLower() && a.Token != string.Empty));
             WriteDataFile(serverDataList);
 
             // use LINQ to get the data

@@ -65,5 +65,31 @@ namespace QuadeVan.Tests.Library
 
             Assert.Equal(new[] { "tok", "" }, store.Get().Servers.Select(s => s.Token));
         }
+
+        [Fact]
+        public void GetKeepsAnAccountWhoseRecordsAllLackAToken()
+        {
+            store.Add("caw.example", "Acme");
+            var list = store.Get();
+            list.Servers.Add(new ServerData { Uri = "caw.example", AccountName = "acme", AccountGuid = "", Token = "" });
+            File.WriteAllText(StorePath, JsonConvert.SerializeObject(list));
+
+            Assert.NotNull(store.Get("caw.example", "acme"));
+        }
+
+        [Fact]
+        public void ServerDataAccessUpdateStoresEachFieldOrAddsARecord()
+        {
+            var first = new ServerDataAccess();
+            first.Add("caw.example", "acme", "", "", true);
+
+            first.Update("caw.example", "acme", "g-1", "tok");
+            first.Update("other.example", "beta", "g-2", "tok2");
+
+            ServerData acme = first.Get("caw.example", "acme");
+            Assert.Equal("tok", acme.Token);
+            Assert.Equal("g-1", acme.AccountGuid);
+            Assert.Equal("tok2", first.Get("other.example", "beta").Token);
+        }
     }
 }

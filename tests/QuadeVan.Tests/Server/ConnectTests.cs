@@ -66,6 +66,16 @@ namespace QuadeVan.Tests.Server
         }
 
         [Fact]
+        public async Task SentRequestLeavesNoProcessWideCertificateCheck()
+        {
+            using (var server = new StandInServer())
+            {
+                await new SyncAccess().GetServerProperties(StandInServer.None);
+                Assert.Null(System.Net.ServicePointManager.ServerCertificateValidationCallback);
+            }
+        }
+
+        [Fact]
         public async Task DisconnectEndsTheSession()
         {
             using (var server = new StandInServer())
