@@ -91,15 +91,15 @@ namespace CyvoVel.CAW.WPF
                     { 
                         foreach (string line in File.ReadAllLines(file))
                         {
-                            // Lines other than server and account are ignored, and a later line
-                            // overrides an earlier one.
+                            // Lines other than server and account, or with no equals sign, are
+                            // ignored, and a later line overrides an earlier one.
                             string[] lineItem = line.Split('=');
 
-                            if (lineItem[0] == "server")
+                            if (lineItem.Length > 1 && lineItem[0] == "server")
                             {
                                 server = lineItem[1];
                             }
-                            else if (lineItem[0] == "account")
+                            else if (lineItem.Length > 1 && lineItem[0] == "account")
                             {
                                 account = lineItem[1];
                             }

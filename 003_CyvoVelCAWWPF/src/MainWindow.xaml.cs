@@ -33,11 +33,12 @@ namespace CyvoVel.CAW.WPF
         private object mCurrentPage;
 
         public MainWindow() {
-            // A second instance is refused here, but construction continues after Close, so the
-            // rest of the constructor still runs.
+            // A second instance is refused here: the window is closed before it is shown, which
+            // ends the program, and the rest of the constructor does not run.
             if (QuadeVan.Models.Helpers.Util.AlreadyRunning()) {
                 MessageBox.Show("An instance of DalvoTor Assistant is already running!","Error");
                 this.Close();
+                return;
             }
 
             InitializeComponent();
@@ -117,7 +118,8 @@ namespace CyvoVel.CAW.WPF
 
         public void ShowSplashPage() {
             // Each Show* method keeps an existing page of the same type and only refreshes its
-            // data. A second call therefore never stacks a duplicate page.
+            // data; ShowInfoAction replaces it. A second call therefore never stacks a duplicate
+            // page.
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 // add to backstack if different
                 if (!(GetCurrentPage() is SplashPage)) {
@@ -225,12 +227,14 @@ namespace CyvoVel.CAW.WPF
             {
                 // Only the first entry of infos is shown. An empty list gives an empty info line.
                 string info = infos.Count > 0 ? infos[0] : string.Empty;
-                // add to backstack if different
-                if (!(GetCurrentPage() is InfoActionPage))
+                // The page takes its title, info and event only when built, so a shown one is
+                // replaced, and first taken off the back stack so that it is not stacked twice.
+                if (GetCurrentPage() is InfoActionPage && mBackStack.Count > 0 && GetCurrentPage().Equals(mBackStack.Peek()))
                 {
-                    SetCurrentPage(new InfoActionPage(this, title, info, showAction,
-                        showBack, actionText, appEvent), addToBackStack);
+                    mBackStack.Pop();
                 }
+                SetCurrentPage(new InfoActionPage(this, title, info, showAction,
+                    showBack, actionText, appEvent), addToBackStack);
 
                 InfoActionPage currentPage = (InfoActionPage)GetCurrentPage();
             }));

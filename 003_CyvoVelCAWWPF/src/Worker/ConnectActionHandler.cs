@@ -69,8 +69,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
         protected override async void OnHttpException(HttpRequestException e, AppEvent appEvent)
         {
-            // An untrusted certificate gets its own page below. A network error page shown first
-            // would stay instead, since ShowInfoAction keeps an info action page already shown.
+            // An untrusted certificate gets its own page below instead of the network error page.
             if (!(e is UntrustedCertificateException))
                 base.OnHttpException(e, appEvent);
             if (e is UntrustedCertificateException)
