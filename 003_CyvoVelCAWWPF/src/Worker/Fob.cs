@@ -11,6 +11,7 @@ using QuadeVan.Models.HW;
 using CyvoVel.WPF.Properties;
 using CyvoVel.WPF.Worker;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -499,13 +500,15 @@ namespace CyvoVel.CAW.WPF.Worker
         /// <summary>
         /// Tries the current master first, then the server master, and finally forces the server
         /// master into the fob; false when that fails too or a read gives null. Device errors are
-        /// swallowed and the loop retries.
+        /// swallowed and the loop retries, giving up with false after more than three passes.
         /// </summary>
         private async Task<bool> VerifyAccessCode(MasterMeta currentMaster, MasterMeta serverMaster)
         {
             bool tryServerMaster = currentMaster.AccessIDBytes == null || currentMaster.MasterPW == null;
+            int tries = 0;
             while (mFobInfo.IsProgrammed() && !mFobInfo.isVerified())
             {
+                tries++;
                 bool wrongMasterInFob = false;
                 try
                 {
@@ -553,6 +556,10 @@ namespace CyvoVel.CAW.WPF.Worker
                 }
                 catch (DeviceCmdFailedEx)
                 {
+                    if (tries > 3)
+                    {
+                        return false;
+                    }
                 }
             }
 
@@ -703,7 +710,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                     if (!loadedConfigFiles)
                     {
-                        _ = loadedConfigFiles = (setConfigID = true);
+                        setConfigID = true;
                         loadedConfigFiles = (await mFobComm.ProcessConfigFilesAsync(fobConfiguration.getConfigFiles(), mProgressListener)).Success;
                         if (!loadedConfigFiles)
                         {
@@ -745,7 +752,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
         /// <summary>
         /// Server time is sent with timezone and DST added; the clock and DST-reversed flag are
-        /// retried independently, giving up after more than three device errors. The result is not
+        /// retried independently, giving up after more than three failed passes. The result is not
         /// checked by Sync.
         /// </summary>
         private async Task<Response> SetClock(SyncResponse reportResponse)
@@ -759,8 +766,9 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 try
                 {
-                    serverTimeUTC.Add("UserTimezone", timeZone);
-                    serverTimeUTC.Add("IsDST", dst);
+                    // TryAdd keeps a value the server already sent for either key.
+                    serverTimeUTC.TryAdd("UserTimezone", timeZone);
+                    serverTimeUTC.TryAdd("IsDST", dst);
                 }
                 catch (Newtonsoft.Json.JsonException)
                 {
@@ -788,6 +796,11 @@ namespace CyvoVel.CAW.WPF.Worker
                         if (clockSet && dstReversedSet)
                         {
                             break;
+                        }
+
+                        if (tries > 3)
+                        {
+                            throw new DeviceCmdFailedEx("too many tries to set clock");
                         }
                     }
                     catch (DeviceCmdFailedEx)
