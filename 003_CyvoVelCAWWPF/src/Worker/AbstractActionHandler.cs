@@ -259,6 +259,8 @@ namespace CyvoVel.CAW.WPF.Worker
 
                 CancellationToken cancelToken = NewCancellationToken.Token;
                 UpdateResponse response = await mUpdateAccess.ReportEncoderFirmware(cancelToken, firmwareResult, encoder);
+                // The encoder opened again here serves only the report; the caller closes its own.
+                encoder.Close();
                 if (!response.IsSuccessful)
                 {
                     firmwareResult.setSuccess(false);

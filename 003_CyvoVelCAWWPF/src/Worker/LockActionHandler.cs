@@ -476,7 +476,8 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 MasterPW = accessCode
             };
-            bool success = await Task.Run(() => LockHelper.OpenLock(
+            // A failed call or one with no access code opens nothing and counts as a failed open.
+            bool success = updateResult.IsSuccessful && accessCode != null && await Task.Run(() => LockHelper.OpenLock(
                 encoder, commSerialBytes, masterMeta.MasterPW, updateResult.ServerTime));
             if (success)
             {
@@ -707,7 +708,8 @@ namespace CyvoVel.CAW.WPF.Worker
                 }
             }
 
-            return verified;
+            // The loop ends only with the lock verified or not programmed, also when it never ran.
+            return true;
         }
 
         private async Task<LockFirmwareResult> UpgradeFirmware(Encoder encoder,
@@ -1008,8 +1010,10 @@ namespace CyvoVel.CAW.WPF.Worker
             bool tryServerMaster = configuration.isServerMasterNull();
 
             // Can sometimes take a few tries
+            int tries = 0;
             while (lockInfo.IsProgrammed() && !lockInfo.IsVerified())
             {
+                tries++;
                 bool wrongMaster = false;
                 bool verified = false;
 
@@ -1047,6 +1051,10 @@ namespace CyvoVel.CAW.WPF.Worker
                 }
                 catch (DeviceCmdFailedEx)
                 {
+                    if (tries >= 3)
+                    {
+                        return false;
+                    }
                 }
             }
 
@@ -1266,10 +1274,10 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 try
                 {
-                    // JObject.Add throws when the key already exists. That case is swallowed, so
-                    // any value the server already sent for these keys is kept.
-                    serverTimeUTC.Add("UserTimezone", timezone);
-                    serverTimeUTC.Add("IsDST", dst);
+                    // TryAdd leaves a key that already exists, so any value the server already
+                    // sent for these keys is kept.
+                    serverTimeUTC.TryAdd("UserTimezone", timezone);
+                    serverTimeUTC.TryAdd("IsDST", dst);
                 }
                 catch (JsonException)
                 {

@@ -45,8 +45,7 @@ namespace CyvoVel.CAW.WPF.Worker
             };
 
             mListener.ShowProgress(Resources.retrieving_lock_status);
-            // A failed ownership check records the failure but does not stop the mode check, which
-            // always runs.
+            // A failed ownership check records the failure, and no later check then runs.
             if (!await VerifyAccessCode(mEncoder, mDalvotor.GetLockInfo(), currentMaster, serverMaster))
             {
                 result.Success = false;
@@ -55,10 +54,9 @@ namespace CyvoVel.CAW.WPF.Worker
 
             // 2) Verify the mode is still the same(Pad/Non-Pad)
             mListener.ShowProgress(Resources.verifying_lock_mode);
-            if (!await verifyPadLockMode())
+            if (result.Success && !await verifyPadLockMode())
             {
                 result.Success = false;
-                // This can overwrite the ownership message when both checks fail.
                 result.Message = Resources.failed_to_verify_lock_mode;
             }
 
@@ -95,9 +93,11 @@ namespace CyvoVel.CAW.WPF.Worker
             bool tryServerMaster = currentMasterIsNull;
             // Loops until the lock reports verified or is not programmed; an unprogrammed lock
             // skips verification and counts as belonging to the account. A DeviceCmdFailedEx
-            // restarts the loop with no retry limit.
+            // restarts the loop, and fails the check from the third pass on.
+            int tries = 0;
             while (lockInfo.IsProgrammed() && !lockInfo.IsVerified())
             {
+                tries++;
                 bool verified = false;
                 bool wrongMaster = false;
                 try
@@ -153,6 +153,10 @@ namespace CyvoVel.CAW.WPF.Worker
                 catch (DeviceCmdFailedEx)
                 {
                     // Verification Failed, try again
+                    if (tries >= 3)
+                    {
+                        return false;
+                    }
                 }
             }
 
@@ -247,7 +251,8 @@ namespace CyvoVel.CAW.WPF.Worker
         private async Task<bool> VerifyKnobBeep()
         {
             int tries = 0;
-            // Turns the knob's master beep off, with the same retry rule.
+            // Turns the knob's master beep off, with the same retry rule; as the knob can refuse
+            // (false), a refusal counts toward the limit too.
             while (!mDalvotor.GetDisableBeep())
             {
                 tries++;
@@ -258,6 +263,11 @@ namespace CyvoVel.CAW.WPF.Worker
                         return KnobHelper.SetKnobMasterBeep(mEncoder, false);
                     }))
                         break;
+
+                    if (tries >= 3)
+                    {
+                        return false;
+                    }
                 }
                 catch (DeviceCmdFailedEx)
                 {
