@@ -528,11 +528,15 @@ namespace CyvoVel.CAW.WPF.Worker
                 if (dalvoTor.IsFlashBox())
                 {
                     LockInfo lockInfo = await Task.Run(() => LockHelper.ReadLockInfo(encoder));
+                    if (lockInfo == null)
+                        throw new QuadeVan.Locks.Exceptions.LockReadException("Cannot read lock status");
                     sum += lockInfo.GetFlashBoxBatteryVoltage();
                 }
                 else
                 {
                     KnobInfo knobInfo = await Task.Run(() => KnobHelper.ReadKnobInfo(encoder));
+                    if (knobInfo == null)
+                        throw new QuadeVan.Knobs.Exceptions.KnobReadException("Cannot read knob status");
                     sum += knobInfo.GetBatteryVoltage();
                 }
             }
