@@ -17,10 +17,4 @@ namespace QuadeVan.Models.Helpers
     /// if maxWaitMillis is 0, then it should be treated as a regular cancellation check, Though still <b>blocking until checked by the user for previous unread cancellation requests</b> , Since it may take <i>some</i> time for the cancellation request to be realized
     /// </param>
     public delegate void CancelCheckerFunc(int maxWaitMillis = 0);
-
-    /// <summary>
-    /// Called with the count done so far and the total; nothing here checks that nSent stays within
-    /// nTotal or that nTotal is nonzero.
-    /// </summary>
-    public delegate void ProgressReportFunc(int nSent, int nTotal);
 }
