@@ -11,18 +11,18 @@ namespace QuadeVan.Models.HW
     {
         private static byte[] numDaysInMonth = new byte[12]
         {
-          (byte) 31,
-          (byte) 28,
-          (byte) 31,
-          (byte) 30,
-          (byte) 31,
-          (byte) 30,
-          (byte) 31,
-          (byte) 31,
-          (byte) 30,
-          (byte) 31,
-          (byte) 30,
-          (byte) 31
+          31,
+          28,
+          31,
+          30,
+          31,
+          30,
+          31,
+          31,
+          30,
+          31,
+          30,
+          31
         };
         public byte[] data;
         public byte second;
@@ -48,8 +48,8 @@ namespace QuadeVan.Models.HW
             this.year = data[6];
             this.tzindex = data[7];
             // Clears bit 7 so tzindex holds only the index; bit 7 is read into isDST below.
-            this.tzindex &= (byte)127;
-            this.isDST = ((int)data[7] & 128) != 0;
+            this.tzindex &= 127;
+            this.isDST = (data[7] & 128) != 0;
         }
 
         public string debugString() => Util.bytes2hex(this.data, true, -1, -1);
@@ -57,32 +57,22 @@ namespace QuadeVan.Models.HW
         public string getTimeStrUTC()
         {
             // Fields are BCD here, and only minutes and seconds are zero-padded to two digits.
-            int num1 = Util.fromBCD(this.minute);
-            string str1 = num1 < 10 ? "0" + num1.ToString() : num1.ToString() ?? "";
-            int num2 = Util.fromBCD(this.second);
-            string str2 = num2 < 10 ? "0" + num2.ToString() : num2.ToString() ?? "";
+            int min = Util.fromBCD(this.minute);
+            string minStr = min < 10 ? "0" + min.ToString() : min.ToString();
+            int sec = Util.fromBCD(this.second);
+            string secStr = sec < 10 ? "0" + sec.ToString() : sec.ToString();
             string[] strArray = new string[11];
-            int num3 = Util.fromBCD(this.year);
-            strArray[0] = (num3 + 1996).ToString();
+            strArray[0] = (Util.fromBCD(this.year) + 1996).ToString();
             strArray[1] = "-";
-            int index1 = 2;
-            int num4 = Util.fromBCD(this.month);
-            string str3 = num4.ToString();
-            strArray[index1] = str3;
+            strArray[2] = Util.fromBCD(this.month).ToString();
             strArray[3] = "-";
-            int index2 = 4;
-            num4 = Util.fromBCD(this.day);
-            string str4 = num4.ToString();
-            strArray[index2] = str4;
+            strArray[4] = Util.fromBCD(this.day).ToString();
             strArray[5] = " ";
-            int index3 = 6;
-            num4 = Util.fromBCD(this.hour);
-            string str5 = num4.ToString();
-            strArray[index3] = str5;
+            strArray[6] = Util.fromBCD(this.hour).ToString();
             strArray[7] = ":";
-            strArray[8] = str1;
+            strArray[8] = minStr;
             strArray[9] = ":";
-            strArray[10] = str2;
+            strArray[10] = secStr;
             return string.Concat(strArray);
         }
 
@@ -90,11 +80,11 @@ namespace QuadeVan.Models.HW
         {
             // Index 64 means UTC and each step is 15 minutes, so 68 gives +60 minutes; DST adds
             // another 60.
-            int i = ((int)this.tzindex - 64) * 15;
-            if ((bool)isDST)
-                i += 60;
+            int offsetMinutes = (this.tzindex - 64) * 15;
+            if (isDST)
+                offsetMinutes += 60;
             // Integer division truncates toward zero, so a -30 minute offset gives 0 hours.
-            return i / 60;
+            return offsetMinutes / 60;
         }
 
         /// <summary>
@@ -104,52 +94,30 @@ namespace QuadeVan.Models.HW
         public string getTimeStr()
         {
             string str = "";
-            int num1 = 0;
-            int num2 = 0;
+            int offsetMinutes = 0;
+            int restMinutes = 0;
             try
             {
                 string[] strArray = new string[12];
-                int num3 = Util.fromBCD(this.year);
-                strArray[0] = (num3 + 1996).ToString();
+                strArray[0] = (Util.fromBCD(this.year) + 1996).ToString();
                 strArray[1] = "-";
-                int index1 = 2;
-                int num4 = Util.fromBCD(this.month);
-                string str1 = num4.ToString();
-                strArray[index1] = str1;
+                strArray[2] = Util.fromBCD(this.month).ToString();
                 strArray[3] = "-";
-                int index2 = 4;
-                num4 = Util.fromBCD(this.day);
-                string str2 = num4.ToString();
-                strArray[index2] = str2;
+                strArray[4] = Util.fromBCD(this.day).ToString();
                 strArray[5] = " ";
-                int index3 = 6;
-                num4 = Util.fromBCD(this.hour);
-                string str3 = num4.ToString();
-                strArray[index3] = str3;
+                strArray[6] = Util.fromBCD(this.hour).ToString();
                 strArray[7] = ":";
-                int index4 = 8;
-                num4 = Util.fromBCD(this.minute);
-                string str4 = num4.ToString();
-                strArray[index4] = str4;
+                strArray[8] = Util.fromBCD(this.minute).ToString();
                 strArray[9] = ":";
-                int index5 = 10;
-                num4 = Util.fromBCD(this.second);
-                string str5 = num4.ToString();
-                strArray[index5] = str5;
+                strArray[10] = Util.fromBCD(this.second).ToString();
                 strArray[11] = "\n";
                 str = string.Concat(strArray);
-                num3 = Util.fromBCD(this.year);
-                int year = num3 + 1996;
-                num3 = (int)Util.fromBCD(this.month);
-                int month = num3;
-                num3 = (int)Util.fromBCD(this.day);
-                int day = num3;
-                num3 = (int)Util.fromBCD(this.hour);
-                int hour = num3;
-                num3 = (int)Util.fromBCD(this.minute);
-                int minute = num3;
-                num3 = (int)Util.fromBCD(this.second);
-                int second = num3;
+                int year = Util.fromBCD(this.year) + 1996;
+                int month = Util.fromBCD(this.month);
+                int day = Util.fromBCD(this.day);
+                int hour = Util.fromBCD(this.hour);
+                int minute = Util.fromBCD(this.minute);
+                int second = Util.fromBCD(this.second);
                 // Invalid BCD values make the DateTime constructor throw; the catch below appends
                 // the exception text instead of rethrowing.
                 DateTime dateTime = DateTime.SpecifyKind(new DateTime(year, month, day, hour, minute, second), DateTimeKind.Utc);
@@ -161,22 +129,22 @@ namespace QuadeVan.Models.HW
                 // offset.
                 if (this.tzindex >= 16 && this.tzindex <= 115)
                 {
-                        int num5 = this.tzindex - 64;
-                        num1 = (int)(this.isDST ? num5 * 15 + 60 : num5 * 15);
-                        // Minutes left over after whole hours keep the sign of num1, e.g. -90
-                        // gives -1 hour and -30 minutes.
-                        num2 = num1 - num1 / 60 * 60;
-                        dateTime = dateTime.Add(new TimeSpan(num1 / 60, num2, 0));
+                        int tzSteps = this.tzindex - 64;
+                        offsetMinutes = this.isDST ? tzSteps * 15 + 60 : tzSteps * 15;
+                        // Minutes left over after whole hours keep the sign of offsetMinutes,
+                        // e.g. -90 gives -1 hour and -30 minutes.
+                        restMinutes = offsetMinutes - offsetMinutes / 60 * 60;
+                        dateTime = dateTime.Add(new TimeSpan(offsetMinutes / 60, restMinutes, 0));
                         str = str + dateTime.ToString() + " ";
-                        str = num1 >= 0 ? str + "+" : str + "-";
+                        str = offsetMinutes >= 0 ? str + "+" : str + "-";
                         // Zero-pads, then keeps the last two digits.
-                        string str6 = ("0" + Convert.ToString(Math.Abs(num1 / 60)));
-                        if (str6.Length >= 2)
-                            str6 = str6.Substring(str6.Length - 2, 2);
-                        string str7 = ("0" + Convert.ToString(Math.Abs(num2)));
-                        if (str7.Length >= 2)
-                            str7 = str7.Substring(str7.Length - 2, 2);
-                        str = str + str6 + ":" + str7;
+                        string hoursStr = ("0" + Convert.ToString(Math.Abs(offsetMinutes / 60)));
+                        if (hoursStr.Length >= 2)
+                            hoursStr = hoursStr.Substring(hoursStr.Length - 2, 2);
+                        string minutesStr = ("0" + Convert.ToString(Math.Abs(restMinutes)));
+                        if (minutesStr.Length >= 2)
+                            minutesStr = minutesStr.Substring(minutesStr.Length - 2, 2);
+                        str = str + hoursStr + ":" + minutesStr;
                 }
                 else
                 {
@@ -212,9 +180,9 @@ namespace QuadeVan.Models.HW
             byte min = (byte)utcNow.Minute;
             byte sec = (byte)utcNow.Second;
             // DayOfWeek counts Sunday as 0.
-            byte dayOfWeek = (byte)(int)utcNow.DayOfWeek;
+            byte dayOfWeek = (byte)utcNow.DayOfWeek;
             // 64 is the zero-offset index, so the clock carries UTC with DST off.
-            byte tzOffset = (byte)64;
+            byte tzOffset = 64;
             return new FenmenexRTCType(new byte[8]
             {
               sec,
@@ -245,7 +213,7 @@ namespace QuadeVan.Models.HW
             byte min = (byte)serverTime.Value<int>("Minute");
             byte sec = (byte)serverTime.Value<int>("Second");
             byte dayOfWeek = (byte)serverTime.Value<int>("DayOfWeek");
-            byte tzOffset = (byte)64;
+            byte tzOffset = 64;
             return new FenmenexRTCType(new byte[8]
             {
               sec,
@@ -266,11 +234,11 @@ namespace QuadeVan.Models.HW
         {
             // Seconds since midnight are halved so the day fits in 16 bits: 23:59:59 gives 86399,
             // which halves to 43199.
-            uint num = (uint)((rtc.hour * 60u + rtc.minute) * 60u + rtc.second) >> 1 & (uint)ushort.MaxValue;
+            uint halfSeconds = ((rtc.hour * 60u + rtc.minute) * 60u + rtc.second) >> 1 & ushort.MaxValue;
             // The low byte goes into second and the high byte into minute; hour keeps its old
             // value.
-            rtc.second = (byte)(num & (uint)byte.MaxValue);
-            rtc.minute = (byte)(num >> 8);
+            rtc.second = (byte)(halfSeconds & byte.MaxValue);
+            rtc.minute = (byte)(halfSeconds >> 8);
         }
     }
 }
