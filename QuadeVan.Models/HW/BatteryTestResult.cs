@@ -82,7 +82,7 @@ namespace QuadeVan.Models.HW
             TimeSpan ts = (DateTime.Now - dtLastReplaced);
             // Adding one day to the divisor avoids dividing by zero on the first day. For example,
             // 30 events over 2 whole days gives 30 / 3 = 10 per day.
-            return (double)NumOpenCloseEvents / ((double)ts.Days + 1);
+            return (double)NumOpenCloseEvents / (ts.Days + 1);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace QuadeVan.Models.HW
         public bool isScriptable()
         {
             byte id = Eight[3];
-            return id >= (byte)16 && id < (byte)54;
+            return id >= 16 && id < 54;
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace QuadeVan.Models.HW
 
         public bool IsCrcOK()
         {
-            return (int)Util.Crc8(Eight, 0, 7) == (int)this.Eight[7];
+            return Util.Crc8(Eight, 0, 7) == this.Eight[7];
         }
 
         public string ToShortId(char forcePrefix = ' ')
@@ -105,10 +105,10 @@ namespace QuadeVan.Models.HW
         /// </summary>
         public int getFWDecimal() => this.firmwareMajor * 100 + this.firmwareMinor;
 
-        public bool IsFlashBoxId() => this.Eight[0] == (byte)66;//"B"
+        public bool IsFlashBoxId() => this.Eight[0] == 'B';
 
-        public bool IsDalvoTorId() => this.Eight[0] == (byte)101;//"e"
+        public bool IsDalvoTorId() => this.Eight[0] == 'e';
 
-        public bool IsFobId() => this.Eight[0] == (byte)70;//"F"
+        public bool IsFobId() => this.Eight[0] == 'F';
     }
 }

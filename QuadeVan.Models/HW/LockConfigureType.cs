@@ -98,7 +98,7 @@ namespace QuadeVan.Models.HW
             {
                 kcrMode = configureBytes[111];
                 knobAccessID = Util.uint32_from_LE(configureBytes, 112);
-                kcParam = (int)Util.uint16_from_LE(configureBytes, 116);
+                kcParam = Util.uint16_from_LE(configureBytes, 116);
             }
             else if(vid.IsFlashBoxId())
             {
