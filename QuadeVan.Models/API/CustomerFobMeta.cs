@@ -61,7 +61,7 @@ namespace QuadeVan.Models.API
         }
 
         /// <summary>
-        /// Comparing this with FobConfigID is presumably how a pending config change shows up.
+        /// A config change is pending while this differs from FobConfigID.
         /// </summary>
         public int GetServerConfigId()
         {

@@ -3,7 +3,7 @@ using QuadeVan.Models.HW;
 namespace QuadeVan.Models.API
 {
     /// <summary>
-    /// Represents a slave fob in FOB_METAS;
+    /// Represents a slave fob.
     /// </summary>
     public interface IFobMeta
     {

@@ -2,9 +2,6 @@ using QuadeVan.Models.API;
 
 namespace QuadeVan.Models.HW
 {
-    /// <summary>
-    /// Unknown is last, so adding a type before it shifts its numeric value.
-    /// </summary>
     public enum DeviceTypes
     {
         Lock,

@@ -78,7 +78,7 @@ namespace QuadeVan.Models.HW
         }
 
         /// <summary>
-        /// Both box and lock IDs map to the 'e' prefix; any other product byte throws.
+        /// Box and lock IDs map to the 'e' prefix and fob IDs to 'F'; any other product byte throws.
         /// </summary>
         public string ToShortId()
         {

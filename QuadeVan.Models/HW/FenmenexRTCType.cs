@@ -162,7 +162,7 @@ namespace QuadeVan.Models.HW
         }
 
         /// <summary>
-        /// This takes the the windows current time in UTC (local ignored) and creates an
+        /// This takes the windows current time in UTC (local ignored) and creates an
         /// RTCType from that with the timezone offset byte set
         /// </summary>
         public static FenmenexRTCType getHexRTC()

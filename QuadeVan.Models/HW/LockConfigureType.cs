@@ -73,8 +73,8 @@ namespace QuadeVan.Models.HW
                 return;
             }
 
-            // From this point the block must hold at least 112 bytes, and 118 bytes for a Flash
-            // Lock.
+            // From this point the block must hold at least 111 bytes: 116 for a Flash Box and 118
+            // for a DalvoTor.
             for (int i = 0; i < 8; ++i)
             {
                 groupIDs[i] = Util.uint32_from_LE(configureBytes, 60 + 4 * i);
