@@ -52,7 +52,7 @@ namespace QuadeVan.Models.HW
             this.isDST = (data[7] & 128) != 0;
         }
 
-        public string debugString() => Util.bytes2hex(this.data, true, -1, -1);
+        public string debugString() => Util.bytes2hex(this.data, true);
 
         public string getTimeStrUTC()
         {
@@ -138,10 +138,10 @@ namespace QuadeVan.Models.HW
                         str = str + dateTime.ToString() + " ";
                         str = offsetMinutes >= 0 ? str + "+" : str + "-";
                         // Zero-pads, then keeps the last two digits.
-                        string hoursStr = ("0" + Convert.ToString(Math.Abs(offsetMinutes / 60)));
+                        string hoursStr = "0" + Convert.ToString(Math.Abs(offsetMinutes / 60));
                         if (hoursStr.Length >= 2)
                             hoursStr = hoursStr.Substring(hoursStr.Length - 2, 2);
-                        string minutesStr = ("0" + Convert.ToString(Math.Abs(restMinutes)));
+                        string minutesStr = "0" + Convert.ToString(Math.Abs(restMinutes));
                         if (minutesStr.Length >= 2)
                             minutesStr = minutesStr.Substring(minutesStr.Length - 2, 2);
                         str = str + hoursStr + ":" + minutesStr;
@@ -151,7 +151,7 @@ namespace QuadeVan.Models.HW
                         str = str + dateTime.ToString() + "-1";
                 }
                 str = !this.isDST ? str + " DST=0" : str + " DST=1";
-                str = str + " TZ=" + Convert.ToString((uint)this.tzindex) + "\n";
+                str = str + " TZ=" + Convert.ToString(this.tzindex) + "\n";
             }
             catch (Exception ex)
             {
