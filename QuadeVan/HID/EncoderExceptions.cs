@@ -21,12 +21,4 @@ namespace QuadeVan.HID
         public HIDIOException(string message) : base(message) { }
         public HIDIOException(string message, Exception innerException) : base(message, innerException) { }
     }
-
-    /// <summary>
-    /// Values of FlashCmdResponse.confirmStatus, the device's confirmation of a command.
-    /// </summary>
-    public static class StatusCode_Cfm
-    {
-        public const int Successful = 0;
-    }
 }
