@@ -62,11 +62,11 @@ namespace QuadeVan.Knobs {
             }
             else // firmware < 300
             {
-                int newLen = resp.payload.Length - cFLCConfigKnob;
+                int newLen = resp.payload.Length - 32;
                 if (newLen < 52)
                     throw new DeviceCmdFailedEx("Truncated status response from dalvotor");
                 Byte[] newPayload = new Byte[newLen];
-                Array.Copy(resp.payload, cFLCConfigKnob, newPayload, 0, newLen);
+                Array.Copy(resp.payload, 32, newPayload, 0, newLen);
                 knobStatus = new KnobStatusType(newPayload);
             }
 
@@ -85,7 +85,7 @@ namespace QuadeVan.Knobs {
             Byte zoneDST;
             m = s = hr = d = mo = dow = yr_since96 = zoneDST = 0;
             int cnt = 0;
-            yr_since96 = Util.toBCD((Byte)(((int)serverTime.Value<int>("Year")) - 1996));
+            yr_since96 = Util.toBCD((Byte)(serverTime.Value<int>("Year") - 1996));
             mo = Util.toBCD((Byte)serverTime.Value<int>("Month"));
             d = Util.toBCD((Byte)serverTime.Value<int>("Day"));
             hr = Util.toBCD((Byte)serverTime.Value<int>("Hour"));
@@ -115,7 +115,7 @@ namespace QuadeVan.Knobs {
             {
                 throw new KnobReadException("Cannot set knob clock");
             }
-            else if (response.confirmStatus == 0)
+            else if (response.confirmStatus == StatusCode_Cfm.Successful)
             {
                 return true;
             }
@@ -135,7 +135,7 @@ namespace QuadeVan.Knobs {
                     {
                         return false;
                     }
-                    int percent = (int)((double)offset / 131328 * 100);
+                    int percent = (int)((double)offset / cKnobBootFileSize * 100);
 
                     updater.UpdateProgress(percent, 100);
                 }
@@ -156,7 +156,7 @@ namespace QuadeVan.Knobs {
             {
                 throw new DeviceCmdFailedEx("Cannot set knob beep");
             }
-            else if (resp.confirmStatus == 0)
+            else if (resp.confirmStatus == StatusCode_Cfm.Successful)
             {
                 return true;
             }
@@ -173,7 +173,7 @@ namespace QuadeVan.Knobs {
             {
                 throw new KnobReadException("Cannot set knob beep");
             }
-            else if (resp.confirmStatus == 0)
+            else if (resp.confirmStatus == StatusCode_Cfm.Successful)
             {
                 return true;
             }
