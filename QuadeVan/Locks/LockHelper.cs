@@ -67,7 +67,7 @@ namespace QuadeVan.Locks
         const int cLockEventESector = 111;       //Last sector
 
         /// <summary>
-        /// Reads the state of the loc, meaning the lock's config and status info
+        /// Reads the state of the lock, meaning the lock's config and status info
         /// </summary>
         /// <param name="encoder"></param>
         /// <returns></returns>
@@ -103,22 +103,22 @@ namespace QuadeVan.Locks
                 }
                 else
                 {
-                    int newLen1 = resp.payload.Length - 56;
-                    if (newLen1 < 26)
+                    int statusLen = resp.payload.Length - 56;
+                    if (statusLen < 26)
                         throw new DeviceCmdFailedEx("Truncated status response from dalvotor");
-                    Byte[] newPayload1 = new Byte[newLen1];
-                    Array.Copy(resp.payload, 56, newPayload1, 0, newLen1);
-                    lockSta = new LockStatusType(newPayload1, false);
+                    Byte[] statusSlice = new Byte[statusLen];
+                    Array.Copy(resp.payload, 56, statusSlice, 0, statusLen);
+                    lockSta = new LockStatusType(statusSlice, false);
                 }
             }
             else
             {
-                int newLen2 = resp.payload.Length - 128;
-                if (newLen2 < 52)
+                int statusLen = resp.payload.Length - 128;
+                if (statusLen < 52)
                     throw new DeviceCmdFailedEx("Truncated status response from flashbox");
-                Byte[] newPayload2 = new Byte[newLen2];
-                Array.Copy(resp.payload, 128, newPayload2, 0, newLen2);
-                lockSta = new LockStatusType(newPayload2, true);
+                Byte[] statusSlice = new Byte[statusLen];
+                Array.Copy(resp.payload, 128, statusSlice, 0, statusLen);
+                lockSta = new LockStatusType(statusSlice, true);
             }
 
             return new LockInfo(lockCfg, lockSta);
@@ -504,9 +504,8 @@ namespace QuadeVan.Locks
             return response;
         }
 
-        public static bool SendConfiguration(Encoder encoder, byte[] config, MasterMeta mm, IProgress updater)
+        public static bool SendConfiguration(Encoder encoder, byte[] configBytes, MasterMeta mm, IProgress updater)
         {
-            byte[] configBytes = config;
             if (configBytes.Length < 2)
             {
                 return false;
@@ -521,7 +520,7 @@ namespace QuadeVan.Locks
             System.String cStr = System.Text.Encoding.UTF8.GetString(cFile, 0, cFile.Length);
             JObject configjson = JObject.Parse(cStr);
             JObject serverTime = ((JObject)configjson["servertime"]);
-            uint configId = ((JObject)configjson).Value<uint>("configid");
+            uint configId = configjson.Value<uint>("configid");
             int readPointer = 2 + cLen;
             // set Clock
             if (!KnobHelper.SetKnobClock(encoder, serverTime))
@@ -572,20 +571,20 @@ namespace QuadeVan.Locks
 
         public static bool SetLockGroupIDs(Encoder encoder, List<long> groupIDs)
         {
-            Byte[] mStoreLockIDs = new Byte[32];
+            Byte[] groupIDBytes = new Byte[32];
             for (int gi = 0; gi < 8; gi++)
             {
                 if (gi < groupIDs.Count)
-                    Util.uint32_to_LE((uint)groupIDs[gi], mStoreLockIDs, gi * 4);
+                    Util.uint32_to_LE((uint)groupIDs[gi], groupIDBytes, gi * 4);
                 else
                 {
-                    mStoreLockIDs[gi * 4] = 0;
-                    mStoreLockIDs[gi * 4 + 1] = 0;
-                    mStoreLockIDs[gi * 4 + 2] = 0;
-                    mStoreLockIDs[gi * 4 + 3] = 0;
+                    groupIDBytes[gi * 4] = 0;
+                    groupIDBytes[gi * 4 + 1] = 0;
+                    groupIDBytes[gi * 4 + 2] = 0;
+                    groupIDBytes[gi * 4 + 3] = 0;
                 }
             }
-            if (encoder.doCmd(cFLCConfigLock, cSetGroupID_Cfg, 0, mStoreLockIDs) == null)
+            if (encoder.doCmd(cFLCConfigLock, cSetGroupID_Cfg, 0, groupIDBytes) == null)
             {
                 throw new DeviceCmdFailedEx("Cannot set lock config id");
             }
