@@ -88,7 +88,7 @@ namespace QuadeVan.Locks
         /// </summary>
         public override bool IsValidFirmware(byte[] firmware)
         {
-            return firmware.Length == 131328;
+            return firmware.Length == LockHelper.cBoxBootFileSize;
         }
     }
 }
