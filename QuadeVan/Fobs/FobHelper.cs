@@ -220,10 +220,8 @@ namespace QuadeVan.Fobs
         }
 
         // used to configure fw3.x
-        public static bool SendConfiguration(HID.Encoder encoder, byte[] config, MasterMeta mm, IProgress updater)
+        public static bool SendConfiguration(HID.Encoder encoder, byte[] configArr, MasterMeta mm, IProgress updater)
         {
-            byte[] configArr = config;
-
             if ( configArr == null || configArr.Length < 2 )
                 return false;
 
@@ -384,10 +382,10 @@ namespace QuadeVan.Fobs
 
         public static bool HasFobUpdates(FobInfo fobInfo, IFobMeta fobMeta)
         {
-            var q = new List<int>();
-            q.Add(fobInfo.Configure.configID);
-            q.Add(fobMeta.GetFobConfigId());
-            q.Add(fobMeta.GetServerConfigId());
+            var configIds = new List<int>();
+            configIds.Add(fobInfo.Configure.configID);
+            configIds.Add(fobMeta.GetFobConfigId());
+            configIds.Add(fobMeta.GetServerConfigId());
             // An update is due when any pair differs among the id read from the fob, the stored
             // fob id and the server id.
             if ( (fobMeta.GetFobConfigId() != fobMeta.GetServerConfigId()) || 
@@ -425,7 +423,7 @@ namespace QuadeVan.Fobs
             // A fresh random seed is used per call, so each access request differs.
             using ( var rng = System.Security.Cryptography.RandomNumberGenerator.Create() )
                 rng.GetBytes(seedRandom);
-            ushort SEED_VALUE = BitConverter.ToUInt16(seedRandom, 0);
+            ushort seedValue = BitConverter.ToUInt16(seedRandom, 0);
             
             byte[] statusReq = new byte[6];
             statusReq[0] = cFLCReadFobStatus;
@@ -433,11 +431,11 @@ namespace QuadeVan.Fobs
             statusReq[2] = 0;
             statusReq[3] = 0;
             byte[] seedBytes = new byte[2];
-            Util.uint16_to_LE(SEED_VALUE, seedBytes, 0);
+            Util.uint16_to_LE(seedValue, seedBytes, 0);
             statusReq[4] = seedBytes[0];
             statusReq[5] = seedBytes[1];
 
-            // The CRC covers the 6-byte status request built with the same SEED_VALUE sent below.
+            // The CRC covers the 6-byte status request built with the same seedValue sent below.
             // The seed and CRC together form the 4-byte scramble seed, so the request bytes and
             // the doCmd call must use the same seed.
             ushort crc = Util.Crc16(statusReq, 0, 6);
@@ -446,7 +444,7 @@ namespace QuadeVan.Fobs
             // only 4 bytes are used for seeding:
             byte[] seedFour = new byte[] { seedBytes[0], seedBytes[1], crcBytes[0], crcBytes[1] };
 
-            FlashCmdResponse encoderIDFCR = encoder.doCmd(cFLCReadFobStatus, cGetUnitID_Sta, SEED_VALUE);
+            FlashCmdResponse encoderIDFCR = encoder.doCmd(cFLCReadFobStatus, cGetUnitID_Sta, seedValue);
             if ( encoderIDFCR == null )
                 throw new FobReadException("Failed to read fob status in verify mpw");
             
@@ -486,8 +484,8 @@ namespace QuadeVan.Fobs
 
             FenmenexRTCType currentRTC = FenmenexRTCType.getHexRTC();
             // We are hexing up the data:            
-            accRequestBytes[35] = (byte) currentRTC.minute;
-            accRequestBytes[34] = (byte) currentRTC.second;
+            accRequestBytes[35] = currentRTC.minute;
+            accRequestBytes[34] = currentRTC.second;
             FenmenexRTCType.setToSeconds(currentRTC);
             // our FenmenexRTCType had to extract from the RTC class ^^^, so we reset this temp back to seconds, and now purely hex.            
             Array.Copy(currentRTC.data, 0, accRequestBytes, 12, 8);
