@@ -3,8 +3,7 @@ using System;
 namespace QuadeVan.Fobs.Exceptions
 {
     /// <summary>
-    /// Represents an error that has occured when reading a Fob's serial number using NDEFReaderLibrary
-    /// or MyAPI.
+    /// Represents an error that has occurred when reading from or writing to a fob through the encoder.
     /// </summary>
     public class FobReadException : Exception
     {
