@@ -1,3 +1,4 @@
+using QuadeVan.Common;
 using QuadeVan.Helpers;
 using QuadeVan.Models.API;
 using System.Collections.Generic;
@@ -43,7 +44,7 @@ namespace QuadeVan.Context
         /// <summary>
         /// Gets the URL of the API server.
         /// </summary>
-        public static string ServerURL => ConfigReader.GetSetting("server_key") as string;
+        public static string ServerURL => ConfigReader.GetSetting(Constants.ServerKey) as string;
 
         /// <summary>
         /// Gets or sets <see cref="UserMeta"/>, a representation of a user.

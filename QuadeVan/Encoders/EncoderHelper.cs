@@ -42,9 +42,9 @@ namespace QuadeVan.Encoders
             // Only the exact lower-case strings "fob" and "lock" are accepted.
             switch ( device )
             {
-                case "fob":
+                case Constants.DEVICE_FOB:
                     return getDeviceInfo(encoder, cFLCReadFobStatus, cancellable);
-                case "lock":
+                case Constants.DEVICE_LOCK:
                     return getDeviceInfo(encoder, cFLCReadLockStatus, cancellable);
                 default:
                     throw new ArgumentException("only fob & lock device supported");
