@@ -20,8 +20,7 @@ namespace QuadeVan.Context
 
             if (hidConnection != null)
             {
-                Encoder encoder = new Encoder(hidConnection, cancellable);
-                return encoder;
+                return new Encoder(hidConnection, cancellable);
             }
 
             return null;

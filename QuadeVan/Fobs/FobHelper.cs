@@ -297,9 +297,7 @@ namespace QuadeVan.Fobs
         public static FirmwareVersion ReadFobFirmwareVersion(FobInfo fobInfo)
         {            
             var fw = fobInfo.Configure.vid;           
-            int maj = fw.firmwareMajor;
-            int min = fw.firmwareMinor;
-            return new FirmwareVersion(maj, min);
+            return new FirmwareVersion(fw.firmwareMajor, fw.firmwareMinor);
         }
 
         public static bool SendFirmwarePacket(HID.Encoder encoder, byte[] firmware, IProgress updater)
@@ -376,8 +374,7 @@ namespace QuadeVan.Fobs
 
         public static bool HasFobUpdates(HID.Encoder encoder, FobMeta fobMeta)
         {
-            var fobInfo = ReadFobInfo(encoder);
-            return HasFobUpdates(fobInfo, fobMeta);
+            return HasFobUpdates(ReadFobInfo(encoder), fobMeta);
         }
 
         public static bool HasFobUpdates(FobInfo fobInfo, IFobMeta fobMeta)

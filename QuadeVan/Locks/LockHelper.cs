@@ -126,8 +126,7 @@ namespace QuadeVan.Locks
 
         public static IDalvoTor GetDalvoTor(Encoder encoder)
         {
-            LockInfo lockInfo = ReadLockInfo(encoder);
-            return GetDalvoTor(encoder, lockInfo);
+            return GetDalvoTor(encoder, ReadLockInfo(encoder));
         }
 
         public static IDalvoTor GetDalvoTor(Encoder encoder, LockInfo lockInfo)
