@@ -77,12 +77,12 @@ namespace QuadeVan.Access
             if (response.StatusCode == (HttpStatusCode)526)
             {
                 JObject errorJson = JObject.Parse(await response.Content.ReadAsStringAsync());
-                var flerr = new DalvoTorError()
+                var error = new DalvoTorError()
                 {
                     Code = errorJson.GetValue("code").Value<String>(),
                     Message = errorJson.GetValue("message").Value<String>()
                 };
-                throw new DalvoTorException(flerr);
+                throw new DalvoTorException(error);
             }
         }
 
@@ -238,7 +238,7 @@ namespace QuadeVan.Access
                             // trailing byte ends parsing.
                             if (rawData.Length - index > 1)
                             {
-                                fileType = (int)rawData[index];
+                                fileType = rawData[index];
                                 index++;
                                 if (rawData.Length - index >= 4)
                                 {
@@ -252,10 +252,10 @@ namespace QuadeVan.Access
                                         // get file
                                         byte[] file = new byte[fileLength];
                                         Array.Copy(rawData, index, file, 0, fileLength);
-                                        DalvoTorFile flFile = new DalvoTorFile();
-                                        flFile.Type = fileType;
-                                        flFile.File = file;
-                                        fileList.Files.Add(flFile);
+                                        DalvoTorFile dalvoTorFile = new DalvoTorFile();
+                                        dalvoTorFile.Type = fileType;
+                                        dalvoTorFile.File = file;
+                                        fileList.Files.Add(dalvoTorFile);
                                         index += fileLength;
                                     }
                                     else
@@ -966,7 +966,7 @@ namespace QuadeVan.Access
         /// Looks up events by download ID with LOCK_DOWNLOAD set, instead of searching by serial as
         /// GetEvents does.
         /// </summary>
-        public async Task<List<LogEvent>> GetAuditEvents(int auditId, Int32 numEvents, CancellationTokenSource tokenSource)
+        public async Task<List<LogEvent>> GetAuditEvents(int downloadId, Int32 numEvents, CancellationTokenSource tokenSource)
         {
             String query = "/wp-admin/admin-ajax.php";
             String url = mProtocol + MyContext.ServerURL;
@@ -979,7 +979,7 @@ namespace QuadeVan.Access
                 form.Add(new StringContent("fl_manage_log"), "action");
                 form.Add(new StringContent("GET"), "command");
                 form.Add(new StringContent("true"), "param[LOCK_DOWNLOAD]");
-                form.Add(new StringContent(auditId.ToString()), "param[downloadID]");
+                form.Add(new StringContent(downloadId.ToString()), "param[downloadID]");
                 form.Add(new StringContent(numEvents.ToString()), "param[max]");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), form, tokenSource.Token);
