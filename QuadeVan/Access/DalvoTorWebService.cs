@@ -133,7 +133,7 @@ namespace QuadeVan.Access
         {
             String query = "/wp-admin/admin-ajax.php";
 
-            // Create our user_meta request   
+            // Ask whether the stored cookies are still signed in
             HttpClient client = new HttpClient(new HttpClientHandler
             {
                 CookieContainer = cookieContainer
@@ -142,17 +142,17 @@ namespace QuadeVan.Access
             "action=fl_login_check",
             Encoding.UTF8,
             "application/x-www-form-urlencoded");
-            HttpResponseMessage userMeta = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-            string userMetaContent = await userMeta.Content.ReadAsStringAsync();
+            HttpResponseMessage loginCheckResponse = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
+            string loginCheckContent = await loginCheckResponse.Content.ReadAsStringAsync();
             // A 200 reply counts as logged in unless the body is exactly the JSON string "false";
             // any other body, including an empty one, passes.
-            if (userMeta.StatusCode == HttpStatusCode.OK)
+            if (loginCheckResponse.StatusCode == HttpStatusCode.OK)
             {
-                return userMetaContent != "\"false\"";
+                return loginCheckContent != "\"false\"";
             }
             else
             {
-                SupportLog.log(userMetaContent);
+                SupportLog.log(loginCheckContent);
                 return false;
             }
         }
@@ -533,7 +533,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -567,7 +567,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -850,7 +850,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.IsSuccessStatusCode)
                 {
                     return true;
@@ -1222,7 +1222,7 @@ namespace QuadeVan.Access
 
             if (client != null)
             {
-                // Request version Req Meta from WordPress   
+                // Request the version data from WordPress
                 HttpContent content = new StringContent("action=fl_manage_versions&command=GET",
                     Encoding.UTF8,
                     "application/x-www-form-urlencoded");
@@ -1254,7 +1254,7 @@ namespace QuadeVan.Access
 
             if (client != null)
             {
-                // Request user meta recipe from WordPress   
+                // Request the user data from WordPress
                 HttpContent content = new StringContent("action=fl_manage_user_data&command=GET_USER",
                     Encoding.UTF8,
                     "application/x-www-form-urlencoded");
@@ -1323,7 +1323,7 @@ namespace QuadeVan.Access
 
                 if (masterMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await masterMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     // BitConverter uses the machine's byte order, little-endian on usual Windows
                     // hardware, so a mid of 1 becomes the bytes 01 00 00 00. The "mpw" hex string
                     // goes through Util.parseHex.
@@ -1402,7 +1402,7 @@ namespace QuadeVan.Access
 
                 if (masterMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await masterMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     var master = new MasterMeta();
                     master.MasterSerial = o.Value<String>("serial");
                     master.MasterPW = Util.parseHex(o.Value<String>("mpw"));
@@ -1443,7 +1443,7 @@ namespace QuadeVan.Access
 
                 if (accessMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await accessMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     var access = new AccessMeta();
                     access.AccessSerial = o.Value<String>("serial");
                     access.AccessPW = Util.parseHex(o.Value<String>("apw"));
