@@ -1274,12 +1274,12 @@ namespace QuadeVan.Access
                     if (o.ContainsKey("isReseller"))
                     {
                         user.isReseller = o.GetValue("isReseller").Value<bool>();
-                        user.FirstName = ((o.GetValue("reseller")) as JObject).GetValue("name").Value<string>();
+                        user.FirstName = (o.GetValue("reseller") as JObject).GetValue("name").Value<string>();
                     }
                     else if (o.ContainsKey("isResellerAssistant"))
                     {
                         user.isResellerAssistant = o.GetValue("isResellerAssistant").Value<bool>();
-                        user.FirstName = ((o.GetValue("assistant")) as JObject).GetValue("name").Value<string>();
+                        user.FirstName = (o.GetValue("assistant") as JObject).GetValue("name").Value<string>();
                     }
                     else
                     {
