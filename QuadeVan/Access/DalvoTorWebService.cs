@@ -77,12 +77,12 @@ namespace QuadeVan.Access
             if (response.StatusCode == (HttpStatusCode)526)
             {
                 JObject errorJson = JObject.Parse(await response.Content.ReadAsStringAsync());
-                var flerr = new DalvoTorError()
+                var error = new DalvoTorError()
                 {
                     Code = errorJson.GetValue("code").Value<String>(),
                     Message = errorJson.GetValue("message").Value<String>()
                 };
-                throw new DalvoTorException(flerr);
+                throw new DalvoTorException(error);
             }
         }
 
@@ -133,7 +133,7 @@ namespace QuadeVan.Access
         {
             String query = "/wp-admin/admin-ajax.php";
 
-            // Create our user_meta request   
+            // Ask whether the stored cookies are still signed in
             HttpClient client = new HttpClient(new HttpClientHandler
             {
                 CookieContainer = cookieContainer
@@ -142,17 +142,17 @@ namespace QuadeVan.Access
             "action=fl_login_check",
             Encoding.UTF8,
             "application/x-www-form-urlencoded");
-            HttpResponseMessage userMeta = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-            string userMetaContent = await userMeta.Content.ReadAsStringAsync();
+            HttpResponseMessage loginCheckResponse = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
+            string loginCheckContent = await loginCheckResponse.Content.ReadAsStringAsync();
             // A 200 reply counts as logged in unless the body is exactly the JSON string "false";
             // any other body, including an empty one, passes.
-            if (userMeta.StatusCode == HttpStatusCode.OK)
+            if (loginCheckResponse.StatusCode == HttpStatusCode.OK)
             {
-                return userMetaContent != "\"false\"";
+                return loginCheckContent != "\"false\"";
             }
             else
             {
-                SupportLog.log(userMetaContent);
+                SupportLog.log(loginCheckContent);
                 return false;
             }
         }
@@ -238,7 +238,7 @@ namespace QuadeVan.Access
                             // trailing byte ends parsing.
                             if (rawData.Length - index > 1)
                             {
-                                fileType = (int)rawData[index];
+                                fileType = rawData[index];
                                 index++;
                                 if (rawData.Length - index >= 4)
                                 {
@@ -252,10 +252,10 @@ namespace QuadeVan.Access
                                         // get file
                                         byte[] file = new byte[fileLength];
                                         Array.Copy(rawData, index, file, 0, fileLength);
-                                        DalvoTorFile flFile = new DalvoTorFile();
-                                        flFile.Type = fileType;
-                                        flFile.File = file;
-                                        fileList.Files.Add(flFile);
+                                        DalvoTorFile dalvoTorFile = new DalvoTorFile();
+                                        dalvoTorFile.Type = fileType;
+                                        dalvoTorFile.File = file;
+                                        fileList.Files.Add(dalvoTorFile);
                                         index += fileLength;
                                     }
                                     else
@@ -533,7 +533,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -567,7 +567,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -850,7 +850,7 @@ namespace QuadeVan.Access
                     "application/x-www-form-urlencoded");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), content, tokenSource.Token);
-                var txt = await resp.Content.ReadAsStringAsync();
+                await resp.Content.ReadAsStringAsync();
                 if (resp.IsSuccessStatusCode)
                 {
                     return true;
@@ -966,7 +966,7 @@ namespace QuadeVan.Access
         /// Looks up events by download ID with LOCK_DOWNLOAD set, instead of searching by serial as
         /// GetEvents does.
         /// </summary>
-        public async Task<List<LogEvent>> GetAuditEvents(int auditId, Int32 numEvents, CancellationTokenSource tokenSource)
+        public async Task<List<LogEvent>> GetAuditEvents(int downloadId, Int32 numEvents, CancellationTokenSource tokenSource)
         {
             String query = "/wp-admin/admin-ajax.php";
             String url = mProtocol + MyContext.ServerURL;
@@ -979,7 +979,7 @@ namespace QuadeVan.Access
                 form.Add(new StringContent("fl_manage_log"), "action");
                 form.Add(new StringContent("GET"), "command");
                 form.Add(new StringContent("true"), "param[LOCK_DOWNLOAD]");
-                form.Add(new StringContent(auditId.ToString()), "param[downloadID]");
+                form.Add(new StringContent(downloadId.ToString()), "param[downloadID]");
                 form.Add(new StringContent(numEvents.ToString()), "param[max]");
 
                 HttpResponseMessage resp = await client.PostAsync(new Uri(url + query), form, tokenSource.Token);
@@ -1222,7 +1222,7 @@ namespace QuadeVan.Access
 
             if (client != null)
             {
-                // Request version Req Meta from WordPress   
+                // Request the version data from WordPress
                 HttpContent content = new StringContent("action=fl_manage_versions&command=GET",
                     Encoding.UTF8,
                     "application/x-www-form-urlencoded");
@@ -1254,7 +1254,7 @@ namespace QuadeVan.Access
 
             if (client != null)
             {
-                // Request user meta recipe from WordPress   
+                // Request the user data from WordPress
                 HttpContent content = new StringContent("action=fl_manage_user_data&command=GET_USER",
                     Encoding.UTF8,
                     "application/x-www-form-urlencoded");
@@ -1274,12 +1274,12 @@ namespace QuadeVan.Access
                     if (o.ContainsKey("isReseller"))
                     {
                         user.isReseller = o.GetValue("isReseller").Value<bool>();
-                        user.FirstName = ((o.GetValue("reseller")) as JObject).GetValue("name").Value<string>();
+                        user.FirstName = (o.GetValue("reseller") as JObject).GetValue("name").Value<string>();
                     }
                     else if (o.ContainsKey("isResellerAssistant"))
                     {
                         user.isResellerAssistant = o.GetValue("isResellerAssistant").Value<bool>();
-                        user.FirstName = ((o.GetValue("assistant")) as JObject).GetValue("name").Value<string>();
+                        user.FirstName = (o.GetValue("assistant") as JObject).GetValue("name").Value<string>();
                     }
                     else
                     {
@@ -1323,7 +1323,7 @@ namespace QuadeVan.Access
 
                 if (masterMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await masterMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     // BitConverter uses the machine's byte order, little-endian on usual Windows
                     // hardware, so a mid of 1 becomes the bytes 01 00 00 00. The "mpw" hex string
                     // goes through Util.parseHex.
@@ -1402,7 +1402,7 @@ namespace QuadeVan.Access
 
                 if (masterMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await masterMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     var master = new MasterMeta();
                     master.MasterSerial = o.Value<String>("serial");
                     master.MasterPW = Util.parseHex(o.Value<String>("mpw"));
@@ -1443,7 +1443,7 @@ namespace QuadeVan.Access
 
                 if (accessMetaResponse.IsSuccessStatusCode)
                 {
-                    var o = JObject.Parse(await accessMetaResponse.Content.ReadAsStringAsync());
+                    var o = JObject.Parse(serverRes);
                     var access = new AccessMeta();
                     access.AccessSerial = o.Value<String>("serial");
                     access.AccessPW = Util.parseHex(o.Value<String>("apw"));
