@@ -11,9 +11,9 @@ namespace QuadeVan.Access
     /// </summary>
     public abstract class APIAccess<TResponse>
     {
-        private IServerReponseHandler<TResponse> mResponseHandler;
+        private IServerResponseHandler<TResponse> mResponseHandler;
 
-        protected APIAccess(IServerReponseHandler<TResponse> responseHandler)
+        protected APIAccess(IServerResponseHandler<TResponse> responseHandler)
         {
             mResponseHandler = responseHandler;
         }

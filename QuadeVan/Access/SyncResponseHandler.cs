@@ -16,7 +16,7 @@ namespace QuadeVan.Access
     /// Reply layout: a 2-byte LE JSON length, the UTF-8 JSON, then repeated records of 1 type byte,
     /// a 4-byte LE length and that many bytes.
     /// </summary>
-    public class SyncResponseHandler : IServerReponseHandler<SyncResponse>
+    public class SyncResponseHandler : IServerResponseHandler<SyncResponse>
     {
         public async Task<SyncResponse> ParseResponse(HttpResponseMessage response)
         {

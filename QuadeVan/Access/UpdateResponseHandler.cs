@@ -7,7 +7,7 @@ namespace QuadeVan.Access
     /// Update replies are read like sync replies (JSON part, files, 526 error); the files are not
     /// used.
     /// </summary>
-    public class UpdateResponseHandler : IServerReponseHandler<UpdateResponse>
+    public class UpdateResponseHandler : IServerResponseHandler<UpdateResponse>
     {
         public async Task<UpdateResponse> ParseResponse(HttpResponseMessage response)
         {

@@ -6,7 +6,7 @@ namespace QuadeVan.Access
     /// <summary>
     /// Turns a raw HTTP reply into the typed response that APIAccess returns.
     /// </summary>
-    public interface IServerReponseHandler<TResponse>
+    public interface IServerResponseHandler<TResponse>
     {
         Task<TResponse> ParseResponse(HttpResponseMessage response);
     }
