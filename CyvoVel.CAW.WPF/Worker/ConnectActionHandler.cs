@@ -146,7 +146,7 @@ namespace CyvoVel.CAW.WPF.Worker
             ServerProperties serverProperties = await mSyncAccess.GetServerProperties(NewCancellationToken.Token);
             CawContext.ServerVersion = serverProperties.caw_version;
 
-            string currentVersion = QuadeVan.Data.Util.GetAssemblyVesrion();
+            string currentVersion = QuadeVan.Data.Util.GetAssemblyVersion();
             int result = (QuadeVan.Data.Util.CompareVersionStrings(currentVersion, serverProperties.dalvotorAssistantVer));
 
             if (result < 0)

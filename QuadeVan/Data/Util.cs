@@ -22,7 +22,7 @@ namespace QuadeVan.Data
         /// <summary>
         /// The version of the running program, e.g. "1.2.0.0".
         /// </summary>
-        public static string GetAssemblyVesrion()
+        public static string GetAssemblyVersion()
         {
             Assembly assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             return assembly.GetName().Version.ToString();
