@@ -63,14 +63,14 @@ namespace QuadeVan.Access
         {
             get
             {
-                string hexLockSerial = GetJsonProperty<string>("current_access_id");
+                string hex = GetJsonProperty<string>("current_access_id");
                 byte[] result = null;
 
                 // Any missing or malformed hex becomes null rather than throwing, and the master
                 // getters rely on that.
                 try
                 {
-                    result = Util.parseHex(hexLockSerial);
+                    result = Util.parseHex(hex);
                 }
                 catch (Exception)
                 {
@@ -85,12 +85,12 @@ namespace QuadeVan.Access
         {
             get
             {
-                string hexLockSerial = GetJsonProperty<string>("current_access_code");
+                string hex = GetJsonProperty<string>("current_access_code");
                 byte[] result = null;
 
                 try
                 {
-                    result = Util.parseHex(hexLockSerial);
+                    result = Util.parseHex(hex);
                 }
                 catch (Exception)
                 {
@@ -105,12 +105,12 @@ namespace QuadeVan.Access
         {
             get
             {
-                string hexLockSerial = GetJsonProperty<string>("server_access_id");
+                string hex = GetJsonProperty<string>("server_access_id");
                 byte[] result = null;
 
                 try
                 {
-                    result = Util.parseHex(hexLockSerial);
+                    result = Util.parseHex(hex);
                 }
                 catch (Exception)
                 {
@@ -125,12 +125,12 @@ namespace QuadeVan.Access
         {
             get
             {
-                string hexLockSerial = GetJsonProperty<string>("server_access_code");
+                string hex = GetJsonProperty<string>("server_access_code");
                 byte[] result = null;
 
                 try
                 {
-                    result = Util.parseHex(hexLockSerial);
+                    result = Util.parseHex(hex);
                 }
                 catch (Exception)
                 {

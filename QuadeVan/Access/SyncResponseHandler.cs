@@ -48,38 +48,38 @@ namespace QuadeVan.Access
                 syncResponse.JsonObject = jsonObject;
 
                 // Skip ahead (2 byte json msg len plus the json meta length)
-                int threader = 2 + jsonMetaLen;
+                int offset = 2 + jsonMetaLen;
 
                 // Process each remaining file
-                while (threader < result.Length)
+                while (offset < result.Length)
                 {
-                    byte fileType = result[threader++];
+                    byte fileType = result[offset++];
 
                     // This check is made after the type byte is read, so a lone trailing type byte
                     // is reported as a truncated header.
-                    if (result.Length - threader < 4)
+                    if (result.Length - offset < 4)
                     {
                         throw new InvalidDataException("Sync response file header is truncated.");
                     }
 
                     // Bytes are LE encoded
-                    uint fileLen = Util.uint32_from_LE(result, threader);
-                    threader += 4;
+                    uint fileLen = Util.uint32_from_LE(result, offset);
+                    offset += 4;
 
                     // Comparing as uint covers lengths at or above 2^31, which would go negative
                     // when cast to int, so the cast below never overflows.
-                    if (fileLen > (uint)(result.Length - threader))
+                    if (fileLen > (uint)(result.Length - offset))
                     {
                         throw new InvalidDataException("Sync response file length exceeds the remaining response size.");
                     }
 
                     byte[] payload = new byte[fileLen];
-                    Buffer.BlockCopy(result, threader, payload, 0, (int) fileLen);
+                    Buffer.BlockCopy(result, offset, payload, 0, (int) fileLen);
 
                     SyncFile syncFile = new SyncFile(fileType, payload);
                     syncResponse.Files.Add(syncFile);
 
-                    threader += (int) fileLen;
+                    offset += (int) fileLen;
                 }
             } else {
 
