@@ -18,9 +18,9 @@ namespace QuadeVan.Models
         {
             return mLoaded;
         }
-        public void setLoaded(bool mLoaded)
+        public void setLoaded(bool loaded)
         {
-            this.mLoaded = mLoaded;
+            this.mLoaded = loaded;
         }
 
       

@@ -8,7 +8,7 @@ namespace QuadeVan.Models
     {
         private string mHardwareSerial = "";
         private string mSerial = "";
-        private long mConfigId = 0; // config ID of the lock for this flashing session
+        private long mConfigId = 0; // config ID of the fob for this flashing session
         private MasterMeta mServerMaster = new MasterMeta(); // master meta from the server
         private MasterMeta mCurrentMaster = new MasterMeta(); // master meta read from the device
         private bool mReset = false; // true to enable factory reset
