@@ -6,15 +6,6 @@ using System.Linq;
 
 namespace QuadeVan.Data
 {
-    public class ServerData
-    {
-        public string Uri { get; set; }
-        public string AccountName { get; set; }
-        public string AccountGuid { get; set; }
-        public string Token { get; set; }
-        public bool IsDefault { get; set; }
-    }
-
     public class ServerDataAccess : IServerDataStore
     {
         private string FilePath { get { return Util.GetUserAppDataPath() + "\\appdata.json"; } }

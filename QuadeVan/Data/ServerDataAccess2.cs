@@ -166,8 +166,4 @@ namespace QuadeVan.Data
             File.WriteAllText(FilePath, json);
         }
     }
-    public class ServerDataList
-    {
-        public List<ServerData> Servers { get; set; } = new List<ServerData>();
-    }
 }
