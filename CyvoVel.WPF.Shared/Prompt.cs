@@ -10,7 +10,7 @@ namespace CyvoVel.WPF
 	public class Prompt
 	{
 		internal string mTitle;
-		internal string mMessgae;
+		internal string mMessage;
 		internal string mImageSource;
 		internal string mValue;
 		internal string mError;
@@ -39,7 +39,7 @@ namespace CyvoVel.WPF
 
 			public Prompt.Builder Message(string message)
 			{
-				mPrompt.mMessgae = message;
+				mPrompt.mMessage = message;
 				return this;
 			}
 

@@ -14,7 +14,7 @@ namespace CyvoVel.WPF
     {
         Regex mRegex = null;
 
-        public PromptWindow(Prompt prompt) : this(prompt.mOwner, prompt.mTitle, prompt.mMessgae, prompt.mConfirmText, prompt.mCancelText,
+        public PromptWindow(Prompt prompt) : this(prompt.mOwner, prompt.mTitle, prompt.mMessage, prompt.mConfirmText, prompt.mCancelText,
             prompt.mMaxLength, prompt.mRegex, prompt.mImageSource, prompt.mValue, prompt.mError)
         {
         }
