@@ -9,7 +9,7 @@ using QuadeVan.Models.HW;
 namespace CyvoVel.WPF
 {
 	/// <summary>
-	/// Interaction logic for BatteryResults.xaml
+	/// Interaction logic for BatteryResultsPage.xaml
 	/// </summary>
 	public partial class BatteryResultsPage : Page
 	{

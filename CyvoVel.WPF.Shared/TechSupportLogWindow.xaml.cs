@@ -23,10 +23,10 @@ namespace CyvoVel.WPF
             StringBuilder sb = new StringBuilder(1024*16);
 
             sb.Append(versionInfo.ToString());
-            sb.Append("\r" + "\n\r\n");
+            sb.Append("\r\n\r\n");
 
             sb.Append("If you are having trouble with this program, copy this text and email it to support@vendor.example.");
-            sb.Append("\r" + "\n\r\n");
+            sb.Append("\r\n\r\n");
             SupportLog.getLines(sb);
             LogText = sb.ToString();
             // Set after LogText, so the OneWay binding reads the finished text when the context is

@@ -61,7 +61,7 @@ namespace CyvoVel.WPF.Events {
 
         CHECK_FOR_UPDATES,
 
-        // The names the CAW handlers switch on where this edition had none.
+        // Names the CAW handlers switch on that have no counterpart above.
         CHECK_CONNECTION,
         CONNECT,
         DISCONNECT,
@@ -75,7 +75,8 @@ namespace CyvoVel.WPF.Events {
         ShowGenIPrompt,
         ShowConnectEncoder,
 
-        // The CAW names: each raised name is its handler's name (aliases add no new values).
+        // Second names the CAW pages raise: each has the value of the name its handler switches on,
+        // so they add no new values.
         ConnectPageConnectButtonClick = CONNECT,
         GetServerInfo = CHECK_CONNECTION,
         Disconnect = DISCONNECT,

@@ -7,10 +7,10 @@ namespace CyvoVel.WPF.Events {
         private int _max;
 
         /// <summary>
-        /// Max comes before lockAudit; both are ints, so swapped arguments still compile.
+        /// Max comes before lockAuditId; both are ints, so swapped arguments still compile.
         /// </summary>
-        public ViewLockAuditEvent(ILockMeta lockMeta, IDalvoTor dalvotor, int max, int lockAudit) : base(AppEventTypes.VIEW_LOCK_AUDIT, lockMeta, dalvotor) {
-            _auditId = lockAudit;
+        public ViewLockAuditEvent(ILockMeta lockMeta, IDalvoTor dalvotor, int max, int lockAuditId) : base(AppEventTypes.VIEW_LOCK_AUDIT, lockMeta, dalvotor) {
+            _auditId = lockAuditId;
             _max = max;
         }
 
