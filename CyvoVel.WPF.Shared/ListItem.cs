@@ -18,7 +18,7 @@ namespace CyvoVel.WPF
 		public string Icon { get; set; }
 		public string Text { get; set; }
 		public AppEvent AppEvent { get; set; }
-		public delegate void ClickHandler(ListItem m, EventArgs e);
+		public delegate void ClickHandler(ListItem item, EventArgs e);
 		public event ClickHandler ClickEventHandler;
 
 		public void Click()
