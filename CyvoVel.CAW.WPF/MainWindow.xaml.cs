@@ -51,7 +51,7 @@ namespace CyvoVel.CAW.WPF
             {
                 new EncoderActionHandler(this),
                 new ConnectActionHandler(this),
-                new FobActionHandler2(this),
+                new FobActionHandler(this),
                 new LockActionHandler(this)
             };
 

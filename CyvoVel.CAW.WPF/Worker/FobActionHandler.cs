@@ -16,9 +16,9 @@ namespace CyvoVel.CAW.WPF.Worker
     /// Handles the fob sync and write-settings events by reading the fob, syncing it with the
     /// service and showing the result or an error with a retry.
     /// </summary>
-    public class FobActionHandler2 : AbstractActionHandler
+    public class FobActionHandler : AbstractActionHandler
     {
-        public FobActionHandler2(IWorkerListener workerListener) : base(workerListener)
+        public FobActionHandler(IWorkerListener workerListener) : base(workerListener)
         {
         }
 
