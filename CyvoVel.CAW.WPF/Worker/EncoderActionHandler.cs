@@ -35,10 +35,10 @@ namespace CyvoVel.CAW.WPF.Worker
             SupportLog.log("AppEvent: " + appEvent.EventType.ToString(), true);
             SupportLog.log(e);
             string message = e.Message;
-            string text = Resources.device_communication_err;
-            string text2 = Resources.retry_lbl;
-            List<string> message2 = new List<string> { text };
-            mWorkerListener.ShowInfoAction(message, showAction: true, showBack: true, text2, message2, appEvent);
+            string details = Resources.device_communication_err;
+            string retryText = Resources.retry_lbl;
+            List<string> infos = new List<string> { details };
+            mWorkerListener.ShowInfoAction(message, showAction: true, showBack: true, retryText, infos, appEvent);
         }
 
         /// <summary>
