@@ -335,8 +335,7 @@ namespace CyvoVel.CAW.WPF.Worker
         {
             mProgressListener.UpdateProgress(Resources.upgrading_fob_firmware_msg);
             FobFirmwareResult fobFirmwareResult = new FobFirmwareResult();
-            FobFirmwareResult fobFirmwareResult2 = fobFirmwareResult;
-            fobFirmwareResult2.IsLoaded = await mFobComm.SendFirmwarePacketAsync(firmware.GetFile(), mProgressListener);
+            fobFirmwareResult.IsLoaded = await mFobComm.SendFirmwarePacketAsync(firmware.GetFile(), mProgressListener);
             if (fobFirmwareResult.IsLoaded)
             {
                 UpdateResponse updateFobResponse = await mUpdateAccess.ReportFobFirmware(mCancellable.NewCancellationToken.Token, mFobInfo, fobFirmwareResult);
@@ -384,18 +383,16 @@ namespace CyvoVel.CAW.WPF.Worker
         /// </summary>
         private async Task<FobConfigurationResult> ConfigureFob(SyncResponse syncFobResponse)
         {
-            object session = CawContext.Session;
-            object token = CawContext.Token;
             string hwSerial = Util.bytes2hex(mFobInfo.Configure.getFobID().getEight(), false);
             string serial = syncFobResponse.Serial;
             long configId = syncFobResponse.ConfigID;
             bool reset = syncFobResponse.WantReset;
             bool deleted = syncFobResponse.Delete;
-            MasterMeta masterMeta = syncFobResponse.ServerMaster;
-            MasterMeta masterMeta2 = syncFobResponse.CurrentMaster;
-            System.Collections.Generic.List<byte[]> configFiles = new System.Collections.Generic.List<byte[]>();
-            System.Collections.Generic.List<byte> array = syncFobResponse.ConfigFileTypesFound;
-            foreach (byte type in array)
+            MasterMeta serverMaster = syncFobResponse.ServerMaster;
+            MasterMeta currentMaster = syncFobResponse.CurrentMaster;
+            List<byte[]> configFiles = new List<byte[]>();
+            List<byte> configFileTypes = syncFobResponse.ConfigFileTypesFound;
+            foreach (byte type in configFileTypes)
             {
                 byte[] content = syncFobResponse.GetFile(type).GetFile();
                 if (content != null && content.Length != 0)
@@ -406,16 +403,16 @@ namespace CyvoVel.CAW.WPF.Worker
 
             FobConfigurationResult configurationResult = new FobConfigurationResult(hwSerial, configId);
             bool knownFob = syncFobResponse.KnownFob;
-            bool flag = masterMeta.AccessIDBytes == null || masterMeta.MasterPW == null;
-            if (serial == null || flag)
+            bool serverMasterIncomplete = serverMaster.AccessIDBytes == null || serverMaster.MasterPW == null;
+            if (serial == null || serverMasterIncomplete)
             {
                 configurationResult.setSuccess(success: false);
                 configurationResult.setErrorMessage(Resources.failed_incomplete_config);
                 return configurationResult;
             }
 
-            FobConfiguration fobConfiguration = new FobConfiguration.Builder().setHardwareSerial(hwSerial).setSerial(serial).setConfigId(configId).setKnownFob(knownFob).setServerMaster(masterMeta)
-                .setCurrentMaster(masterMeta2)
+            FobConfiguration fobConfiguration = new FobConfiguration.Builder().setHardwareSerial(hwSerial).setSerial(serial).setConfigId(configId).setKnownFob(knownFob).setServerMaster(serverMaster)
+                .setCurrentMaster(currentMaster)
                 .setConfigFiles(configFiles)
                 .setReset(reset)
                 .setDelete(deleted)
