@@ -158,8 +158,6 @@ namespace CyvoVel.CAW.WPF
                 UpdateFooter(CyvoVel.WPF.Properties.Resources.account_lbl + " " + CawContext.AccountName + "\n" +
                     CyvoVel.WPF.Properties.Resources.communicator_lbl + " " + CawContext.CommSerial + "\n" +
                     CyvoVel.WPF.Properties.Resources.server_url_lbl + " " + CawContext.ServerUrl);
-
-                HomePage currentPage = (HomePage)GetCurrentPage();
             }));
         }
 
@@ -215,8 +213,6 @@ namespace CyvoVel.CAW.WPF
                 if (!(GetCurrentPage() is InfoPage)) {
                     SetCurrentPage(new InfoPage(title, subTitle));
                 }
-
-                InfoPage currentPage = (InfoPage)GetCurrentPage();
             }));
         }
 
@@ -235,8 +231,6 @@ namespace CyvoVel.CAW.WPF
                 }
                 SetCurrentPage(new InfoActionPage(this, title, info, showAction,
                     showBack, actionText, appEvent), addToBackStack);
-
-                InfoActionPage currentPage = (InfoActionPage)GetCurrentPage();
             }));
         }
 
@@ -257,7 +251,7 @@ namespace CyvoVel.CAW.WPF
             }));
         }
 
-        public void ShowLockInfo(global::QuadeVan.Locks.IDalvoTor dalvotor, global::QuadeVan.Models.API.ILockMeta lockMeta) {
+        public void ShowLockInfo(IDalvoTor dalvotor, ILockMeta lockMeta) {
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 // add to backstack if different
                 if (!(GetCurrentPage() is LockInfoPage)) {
@@ -299,10 +293,10 @@ namespace CyvoVel.CAW.WPF
                     SetCurrentPage(new BatteryResultsPage(this), true);
                 }
 
-                BatteryResultsPage newBatteryResultsPage = (BatteryResultsPage)GetCurrentPage();
-                newBatteryResultsPage.TestResult = testResult;
-                newBatteryResultsPage.DalvoTor = dalvotor;
-                RefreshBindings(newBatteryResultsPage);
+                BatteryResultsPage batteryResultsPage = (BatteryResultsPage)GetCurrentPage();
+                batteryResultsPage.TestResult = testResult;
+                batteryResultsPage.DalvoTor = dalvotor;
+                RefreshBindings(batteryResultsPage);
             }));
         }
 
