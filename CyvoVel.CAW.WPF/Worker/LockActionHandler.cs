@@ -1009,8 +1009,8 @@ namespace CyvoVel.CAW.WPF.Worker
         {
             mWorkerListener.ShowProgress(Resources.verifying_lock_access_code, "");
 
-            // A null server master means the current master is tried first. A non-null one goes
-            // straight to the server master.
+            // A null server master goes straight to the server master. A non-null one means the
+            // current master is tried first.
             bool tryServerMaster = configuration.isServerMasterNull();
 
             // Can sometimes take a few tries
