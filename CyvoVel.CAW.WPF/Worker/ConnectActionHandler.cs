@@ -188,7 +188,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                     mWorkerListener.ShowInfo(Properties.Resources.download_complete_title, "");
 
-                    bool confirmResult2 = new CyberLib.Confirm.Builder()
+                    bool exitConfirmed = new CyberLib.Confirm.Builder()
                         .Title(Properties.Resources.download_complete_title)
                         .Message(String.Format(Properties.Resources.download_complete_msg, downloadSuccessFile))
                         .Owner(mWorkerListener.GetWindow())
@@ -196,7 +196,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         .CancelText(Properties.Resources.cancel_lbl)
                         .Build()
                         .Show().Result;
-                    if (confirmResult2)
+                    if (exitConfirmed)
                     {
                         QuadeVan.Helpers.SupportLog.log(Properties.Resources.exiting_lbl, true);
                         Application.Current.Dispatcher.Invoke(() =>
