@@ -7,7 +7,7 @@ using System.Windows.Input;
 namespace CyvoVel.CAW.WPF
 {
     /// <summary>
-    /// This page displays list of local Fobs. It allows the user to select a Fob and
+    /// This page displays the synced Fob. It allows the user to
     /// look at its information or take additional actions (e.g. Resync).
     /// </summary>
     public partial class FobInfoPage : Page

@@ -9,7 +9,7 @@ using System.Windows.Input;
 namespace CyvoVel.CAW.WPF
 {
     /// <summary>
-    /// This page displays list of local FLs. It allows the user to select a FL and look
+    /// This page displays the synced FL. It allows the user to look
     /// at its information or take additional actions such as Resync or selecting an
     /// action item from the popup menu.
     /// </summary>
