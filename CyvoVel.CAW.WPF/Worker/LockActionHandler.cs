@@ -698,9 +698,9 @@ namespace CyvoVel.CAW.WPF.Worker
                 }
                 else // if failed
                 {
-                    // A verify that fails while still on CurrentAccessCode cannot reach here,
-                    // because the failure moves the state. So the only way to loop without
-                    // re-reading is a successful verify whose re-read still reports unverified.
+                    // A failed current-code verify has already moved the state on: to the server
+                    // code, which the next pass tries without re-reading the lock, or to
+                    // NoAccessCode, which ends here as a failed server-code verify (Failed) does.
                     if (lockAccessCode == LockAccessCode.NoAccessCode
                         || lockAccessCode == LockAccessCode.Failed)
                     {
@@ -1084,7 +1084,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                     // Compare the master Password with the server.
                     // If different, reset && change.
-                    // If same, verify we can write MPW to it
+                    // If same, there is nothing to change.
                     if (!passwordCleared)
                     {
                         byte[] currentAccessID = lockInfo.Configure.masterFobIDBytes;
