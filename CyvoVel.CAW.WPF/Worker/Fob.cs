@@ -229,7 +229,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                         // The prompt is parented to the active window; SingleOrDefault throws if
                         // more than one window reports active.
-                        Window owner = System.Windows.Application.Current.Windows.OfType<Window>().SingleOrDefault((Window win) => win.IsActive);
+                        Window owner = System.Windows.Application.Current.Windows.OfType<Window>().SingleOrDefault(win => win.IsActive);
                         // Login numbers are limited to eight characters and the last value is
                         // prefilled.
                         CyvoVel.WPF.PromptResult loginResponse = new CyvoVel.WPF.Prompt.Builder().Title(Resources.enter_login_caption).Message(Resources.enter_login_for_fob_msg).Error(errorMessageContext).MaxLength(8)
@@ -252,7 +252,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                 resp.Success = false;
                 resp.Title = Resources.generic_error_title;
-                resp.Message = ((syncResponse.Error.Message != null) ? syncResponse.Error.Message : "");
+                resp.Message = syncResponse.Error.Message ?? "";
             }
             else
             {
@@ -582,7 +582,7 @@ namespace CyvoVel.CAW.WPF.Worker
                 {
                     if (!passwordCleared)
                     {
-                        MasterMeta fobMaster = ((!tryServerMaster) ? fobConfiguration.getCurrentMaster() : fobConfiguration.getServerMaster());
+                        MasterMeta fobMaster = !tryServerMaster ? fobConfiguration.getCurrentMaster() : fobConfiguration.getServerMaster();
                         if (await mFobComm.VerifyMasterPwAsync(fobMaster))
                         {
                             // Nothing to change when the fob already holds the server master or
@@ -693,7 +693,7 @@ namespace CyvoVel.CAW.WPF.Worker
             bool loadedConfigFiles = false;
             bool hasClearedConfig = false;
             // A reset writes config id 0 instead of the server id.
-            uint configID = (fobConfiguration.getReset() ? 0u : ((uint)fobConfiguration.getConfID()));
+            uint configID = fobConfiguration.getReset() ? 0u : (uint)fobConfiguration.getConfID();
             int tries = 0;
             while (true)
             {
@@ -715,7 +715,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         }
                     }
 
-                    MasterMeta fobMaster = ((!fobConfiguration.isCurrentMasterNull()) ? fobConfiguration.getCurrentMaster() : fobConfiguration.getServerMaster());
+                    MasterMeta fobMaster = !fobConfiguration.isCurrentMasterNull() ? fobConfiguration.getCurrentMaster() : fobConfiguration.getServerMaster();
                     if (fobConfiguration.getReset() && !FobHelper.ClearFobMPW(mEncoder, fobMaster))
                     {
                         throw new DeviceCmdFailedEx("failed to reset lock");
