@@ -8,24 +8,24 @@ namespace QuadeVan.Access
         /// These are the file-type bytes of configuration files in a sync reply;
         /// ConfigFileTypesFound matches on these values.
         /// </summary>
-        public const byte FLASHCODES        = (byte) 0x02;
-        public const byte HOLIDAYS          = (byte) 0x04;
-        public const byte SCHEDULES         = (byte) 0x05;
-        public const byte INVS              = (byte) 0x06;
-        public const byte ACCESSLIST        = (byte) 0x07;
-        public const byte LOSTFOBS          = (byte) 0x08;
-        public const byte MANUALFOBS        = (byte) 0x09;
-        public const byte BATTERY_LOCKS     = (byte) 0x0B;
+        public const byte FLASHCODES        = 0x02;
+        public const byte HOLIDAYS          = 0x04;
+        public const byte SCHEDULES         = 0x05;
+        public const byte INVS              = 0x06;
+        public const byte ACCESSLIST        = 0x07;
+        public const byte LOSTFOBS          = 0x08;
+        public const byte MANUALFOBS        = 0x09;
+        public const byte BATTERY_LOCKS     = 0x0B;
 
         /// <summary>
         /// Firmware type codes overlap the config codes above (0x02 and 0x04 appear in both), so a
         /// type byte is only meaningful together with what was requested.
         /// </summary>
-        public static byte ENCODER_FIRMWARE = (byte) 0x01;
-        public static byte KNOB_FIRMWARE    = (byte) 0x02;
-        public static byte FOB_FIRMWARE     = (byte) 0x03;
-        public static byte LOCK_FIRMWARE    = (byte) 0x04;
-        public static byte BOX_FIRMWARE     = (byte) 0x05;
+        public static byte ENCODER_FIRMWARE = 0x01;
+        public static byte KNOB_FIRMWARE    = 0x02;
+        public static byte FOB_FIRMWARE     = 0x03;
+        public static byte LOCK_FIRMWARE    = 0x04;
+        public static byte BOX_FIRMWARE     = 0x05;
 
         private byte mFileType;
 
