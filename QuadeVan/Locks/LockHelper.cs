@@ -276,7 +276,7 @@ namespace QuadeVan.Locks
         }
 
         /// <summary>
-        /// Unlocks a fob, no response so unsure of actual result
+        /// Opens the lock, no response so unsure of actual result
         /// 
         /// ref: SEncCmdAccessLock_Req
         /// 1. byte, command [0] 
