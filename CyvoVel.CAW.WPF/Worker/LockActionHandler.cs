@@ -104,8 +104,8 @@ namespace CyvoVel.CAW.WPF.Worker
                 case AppEventTypes.CheckBatteryStart:
                     CheckBatteryStartEvent checkBatteryStartEvent = (CheckBatteryStartEvent) appEvent;
                     IDalvoTor dalvoTor = checkBatteryStartEvent.DalvoTor;
-                    ILockMeta lockStatus = checkBatteryStartEvent.LockMeta;
-                    mWorkerListener.ShowCheckBatteryStart(dalvoTor, lockStatus);
+                    ILockMeta lockMeta = checkBatteryStartEvent.LockMeta;
+                    mWorkerListener.ShowCheckBatteryStart(dalvoTor, lockMeta);
                     break;
                 case AppEventTypes.CheckBattery:
                     await CheckBattery(encoder, (CheckBatteryEvent) appEvent);
