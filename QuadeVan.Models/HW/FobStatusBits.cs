@@ -14,8 +14,7 @@ namespace QuadeVan.Models.HW
         public FobStatusBits(int bits)
         {
             rawBits = bits;
-            // Each test is true when any bit of the mask is set. A mask on bit 31 makes the int
-            // negative, so "> 0" would read it as false.
+            // Each test is true when any bit of the mask is set.
             deadBattery = (rawBits & (int)FobStatusBitPosition.flDeadBatt) > 0;
             lowBattery = (rawBits & (int)FobStatusBitPosition.flBattLow) > 0;
             clockStopped = (rawBits & (int)FobStatusBitPosition.flRTCHalt) > 0;

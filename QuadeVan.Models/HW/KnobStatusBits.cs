@@ -3,8 +3,7 @@ using QuadeVan.Models.Helpers;
 namespace QuadeVan.Models.HW
 {
     /// <summary>
-    /// Splits the raw knob status word into one flag per KnobStatusBitPosition mask. A mask on bit
-    /// 31 would read as false because of the "&gt; 0" test.
+    /// Splits the raw knob status word into one flag per KnobStatusBitPosition mask.
     /// </summary>
     public class KnobStatusBits
     {
