@@ -33,7 +33,7 @@ namespace QuadeVan.Models.HW
             statusBits = new FobStatusBits((int)Util.uint32_from_LE(statusBytes, 8));
             byte[] RTCBytes = new byte[8];
             // The 8 RTC bytes at offsets 12 to 19 are copied out for FenmenexRTCType.
-            System.Array.Copy(statusBytes, 12, RTCBytes, 0, 8);
+            Array.Copy(statusBytes, 12, RTCBytes, 0, 8);
             RTC = new FenmenexRTCType(RTCBytes);
             firmChecksum = (int)Util.uint32_from_LE(statusBytes, 20);
             debugAddr = (int)Util.uint32_from_LE(statusBytes, 24);

@@ -119,7 +119,7 @@ namespace QuadeVan.Access
         {
             // The file is created before the request is sent, so a failed download leaves an empty
             // or partial file at destPath.
-            System.IO.FileStream outputFileStream = File.Create(destPath);
+            FileStream outputFileStream = File.Create(destPath);
             try {
                 // The leading slash is dropped because the prefix already ends in a slash; without
                 // this, "/files/x" would give a double slash.
@@ -133,7 +133,7 @@ namespace QuadeVan.Access
                 HttpResponseMessage response =
                     await HttpRequest.Builder().Url(requestURL).Method(HttpMethod.Get).Build().SendAsync(token);
 
-                var status = ((int) response.StatusCode);
+                var status = (int) response.StatusCode;
                 
                 // Only 200 counts as success here, unlike IsSuccessStatusCode, so a 204 or 206 is
                 // treated as a failure too.
@@ -183,7 +183,7 @@ namespace QuadeVan.Access
                 if (response.IsSuccessful) {
                     // The last cookie on the request is taken as the session key. If there are no
                     // cookies, the stored session key is left as it is.
-                    var sessionCookie = req.GetCookies().Cast<System.Net.Cookie>().LastOrDefault();
+                    var sessionCookie = req.GetCookies().Cast<Cookie>().LastOrDefault();
                     if (sessionCookie != null)
                         ConfigReader.SaveSetting("session_key", sessionCookie.Value);
                 }

@@ -266,7 +266,7 @@ namespace QuadeVan.Access
                     
                     if (i < jsonList.Count)
                     {
-                        groupID = (jsonList[i]).Value<long>();
+                        groupID = jsonList[i].Value<long>();
                     }
 
                     results.Add(groupID);

@@ -22,7 +22,7 @@ namespace QuadeVan.Models
         public long getConfID() { return mConfigId; }
         public bool getReset() { return mReset; }
         public bool getDelete() { return mDelete; }
-        public QuadeVan.Models.API.MasterMeta getServerMaster() { return mServerMaster; }
+        public MasterMeta getServerMaster() { return mServerMaster; }
         public bool isServerMasterNull()
         {
             return mServerMaster == null || mServerMaster.AccessIDBytes == null || mServerMaster.MasterPW == null;
