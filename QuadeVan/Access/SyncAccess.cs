@@ -59,9 +59,7 @@ namespace QuadeVan.Access
 
                 string responseFromServer = await response.Content.ReadAsStringAsync();
 
-                ServerProperties result = new ServerProperties(responseFromServer);
-
-                return result;
+                return new ServerProperties(responseFromServer);
 
             } catch (Exception e) {
                 SupportLog.log("SyncAccess.GetServerProperties()", true);
@@ -99,9 +97,7 @@ namespace QuadeVan.Access
 
                 string responseFromServer = await response.Content.ReadAsStringAsync();
 
-                var result = JObject.Parse(responseFromServer);
-
-                return result;
+                return JObject.Parse(responseFromServer);
 
             } catch (Exception e) {
                 SupportLog.log("SyncAccess.GetEndpointProperties()", true);

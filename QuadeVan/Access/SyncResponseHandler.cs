@@ -43,9 +43,7 @@ namespace QuadeVan.Access
 
                 // JSON is stuffed right after that first header
                 var jsonResult = Encoding.UTF8.GetString(result, 2, jsonMetaLen);
-                var jsonObject = JObject.Parse(jsonResult);
-
-                syncResponse.JsonObject = jsonObject;
+                syncResponse.JsonObject = JObject.Parse(jsonResult);
 
                 // Skip ahead (2 byte json msg len plus the json meta length)
                 int offset = 2 + jsonMetaLen;

@@ -16,8 +16,7 @@ namespace QuadeVan.Data
             get
             {
                 // Every read and write goes to this one file in the user's app data folder.
-                var path = Util.GetUserAppDataPath() + @"\appdata.json";
-                return path;
+                return Util.GetUserAppDataPath() + @"\appdata.json";
             }
         }
 
@@ -48,8 +47,7 @@ namespace QuadeVan.Data
         }
         public int Count()
         {
-            var dataCount = ReadDataFile().Servers.Count;
-            return dataCount;
+            return ReadDataFile().Servers.Count;
         }
         public ServerDataList Get()
         {
@@ -155,8 +153,7 @@ namespace QuadeVan.Data
                 return serverData;
             }
             // Content such as "null" deserializes to null, which callers then dereference.
-            var dataList = JsonConvert.DeserializeObject<ServerDataList>(json);
-            return dataList;
+            return JsonConvert.DeserializeObject<ServerDataList>(json);
         }
 
         private void WriteDataFile(ServerDataList serverData)
