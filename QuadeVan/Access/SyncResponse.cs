@@ -187,7 +187,7 @@ namespace QuadeVan.Access
             get { 
                 // A missing flag defaults to true; with no JSON object at all it falls through to
                 // GetJsonProperty.
-                if ((JsonObject != null) && (JsonObject.ContainsKey("flbox_led_flash") == false))
+                if ((JsonObject != null) && !JsonObject.ContainsKey("flbox_led_flash"))
                 {
                     return true;
                 }
