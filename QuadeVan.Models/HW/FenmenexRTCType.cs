@@ -61,19 +61,19 @@ namespace QuadeVan.Models.HW
             string minStr = min < 10 ? "0" + min.ToString() : min.ToString();
             int sec = Util.fromBCD(this.second);
             string secStr = sec < 10 ? "0" + sec.ToString() : sec.ToString();
-            string[] strArray = new string[11];
-            strArray[0] = (Util.fromBCD(this.year) + 1996).ToString();
-            strArray[1] = "-";
-            strArray[2] = Util.fromBCD(this.month).ToString();
-            strArray[3] = "-";
-            strArray[4] = Util.fromBCD(this.day).ToString();
-            strArray[5] = " ";
-            strArray[6] = Util.fromBCD(this.hour).ToString();
-            strArray[7] = ":";
-            strArray[8] = minStr;
-            strArray[9] = ":";
-            strArray[10] = secStr;
-            return string.Concat(strArray);
+            string[] parts = new string[11];
+            parts[0] = (Util.fromBCD(this.year) + 1996).ToString();
+            parts[1] = "-";
+            parts[2] = Util.fromBCD(this.month).ToString();
+            parts[3] = "-";
+            parts[4] = Util.fromBCD(this.day).ToString();
+            parts[5] = " ";
+            parts[6] = Util.fromBCD(this.hour).ToString();
+            parts[7] = ":";
+            parts[8] = minStr;
+            parts[9] = ":";
+            parts[10] = secStr;
+            return string.Concat(parts);
         }
 
         public int getTimezoneOffset()
@@ -93,25 +93,25 @@ namespace QuadeVan.Models.HW
         /// </summary>
         public string getTimeStr()
         {
-            string str = "";
+            string result = "";
             int offsetMinutes = 0;
             int restMinutes = 0;
             try
             {
-                string[] strArray = new string[12];
-                strArray[0] = (Util.fromBCD(this.year) + 1996).ToString();
-                strArray[1] = "-";
-                strArray[2] = Util.fromBCD(this.month).ToString();
-                strArray[3] = "-";
-                strArray[4] = Util.fromBCD(this.day).ToString();
-                strArray[5] = " ";
-                strArray[6] = Util.fromBCD(this.hour).ToString();
-                strArray[7] = ":";
-                strArray[8] = Util.fromBCD(this.minute).ToString();
-                strArray[9] = ":";
-                strArray[10] = Util.fromBCD(this.second).ToString();
-                strArray[11] = "\n";
-                str = string.Concat(strArray);
+                string[] parts = new string[12];
+                parts[0] = (Util.fromBCD(this.year) + 1996).ToString();
+                parts[1] = "-";
+                parts[2] = Util.fromBCD(this.month).ToString();
+                parts[3] = "-";
+                parts[4] = Util.fromBCD(this.day).ToString();
+                parts[5] = " ";
+                parts[6] = Util.fromBCD(this.hour).ToString();
+                parts[7] = ":";
+                parts[8] = Util.fromBCD(this.minute).ToString();
+                parts[9] = ":";
+                parts[10] = Util.fromBCD(this.second).ToString();
+                parts[11] = "\n";
+                result = string.Concat(parts);
                 int year = Util.fromBCD(this.year) + 1996;
                 int month = Util.fromBCD(this.month);
                 int day = Util.fromBCD(this.day);
@@ -123,8 +123,8 @@ namespace QuadeVan.Models.HW
                 DateTime dateTime = DateTime.SpecifyKind(new DateTime(year, month, day, hour, minute, second), DateTimeKind.Utc);
                 // Replaces the plain date text built above, so only this UTC line and what follows
                 // are returned.
-                str = "UTC: " + dateTime.ToString() + "\n";
-                str += "LOC: ";
+                result = "UTC: " + dateTime.ToString() + "\n";
+                result += "LOC: ";
                 // Outside 16-115 the index is not applied, and "-1" is written in place of an
                 // offset.
                 if (this.tzindex >= 16 && this.tzindex <= 115)
@@ -135,8 +135,8 @@ namespace QuadeVan.Models.HW
                         // e.g. -90 gives -1 hour and -30 minutes.
                         restMinutes = offsetMinutes - offsetMinutes / 60 * 60;
                         dateTime = dateTime.Add(new TimeSpan(offsetMinutes / 60, restMinutes, 0));
-                        str = str + dateTime.ToString() + " ";
-                        str = offsetMinutes >= 0 ? str + "+" : str + "-";
+                        result = result + dateTime.ToString() + " ";
+                        result = offsetMinutes >= 0 ? result + "+" : result + "-";
                         // Zero-pads, then keeps the last two digits.
                         string hoursStr = "0" + Convert.ToString(Math.Abs(offsetMinutes / 60));
                         if (hoursStr.Length >= 2)
@@ -144,21 +144,21 @@ namespace QuadeVan.Models.HW
                         string minutesStr = "0" + Convert.ToString(Math.Abs(restMinutes));
                         if (minutesStr.Length >= 2)
                             minutesStr = minutesStr.Substring(minutesStr.Length - 2, 2);
-                        str = str + hoursStr + ":" + minutesStr;
+                        result = result + hoursStr + ":" + minutesStr;
                 }
                 else
                 {
-                        str = str + dateTime.ToString() + "-1";
+                        result = result + dateTime.ToString() + "-1";
                 }
-                str = !this.isDST ? str + " DST=0" : str + " DST=1";
-                str = str + " TZ=" + Convert.ToString(this.tzindex) + "\n";
+                result = !this.isDST ? result + " DST=0" : result + " DST=1";
+                result = result + " TZ=" + Convert.ToString(this.tzindex) + "\n";
             }
             catch (Exception ex)
             {
-                str += ex.ToString();
+                result += ex.ToString();
             }
 
-            return str;
+            return result;
         }
 
         /// <summary>
