@@ -107,7 +107,7 @@ namespace QuadeVan.Encoders
                             // payload, and at least 180 bytes are required. For example, a
                             // 200-byte payload gives a 72-byte status slice.
                             if (rawPayload.Length < 180)
-                                throw new QuadeVan.HID.DeviceCmdFailedEx("Truncated status response from flashbox");
+                                throw new DeviceCmdFailedEx("Truncated status response from flashbox");
                             Byte[] statusSlice = new Byte[rawPayload.Length - 128];
                             Array.Copy(rawPayload, 128, statusSlice, 0, rawPayload.Length - 128);
                             LockStatusType ls = new LockStatusType(statusSlice, true);
@@ -119,8 +119,8 @@ namespace QuadeVan.Encoders
                             continue; // unknown lock id, ask again
                         }
                     }
-                    // Reached for the fob command, and also for a lock reply when explicit lock
-                    // probing has fallen through.
+                    // Reached only for the fob command; every lock reply has returned or asked
+                    // again above.
                     FobConfigureType fc = new FobConfigureType(rawPayload);
                     FobStatusType fs = null;
                     if ( rawStatusPayload != null )
