@@ -62,12 +62,12 @@ namespace QuadeVan.Knobs {
             }
             else // firmware < 300
             {
-                int newLen = resp.payload.Length - 32;
-                if (newLen < 52)
+                int statusLen = resp.payload.Length - 32;
+                if (statusLen < 52)
                     throw new DeviceCmdFailedEx("Truncated status response from dalvotor");
-                Byte[] newPayload = new Byte[newLen];
-                Array.Copy(resp.payload, 32, newPayload, 0, newLen);
-                knobStatus = new KnobStatusType(newPayload);
+                Byte[] statusSlice = new Byte[statusLen];
+                Array.Copy(resp.payload, 32, statusSlice, 0, statusLen);
+                knobStatus = new KnobStatusType(statusSlice);
             }
 
             return new KnobInfo(knobConfig, knobStatus);
@@ -213,11 +213,11 @@ namespace QuadeVan.Knobs {
             eventOffset = 0;    // 10-byte event offset
             sectOffset = 0;     // byte offset within 4080-byte sector
 
-            bool subsequent = true;
+            bool firstRead = true;
 
             while (recLeftToRead > 0)
             {
-                if (subsequent)
+                if (firstRead)
                 {
                     sectNumber = sectOffset;
                     addr = (ushort)eventOffset;
@@ -250,7 +250,7 @@ namespace QuadeVan.Knobs {
                     ms.WriteByte(resp.payload[i++]);
                 }
 
-                subsequent = false;
+                firstRead = false;
             }
             return ms.ToArray();
         }

@@ -426,11 +426,11 @@ namespace QuadeVan.Locks
             eventOffset = 0;    // 10-byte event offset
             sectOffset = 0;     // byte offset within 4080-byte sector
 
-            bool subsequent = true;
+            bool firstRead = true;
             //Gather events
             while (recLeftToRead > 0)
             {
-                if (subsequent)
+                if (firstRead)
                 {
 
                     sectNumber = sectOffset;
@@ -464,7 +464,7 @@ namespace QuadeVan.Locks
                 {
                     ms.WriteByte(resp.payload[i++]);
                 }
-                subsequent = false;
+                firstRead = false;
 
             }
             return ms.ToArray();
