@@ -165,9 +165,9 @@ namespace QuadeVan.Locks
             configIds.Add(lockInfo.Configure.configID);
             configIds.Add(lockMeta.GetLockConfigId());
             configIds.Add(lockMeta.GetServerConfigId());
-            if ((lockMeta.GetLockConfigId() != lockMeta.GetServerConfigId()
+            if (lockMeta.GetLockConfigId() != lockMeta.GetServerConfigId()
                 || lockInfo.Configure.configID != lockMeta.GetServerConfigId()
-                || lockInfo.Configure.configID != lockMeta.GetLockConfigId()))
+                || lockInfo.Configure.configID != lockMeta.GetLockConfigId())
             {
                 return true;
             }
@@ -356,8 +356,8 @@ namespace QuadeVan.Locks
             Array.Copy(BitConverter.GetBytes((long)(0 | 0x20)), 0, parameters, 20, 4);
 
 
-            FlashCmdResponse resp1 = encoder.doCmd(cFLCAccessLock, cOpenlock_Acc, 0, parameters);
-            if (resp1 == null)
+            FlashCmdResponse openResponse = encoder.doCmd(cFLCAccessLock, cOpenlock_Acc, 0, parameters);
+            if (openResponse == null)
             {
                 // Since there is no response from the lock when using the openlock command with fenmenex code,
                 // we use this opportunity to determine what happens from the incoming bytes from the wire.
@@ -366,7 +366,7 @@ namespace QuadeVan.Locks
                 SupportLog.log("cmd: cFLCAccessLock, status: cOpenlock_Acc, resp was null", true);
             }
 
-            return (resp1 != null);
+            return (openResponse != null);
         }
 
 
