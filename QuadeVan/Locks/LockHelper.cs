@@ -509,18 +509,18 @@ namespace QuadeVan.Locks
             {
                 return false;
             }
-            int cLen = Util.uint16_from_LE(configBytes, 0);
-            if (cLen > configBytes.Length - 2)
+            int headerLen = Util.uint16_from_LE(configBytes, 0);
+            if (headerLen > configBytes.Length - 2)
             {
                 return false;
             }
-            byte[] cFile = new byte[cLen];
-            System.Array.Copy(configBytes, 2, cFile, 0, cLen);
-            System.String cStr = System.Text.Encoding.UTF8.GetString(cFile, 0, cFile.Length);
-            JObject configjson = JObject.Parse(cStr);
-            JObject serverTime = ((JObject)configjson["servertime"]);
+            byte[] headerBytes = new byte[headerLen];
+            Array.Copy(configBytes, 2, headerBytes, 0, headerLen);
+            String headerStr = System.Text.Encoding.UTF8.GetString(headerBytes, 0, headerBytes.Length);
+            JObject configjson = JObject.Parse(headerStr);
+            JObject serverTime = (JObject)configjson["servertime"];
             uint configId = configjson.Value<uint>("configid");
-            int readPointer = 2 + cLen;
+            int readPointer = 2 + headerLen;
             // set Clock
             if (!KnobHelper.SetKnobClock(encoder, serverTime))
             {
@@ -535,24 +535,24 @@ namespace QuadeVan.Locks
                 {
                     return false;
                 }
-                byte[] fileLength = new byte[4];
-                System.Array.Copy(configBytes, readPointer, fileLength, 0, 4);
-                uint fileL = Util.uint32_from_LE(fileLength, 0);
+                byte[] fileLenBytes = new byte[4];
+                Array.Copy(configBytes, readPointer, fileLenBytes, 0, 4);
+                uint fileLen = Util.uint32_from_LE(fileLenBytes, 0);
                 readPointer += 4;
-                if (fileL > (uint)(configBytes.Length - readPointer))
+                if (fileLen > (uint)(configBytes.Length - readPointer))
                 {
                     return false;
                 }
-                byte[] cmdData = new byte[fileL];
-                System.Array.Copy(configBytes, readPointer, cmdData, 0, (int)fileL);
+                byte[] cmdData = new byte[fileLen];
+                Array.Copy(configBytes, readPointer, cmdData, 0, (int)fileLen);
 
                 if (!ProcessFile(encoder, fileType, cmdData))
                 {
                     return false;
                 }
 
-                readPointer = readPointer + (int)fileL;
-                int percent = (int)(readPointer / ((double)(configBytes.Length)) * 100);
+                readPointer = readPointer + (int)fileLen;
+                int percent = (int)(readPointer / (double)configBytes.Length * 100);
                 updater.UpdateProgress(percent, 100);
             }
 
