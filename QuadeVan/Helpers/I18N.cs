@@ -25,11 +25,11 @@ namespace QuadeVan.Helpers
     {
         private const int MAX_LINES = 2048;
 
-        private static System.Collections.Generic.LinkedList<string> lines = new System.Collections.Generic.LinkedList<string>();
+        private static LinkedList<string> lines = new LinkedList<string>();
 
         public static void log(string msg, bool printToConsole=true)
         {
-            DateTime dt = System.DateTime.Now;
+            DateTime dt = DateTime.Now;
             // Stored lines carry a local-culture timestamp, but the console copy is the bare
             // message.
             String s = dt.ToString() + ": " + msg;
