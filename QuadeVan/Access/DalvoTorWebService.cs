@@ -1327,14 +1327,13 @@ namespace QuadeVan.Access
                     // BitConverter uses the machine's byte order, little-endian on usual Windows
                     // hardware, so a mid of 1 becomes the bytes 01 00 00 00. The "mpw" hex string
                     // goes through Util.parseHex.
-                    var master = new MasterMeta()
+                    return new MasterMeta()
                     {
                         MasterSerial = o.Value<String>("serial"),
                         MasterPW = Util.parseHex(o.Value<String>("mpw")),
                         AccessIDBytes = BitConverter.GetBytes(o.Value<UInt32>("mid")),
                         ServerTimeStr = o.Value<JObject>("servertime").ToString(Formatting.None),
                     };
-                    return master;
                 }
                 await ThrowIfDalvoTorError(masterMetaResponse);
             }
