@@ -165,9 +165,9 @@ namespace QuadeVan.Locks
             configIds.Add(lockInfo.Configure.configID);
             configIds.Add(lockMeta.GetLockConfigId());
             configIds.Add(lockMeta.GetServerConfigId());
-            if ((lockMeta.GetLockConfigId() != lockMeta.GetServerConfigId()
+            if (lockMeta.GetLockConfigId() != lockMeta.GetServerConfigId()
                 || lockInfo.Configure.configID != lockMeta.GetServerConfigId()
-                || lockInfo.Configure.configID != lockMeta.GetLockConfigId()))
+                || lockInfo.Configure.configID != lockMeta.GetLockConfigId())
             {
                 return true;
             }
@@ -356,8 +356,8 @@ namespace QuadeVan.Locks
             Array.Copy(BitConverter.GetBytes((long)(0 | 0x20)), 0, parameters, 20, 4);
 
 
-            FlashCmdResponse resp1 = encoder.doCmd(cFLCAccessLock, cOpenlock_Acc, 0, parameters);
-            if (resp1 == null)
+            FlashCmdResponse openResponse = encoder.doCmd(cFLCAccessLock, cOpenlock_Acc, 0, parameters);
+            if (openResponse == null)
             {
                 // Since there is no response from the lock when using the openlock command with fenmenex code,
                 // we use this opportunity to determine what happens from the incoming bytes from the wire.
@@ -366,7 +366,7 @@ namespace QuadeVan.Locks
                 SupportLog.log("cmd: cFLCAccessLock, status: cOpenlock_Acc, resp was null", true);
             }
 
-            return (resp1 != null);
+            return (openResponse != null);
         }
 
 
@@ -426,11 +426,11 @@ namespace QuadeVan.Locks
             eventOffset = 0;    // 10-byte event offset
             sectOffset = 0;     // byte offset within 4080-byte sector
 
-            bool subsequent = true;
+            bool firstRead = true;
             //Gather events
             while (recLeftToRead > 0)
             {
-                if (subsequent)
+                if (firstRead)
                 {
 
                     sectNumber = sectOffset;
@@ -464,7 +464,7 @@ namespace QuadeVan.Locks
                 {
                     ms.WriteByte(resp.payload[i++]);
                 }
-                subsequent = false;
+                firstRead = false;
 
             }
             return ms.ToArray();
@@ -509,18 +509,18 @@ namespace QuadeVan.Locks
             {
                 return false;
             }
-            int cLen = Util.uint16_from_LE(configBytes, 0);
-            if (cLen > configBytes.Length - 2)
+            int headerLen = Util.uint16_from_LE(configBytes, 0);
+            if (headerLen > configBytes.Length - 2)
             {
                 return false;
             }
-            byte[] cFile = new byte[cLen];
-            System.Array.Copy(configBytes, 2, cFile, 0, cLen);
-            System.String cStr = System.Text.Encoding.UTF8.GetString(cFile, 0, cFile.Length);
-            JObject configjson = JObject.Parse(cStr);
-            JObject serverTime = ((JObject)configjson["servertime"]);
+            byte[] headerBytes = new byte[headerLen];
+            Array.Copy(configBytes, 2, headerBytes, 0, headerLen);
+            String headerStr = System.Text.Encoding.UTF8.GetString(headerBytes, 0, headerBytes.Length);
+            JObject configjson = JObject.Parse(headerStr);
+            JObject serverTime = (JObject)configjson["servertime"];
             uint configId = configjson.Value<uint>("configid");
-            int readPointer = 2 + cLen;
+            int readPointer = 2 + headerLen;
             // set Clock
             if (!KnobHelper.SetKnobClock(encoder, serverTime))
             {
@@ -535,24 +535,24 @@ namespace QuadeVan.Locks
                 {
                     return false;
                 }
-                byte[] fileLength = new byte[4];
-                System.Array.Copy(configBytes, readPointer, fileLength, 0, 4);
-                uint fileL = Util.uint32_from_LE(fileLength, 0);
+                byte[] fileLenBytes = new byte[4];
+                Array.Copy(configBytes, readPointer, fileLenBytes, 0, 4);
+                uint fileLen = Util.uint32_from_LE(fileLenBytes, 0);
                 readPointer += 4;
-                if (fileL > (uint)(configBytes.Length - readPointer))
+                if (fileLen > (uint)(configBytes.Length - readPointer))
                 {
                     return false;
                 }
-                byte[] cmdData = new byte[fileL];
-                System.Array.Copy(configBytes, readPointer, cmdData, 0, (int)fileL);
+                byte[] cmdData = new byte[fileLen];
+                Array.Copy(configBytes, readPointer, cmdData, 0, (int)fileLen);
 
                 if (!ProcessFile(encoder, fileType, cmdData))
                 {
                     return false;
                 }
 
-                readPointer = readPointer + (int)fileL;
-                int percent = (int)(readPointer / ((double)(configBytes.Length)) * 100);
+                readPointer = readPointer + (int)fileLen;
+                int percent = (int)(readPointer / (double)configBytes.Length * 100);
                 updater.UpdateProgress(percent, 100);
             }
 
