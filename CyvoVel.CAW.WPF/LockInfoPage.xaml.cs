@@ -214,13 +214,13 @@ namespace CyvoVel.CAW.WPF
                 var isFlashBox = dalvoTor.IsFlashBox();
                 var listItems = new List<ListItem>();
                 // The 100 is passed to the download-events event as given.
-                listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_download_events, new CyvoVel.WPF.Events.DownloadEventsEvent(lockMeta, dalvoTor, 100), ListItemHandler));
-                listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_check_battery, new CyvoVel.WPF.Events.CheckBatteryStartEvent(dalvoTor, lockMeta), ListItemHandler));
+                listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_download_events, new DownloadEventsEvent(lockMeta, dalvoTor, 100), ListItemHandler));
+                listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_check_battery, new CheckBatteryStartEvent(dalvoTor, lockMeta), ListItemHandler));
                 // Change battery is offered only for FlashBox devices; the other two actions are
                 // always listed.
                 if (isFlashBox)
                 {
-                    listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_change_battery, new CyvoVel.WPF.Events.ChangeBatteryEvent(dalvoTor, lockMeta), ListItemHandler));
+                    listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_change_battery, new ChangeBatteryEvent(dalvoTor, lockMeta), ListItemHandler));
                 }
                 return listItems;
             }

@@ -64,7 +64,7 @@ namespace CyvoVel.CAW.WPF
         /// </summary>
         private void MainWindow_Loaded(object sender, RoutedEventArgs e) {
             // if not logged in, show Connect Page
-            if (string.IsNullOrEmpty(QuadeVan.Context.CawContext.ServerUrl)) {
+            if (string.IsNullOrEmpty(CawContext.ServerUrl)) {
                 ShowConnectPage();
 
                 ShowSettings();

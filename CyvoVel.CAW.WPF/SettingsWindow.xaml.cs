@@ -45,10 +45,10 @@ namespace CyvoVel.CAW.WPF
             InitializeComponent();
             this.mOriginalSettings = new AppSettingsViewModel
             {
-                ServerURL = QuadeVan.Context.CawContext.ServerUrl,
-                AcceptSelfSignedCerts = !string.IsNullOrEmpty(QuadeVan.Context.CawContext.TrustedCertInfo) || QuadeVan.Context.CawContext.AcceptSelfSignedCerts,
-                AccountName = QuadeVan.Context.CawContext.AccountName,
-                CommSerial = QuadeVan.Context.CawContext.CommSerial
+                ServerURL = CawContext.ServerUrl,
+                AcceptSelfSignedCerts = !string.IsNullOrEmpty(CawContext.TrustedCertInfo) || CawContext.AcceptSelfSignedCerts,
+                AccountName = CawContext.AccountName,
+                CommSerial = CawContext.CommSerial
             };
             this.ServerURLField.Text = this.mOriginalSettings.ServerURL;
             this.AcceptSelfSignedCertsField.IsChecked = this.mOriginalSettings.AcceptSelfSignedCerts;

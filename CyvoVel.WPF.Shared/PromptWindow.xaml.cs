@@ -80,7 +80,7 @@ namespace CyvoVel.WPF
         /// Each read builds a new command. The confirm button stays disabled until the text matches
         /// mRegex; with no pattern it is always enabled. Setting DialogResult closes the dialog.
         /// </summary>
-        public ICommand SaveAction => new CyberLib.RelayCommand(
+        public ICommand SaveAction => new RelayCommand(
             (obj) => { DialogResult = true; },
             (obj) =>
             {

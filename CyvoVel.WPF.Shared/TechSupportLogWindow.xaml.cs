@@ -55,7 +55,7 @@ namespace CyvoVel.WPF
         {
             // LogText is never null here (builder text or empty), which Clipboard.SetText
             // requires.
-            System.Windows.Clipboard.SetText(LogText);
+            Clipboard.SetText(LogText);
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
