@@ -16,8 +16,8 @@ namespace CyvoVel.CAW.WPF
         {
             InitializeComponent();
             mPageInteractor = pageInteractor;
-            // ErrorMessage has no change notification, so it must be set before the page is shown
-            // for the bound label to pick it up.
+            // ErrorMessage has no change notification, so it must be set before the bindings are
+            // read for the bound label to pick it up.
             this.DataContext = this;
         }
 

@@ -22,7 +22,7 @@ namespace CyvoVel.CAW.WPF
             InitializeComponent();
             mPageInteractor = interactor;
             // The page binds to itself; FobInfo, FobMeta and ContactMeta must be assigned before
-            // the page is displayed, since setting them later does not refresh the bindings.
+            // the bindings read them, since setting them later does not refresh the bindings.
             this.DataContext = this;
         }
 

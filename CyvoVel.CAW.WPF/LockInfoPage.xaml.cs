@@ -213,7 +213,6 @@ namespace CyvoVel.CAW.WPF
                 // page loads.
                 var isFlashBox = dalvoTor.IsFlashBox();
                 var listItems = new List<ListItem>();
-                // The 100 is passed to the download-events event as given.
                 listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_download_events, new DownloadEventsEvent(lockMeta, dalvoTor, 100), ListItemHandler));
                 listItems.Add(new ListItem(CyvoVel.WPF.Properties.Resources.action_check_battery, new CheckBatteryStartEvent(dalvoTor, lockMeta), ListItemHandler));
                 // Change battery is offered only for FlashBox devices; the other two actions are

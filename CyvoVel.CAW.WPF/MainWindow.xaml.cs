@@ -121,7 +121,7 @@ namespace CyvoVel.CAW.WPF
             // data; ShowInfoAction replaces it. A second call therefore never stacks a duplicate
             // page.
             this.Dispatcher.BeginInvoke(new System.Action(() => {
-                // add to backstack if different
+                // show the page if different
                 if (!(GetCurrentPage() is SplashPage)) {
                     SetCurrentPage(new SplashPage());
                 }
@@ -184,7 +184,7 @@ namespace CyvoVel.CAW.WPF
 
         public void ShowProgress(string line1, string line2 = "") {
             this.Dispatcher.BeginInvoke(new System.Action(() => {
-                // add to backstack if different
+                // show the page if different
                 if (!(GetCurrentPage() is ProgressPage)) {
                     // Progress pages are never added to the back stack, so Back skips over them.
                     SetCurrentPage(new ProgressPage(this));
@@ -197,7 +197,7 @@ namespace CyvoVel.CAW.WPF
 
         public void ShowProgressIncrement(int nDone, int nTotal) {
             this.Dispatcher.BeginInvoke(new System.Action(() => {
-                // add to backstack if different
+                // show the page if different
                 if (!(GetCurrentPage() is ProgressPage)) {
                     SetCurrentPage(new ProgressPage(this));
                 }
@@ -209,7 +209,7 @@ namespace CyvoVel.CAW.WPF
 
         public void ShowInfo(string title, string subTitle = "") {
             this.Dispatcher.BeginInvoke(new System.Action(() => {
-                // add to backstack if different
+                // show the page if different
                 if (!(GetCurrentPage() is InfoPage)) {
                     SetCurrentPage(new InfoPage(title, subTitle));
                 }
