@@ -788,7 +788,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         mWorkerListener.ShowProgress(Resources.rebooting_lock_msg, "");
                         int inc = 500;
                         // This gives 23 steps of 500 ms (i = 0 through 22), about 11.5 s of
-                        // waiting for the reboot. The progress value goes past the 11000 total on
+                        // waiting for the reboot. The progress value reaches the 11000 total on
                         // the last step. CheckCancel after each sleep lets the user stop the wait.
                         for (int i = 0; i <= 11000 / inc; i++)
                         {
@@ -903,8 +903,8 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 byte[] file = reportResult.GetFile(configFoundByte).GetFile();
                 // Config files that are null or empty are skipped and never sent to the lock.
-                // GetFile(configFoundByte) must return a file for every listed type, or this line
-                // throws.
+                // GetFile(configFoundByte) must return a file for every listed type, or the line
+                // above throws.
                 if (file != null && file.Length != 0)
                 {
                     configFiles.Add(file);
@@ -1097,9 +1097,9 @@ namespace CyvoVel.CAW.WPF.Worker
                         {
                             // Only the first 4 bytes of the access ID are compared, while all 8
                             // bytes of the code are compared. The loop stops at the first
-                            // mismatch, so both arrays must hold at least 8 bytes. A shorter array
-                            // throws IndexOutOfRangeException, which the DeviceCmdFailedEx handler
-                            // does not catch.
+                            // mismatch; until then the IDs must hold at least 4 bytes and the codes
+                            // 8. A shorter array throws IndexOutOfRangeException, which the
+                            // DeviceCmdFailedEx handler does not catch.
                             same = i >= 4 || currentAccessID[i] == serverAccessID[i];
                             same = same && currentAccessCode[i] == serverAccessCode[i];
                         }
@@ -1126,7 +1126,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     {
                         bool verified = await Task.Run(
                             () => LockHelper.VerifyLockMPW(encoder, serverMaster, true));
-                        if (verified == true)
+                        if (verified)
                         {
                             break;
                         }
@@ -1220,9 +1220,8 @@ namespace CyvoVel.CAW.WPF.Worker
                     if (!loadedConfigFiles)
                     {
                         // All earlier flags are set before the files load, so a failed config file
-                        // retries only the file step. A file failure after the first pass sets
-                        // loadedConfigFiles false, and the next pass starts the files from the
-                        // first one again.
+                        // retries only the file step. A failed file sets loadedConfigFiles false,
+                        // and the next pass starts the files from the first one again.
                         setConfigId = setGroups = setBeep = setFlashBoxLED =
                             loadedConfigFiles = true;
                         List<byte[]> files = configuration.getConfigFiles();
