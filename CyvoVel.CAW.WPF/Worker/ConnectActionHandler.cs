@@ -147,7 +147,7 @@ namespace CyvoVel.CAW.WPF.Worker
             CawContext.ServerVersion = serverProperties.caw_version;
 
             string currentVersion = QuadeVan.Data.Util.GetAssemblyVersion();
-            int result = (QuadeVan.Data.Util.CompareVersionStrings(currentVersion, serverProperties.dalvotorAssistantVer));
+            int result = QuadeVan.Data.Util.CompareVersionStrings(currentVersion, serverProperties.dalvotorAssistantVer);
 
             if (result < 0)
             {

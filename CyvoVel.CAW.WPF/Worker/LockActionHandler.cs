@@ -149,7 +149,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     if (!lockFirmwareResult.getSuccess())
                     {
                         syncResult.Success = false;
-                        syncResult.Message = (lockFirmwareResult.getErrorMessage());
+                        syncResult.Message = lockFirmwareResult.getErrorMessage();
                     }
                 }
 
@@ -193,7 +193,7 @@ namespace CyvoVel.CAW.WPF.Worker
                                 if (!configurationResult.getSuccessBool())
                                 {
                                     syncResult.Success = false;
-                                    syncResult.Message = (configurationResult.getErrorMessage());
+                                    syncResult.Message = configurationResult.getErrorMessage();
                                 }
                                 else
                                 {
@@ -205,11 +205,10 @@ namespace CyvoVel.CAW.WPF.Worker
                         {
                             syncResult.Success = false;
                             syncResult.Message = Resources.failed_to_report_lock_status;
-                            infos = (new List<String>
+                            infos = new List<String>
                                 {
                                     Resources.contact_sys_admin_msg
-                                }
-                            );
+                                };
                         }
                     }
                 }
@@ -325,32 +324,32 @@ namespace CyvoVel.CAW.WPF.Worker
                         }
 
                         syncResult.Message = Resources.missing_lock_err_title;
-                        infos = (new List<String>
-                            {Resources.missing_lock_err_msg});
+                        infos = new List<String>
+                            {Resources.missing_lock_err_msg};
                     }
                     else if (dalvotor.IsProgrammed())
                     {
                         syncResult.Message = Resources.failed_lock_does_not_belong_err;
-                        infos = (new List<String>
-                            {Resources.device_doesnt_belong_sub_err});
+                        infos = new List<String>
+                            {Resources.device_doesnt_belong_sub_err};
                     }
                     else if (syncLockResponse.Error.Message != null)
                     {
                         syncResult.Message = Resources.generic_error_title;
-                        infos = (new List<String> {syncLockResponse.Error.Message});
+                        infos = new List<String> {syncLockResponse.Error.Message};
                     }
                     else
                     {
                         syncResult.Message = Resources.generic_error_title;
-                        infos = (new List<String>
-                            {Resources.network_communication_err});
+                        infos = new List<String>
+                            {Resources.network_communication_err};
                     }
                 }
                 else
                 {
-                    syncResult.Message = (Resources.missing_lock_err_title);
-                    infos = (new List<String>
-                        {Resources.network_communication_err});
+                    syncResult.Message = Resources.missing_lock_err_title;
+                    infos = new List<String>
+                        {Resources.network_communication_err};
                 }
             }
 
@@ -431,11 +430,10 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 downloadResult.Success = false;
                 downloadResult.Message = Resources.failed_to_download_lock_events_err;
-                infos = (new List<String>
+                infos = new List<String>
                     {
                         Resources.network_communication_err
-                    }
-                );
+                    };
             }
 
             if (downloadResult.Success)
@@ -606,11 +604,10 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 updateResult.Success = false;
                 updateResult.Message = Resources.failed_to_update_battery_replaced;
-                infos = (new List<String>
+                infos = new List<String>
                     {
                         Resources.contact_sys_admin_msg
-                    }
-                );
+                    };
             }
 
             if (updateResult.Success)
