@@ -242,7 +242,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         for (int i = 0; i <= 11000 / inc; i++)
                         {
                             mWorkerListener.ShowProgressIncrement(i * inc, total);
-                            await Task.Run(() => { System.Threading.Thread.Sleep(inc); }, NewCancellationToken.Token);
+                            await Task.Run(() => { Thread.Sleep(inc); }, NewCancellationToken.Token);
                             CheckCancel();
                         }
                         firmwareResult.setLoaded(true);

@@ -179,7 +179,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     string downloadTempFile = System.IO.Path.Combine(downloadsPath, downloadedFile + tempSuffix);
 
                     mWorkerListener.ShowProgress(Properties.Resources.downloading_lbl, CawContext.ServerUrl);
-                    QuadeVan.Helpers.SupportLog.log("Downloading to " + downloadTempFile, true);
+                    SupportLog.log("Downloading to " + downloadTempFile, true);
                     await mSyncAccess.DownloadFileToLocation(NewCancellationToken.Token, fileUrl, downloadTempFile);
                     //remove -incomplete suffix
                     string downloadSuccessFile = downloadTempFile.Replace(tempSuffix, "");
@@ -198,7 +198,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         .Show().Result;
                     if (exitConfirmed)
                     {
-                        QuadeVan.Helpers.SupportLog.log(Properties.Resources.exiting_lbl, true);
+                        SupportLog.log(Properties.Resources.exiting_lbl, true);
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             mWorkerListener.Exit();

@@ -229,7 +229,7 @@ namespace CyvoVel.CAW.WPF.Worker
 
                         // The prompt is parented to the active window; SingleOrDefault throws if
                         // more than one window reports active.
-                        Window owner = System.Windows.Application.Current.Windows.OfType<Window>().SingleOrDefault(win => win.IsActive);
+                        Window owner = Application.Current.Windows.OfType<Window>().SingleOrDefault(win => win.IsActive);
                         // Login numbers are limited to eight characters and the last value is
                         // prefilled.
                         CyvoVel.WPF.PromptResult loginResponse = new CyvoVel.WPF.Prompt.Builder().Title(Resources.enter_login_caption).Message(Resources.enter_login_for_fob_msg).Error(errorMessageContext).MaxLength(8)
@@ -369,7 +369,7 @@ namespace CyvoVel.CAW.WPF.Worker
             for (int i = 0; i <= 11000 / increment; i++)
             {
                 mProgressListener.UpdateProgress(i * increment, 11000);
-                await System.Threading.Tasks.Task.Run(delegate
+                await Task.Run(delegate
                 {
                     System.Threading.Thread.Sleep(increment);
                 }, cancellationToken);
