@@ -43,9 +43,9 @@ namespace CyvoVel.CAW.WPF.Worker
             SupportLog.log(e);
 
             string msg = e.Message;
-            string contact = Resources.device_communication_err;
+            string details = Resources.device_communication_err;
             string retryLbl = Resources.retry_lbl;
-            List<string> tipList = new() { contact };
+            List<string> tipList = new() { details };
 
             // give user retry to start process again
             mWorkerListener.ShowInfoAction(msg, true, true, retryLbl, tipList, appEvent);
@@ -83,7 +83,7 @@ namespace CyvoVel.CAW.WPF.Worker
                 return FobHelper.ReadFobInfo(encoder);
             });
 
-            // create new fob meta object
+            // create the fob object
             Fob fob = new(fobInfo, encoder, this, this);
 
             // try to sync fob
@@ -97,11 +97,11 @@ namespace CyvoVel.CAW.WPF.Worker
                 {
                     // show deleted msg
                     string msg = Resources.fob_deleted_title;
-                    string contact = Resources.fob_deleted_msg;
+                    string details = Resources.fob_deleted_msg;
                     string doneLbl = Resources.done_lbl;
-                    List<string> meta = new() { contact };
+                    List<string> tipList = new() { details };
 
-                    mWorkerListener.ShowInfoAction(msg, true, false, doneLbl, meta, new AppEvent(AppEventTypes.ACTION_RESET));
+                    mWorkerListener.ShowInfoAction(msg, true, false, doneLbl, tipList, new AppEvent(AppEventTypes.ACTION_RESET));
                 }
                 else
                 {
