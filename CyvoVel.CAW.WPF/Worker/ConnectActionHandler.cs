@@ -267,11 +267,11 @@ namespace CyvoVel.CAW.WPF.Worker
             mWorkerListener.ShowProgress(Properties.Resources.enter_issue_caption, CawContext.ServerUrl);
 
             string issueNumber = string.Empty;
-            string passError = string.Empty;
+            string issueError = string.Empty;
 
             do
             {
-                if (CawContext.IssueNumImport != "" && passError == "")
+                if (CawContext.IssueNumImport != "" && issueError == "")
                 {
                     issueNumber = CawContext.IssueNumImport;
                 }
@@ -282,7 +282,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         .Message(Properties.Resources.enter_issue_msg)
                         .ConfirmText(Properties.Resources.issue_lbl)
                         .Value(issueNumber)
-                        .Error(passError)
+                        .Error(issueError)
                         .MaxLength(8)
                         .Image("Images/Phone.png")
                         .Owner(mWorkerListener.GetWindow())
@@ -308,7 +308,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     break;
                 }
                 SupportLog.log("Failed to issue number: " + issueNumber, true);
-                passError = Properties.Resources.invalid_issue_number;
+                issueError = Properties.Resources.invalid_issue_number;
 
             } while (true);
 

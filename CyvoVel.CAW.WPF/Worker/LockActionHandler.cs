@@ -778,9 +778,9 @@ namespace CyvoVel.CAW.WPF.Worker
 
                     // Upload:
                     mWorkerListener.ShowProgress(Resources.upgrading_lock_firmware_msg, "");
-                    var progressMade = await Task.Run(() =>
+                    var firmwareSent = await Task.Run(() =>
                         LockHelper.SendFirmwarePacket(encoder, file.GetFile(), this));
-                    if (progressMade)
+                    if (firmwareSent)
                     {
                         mWorkerListener.ShowProgress(Resources.rebooting_lock_msg, "");
                         int inc = 500;
@@ -811,10 +811,10 @@ namespace CyvoVel.CAW.WPF.Worker
                 {
                     // Upload
                     mWorkerListener.ShowProgress(Resources.upgrading_knob_firmware_msg, "");
-                    var progressMade = await Task.Run(() =>
+                    var firmwareSent = await Task.Run(() =>
                         KnobHelper.SendFirmwarePacket(encoder, knobFile.GetFile(), this));
 
-                    if (progressMade)
+                    if (firmwareSent)
                     {
                         mWorkerListener.ShowProgress(Resources.rebooting_knob_msg, "");
                         int inc = 500;
