@@ -470,13 +470,9 @@ namespace CyvoVel.CAW.WPF.Worker
             // The first character of CommSerial is dropped before the rest is parsed as hex.
             byte[] commSerialBytes = Util.parseHex(CawContext.CommSerial.Substring(1));
 
-            MasterMeta masterMeta = new MasterMeta()
-            {
-                MasterPW = accessCode
-            };
             // A failed call or one with no access code opens nothing and counts as a failed open.
             bool success = updateResult.IsSuccessful && accessCode != null && await Task.Run(() => LockHelper.OpenLock(
-                encoder, commSerialBytes, masterMeta.MasterPW, updateResult.ServerTime));
+                encoder, commSerialBytes, accessCode, updateResult.ServerTime));
             if (success)
             {
                 mWorkerListener.ShowInfoAction(Resources.lock_opened_title, true, false,
