@@ -147,7 +147,7 @@ namespace CyvoVel.CAW.WPF.Worker
             CawContext.ServerVersion = serverProperties.caw_version;
 
             string currentVersion = QuadeVan.Data.Util.GetAssemblyVersion();
-            int result = (QuadeVan.Data.Util.CompareVersionStrings(currentVersion, serverProperties.dalvotorAssistantVer));
+            int result = QuadeVan.Data.Util.CompareVersionStrings(currentVersion, serverProperties.dalvotorAssistantVer);
 
             if (result < 0)
             {
@@ -179,7 +179,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     string downloadTempFile = System.IO.Path.Combine(downloadsPath, downloadedFile + tempSuffix);
 
                     mWorkerListener.ShowProgress(Properties.Resources.downloading_lbl, CawContext.ServerUrl);
-                    QuadeVan.Helpers.SupportLog.log("Downloading to " + downloadTempFile, true);
+                    SupportLog.log("Downloading to " + downloadTempFile, true);
                     await mSyncAccess.DownloadFileToLocation(NewCancellationToken.Token, fileUrl, downloadTempFile);
                     //remove -incomplete suffix
                     string downloadSuccessFile = downloadTempFile.Replace(tempSuffix, "");
@@ -198,7 +198,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         .Show().Result;
                     if (exitConfirmed)
                     {
-                        QuadeVan.Helpers.SupportLog.log(Properties.Resources.exiting_lbl, true);
+                        SupportLog.log(Properties.Resources.exiting_lbl, true);
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             mWorkerListener.Exit();
@@ -267,11 +267,11 @@ namespace CyvoVel.CAW.WPF.Worker
             mWorkerListener.ShowProgress(Properties.Resources.enter_issue_caption, CawContext.ServerUrl);
 
             string issueNumber = string.Empty;
-            string passError = string.Empty;
+            string issueError = string.Empty;
 
             do
             {
-                if (CawContext.IssueNumImport != "" && passError == "")
+                if (CawContext.IssueNumImport != "" && issueError == "")
                 {
                     issueNumber = CawContext.IssueNumImport;
                 }
@@ -282,7 +282,7 @@ namespace CyvoVel.CAW.WPF.Worker
                         .Message(Properties.Resources.enter_issue_msg)
                         .ConfirmText(Properties.Resources.issue_lbl)
                         .Value(issueNumber)
-                        .Error(passError)
+                        .Error(issueError)
                         .MaxLength(8)
                         .Image("Images/Phone.png")
                         .Owner(mWorkerListener.GetWindow())
@@ -308,7 +308,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     break;
                 }
                 SupportLog.log("Failed to issue number: " + issueNumber, true);
-                passError = Properties.Resources.invalid_issue_number;
+                issueError = Properties.Resources.invalid_issue_number;
 
             } while (true);
 

@@ -149,7 +149,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     if (!lockFirmwareResult.getSuccess())
                     {
                         syncResult.Success = false;
-                        syncResult.Message = (lockFirmwareResult.getErrorMessage());
+                        syncResult.Message = lockFirmwareResult.getErrorMessage();
                     }
                 }
 
@@ -193,7 +193,7 @@ namespace CyvoVel.CAW.WPF.Worker
                                 if (!configurationResult.getSuccessBool())
                                 {
                                     syncResult.Success = false;
-                                    syncResult.Message = (configurationResult.getErrorMessage());
+                                    syncResult.Message = configurationResult.getErrorMessage();
                                 }
                                 else
                                 {
@@ -205,11 +205,10 @@ namespace CyvoVel.CAW.WPF.Worker
                         {
                             syncResult.Success = false;
                             syncResult.Message = Resources.failed_to_report_lock_status;
-                            infos = (new List<String>
+                            infos = new List<String>
                                 {
                                     Resources.contact_sys_admin_msg
-                                }
-                            );
+                                };
                         }
                     }
                 }
@@ -325,32 +324,32 @@ namespace CyvoVel.CAW.WPF.Worker
                         }
 
                         syncResult.Message = Resources.missing_lock_err_title;
-                        infos = (new List<String>
-                            {Resources.missing_lock_err_msg});
+                        infos = new List<String>
+                            {Resources.missing_lock_err_msg};
                     }
                     else if (dalvotor.IsProgrammed())
                     {
                         syncResult.Message = Resources.failed_lock_does_not_belong_err;
-                        infos = (new List<String>
-                            {Resources.device_doesnt_belong_sub_err});
+                        infos = new List<String>
+                            {Resources.device_doesnt_belong_sub_err};
                     }
                     else if (syncLockResponse.Error.Message != null)
                     {
                         syncResult.Message = Resources.generic_error_title;
-                        infos = (new List<String> {syncLockResponse.Error.Message});
+                        infos = new List<String> {syncLockResponse.Error.Message};
                     }
                     else
                     {
                         syncResult.Message = Resources.generic_error_title;
-                        infos = (new List<String>
-                            {Resources.network_communication_err});
+                        infos = new List<String>
+                            {Resources.network_communication_err};
                     }
                 }
                 else
                 {
-                    syncResult.Message = (Resources.missing_lock_err_title);
-                    infos = (new List<String>
-                        {Resources.network_communication_err});
+                    syncResult.Message = Resources.missing_lock_err_title;
+                    infos = new List<String>
+                        {Resources.network_communication_err};
                 }
             }
 
@@ -431,11 +430,10 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 downloadResult.Success = false;
                 downloadResult.Message = Resources.failed_to_download_lock_events_err;
-                infos = (new List<String>
+                infos = new List<String>
                     {
                         Resources.network_communication_err
-                    }
-                );
+                    };
             }
 
             if (downloadResult.Success)
@@ -472,13 +470,9 @@ namespace CyvoVel.CAW.WPF.Worker
             // The first character of CommSerial is dropped before the rest is parsed as hex.
             byte[] commSerialBytes = Util.parseHex(CawContext.CommSerial.Substring(1));
 
-            MasterMeta masterMeta = new MasterMeta()
-            {
-                MasterPW = accessCode
-            };
             // A failed call or one with no access code opens nothing and counts as a failed open.
             bool success = updateResult.IsSuccessful && accessCode != null && await Task.Run(() => LockHelper.OpenLock(
-                encoder, commSerialBytes, masterMeta.MasterPW, updateResult.ServerTime));
+                encoder, commSerialBytes, accessCode, updateResult.ServerTime));
             if (success)
             {
                 mWorkerListener.ShowInfoAction(Resources.lock_opened_title, true, false,
@@ -606,11 +600,10 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 updateResult.Success = false;
                 updateResult.Message = Resources.failed_to_update_battery_replaced;
-                infos = (new List<String>
+                infos = new List<String>
                     {
                         Resources.contact_sys_admin_msg
-                    }
-                );
+                    };
             }
 
             if (updateResult.Success)
@@ -781,14 +774,14 @@ namespace CyvoVel.CAW.WPF.Worker
 
                     // Upload:
                     mWorkerListener.ShowProgress(Resources.upgrading_lock_firmware_msg, "");
-                    var progressMade = await Task.Run(() =>
+                    var firmwareSent = await Task.Run(() =>
                         LockHelper.SendFirmwarePacket(encoder, file.GetFile(), this));
-                    if (progressMade)
+                    if (firmwareSent)
                     {
                         mWorkerListener.ShowProgress(Resources.rebooting_lock_msg, "");
                         int inc = 500;
                         // This gives 23 steps of 500 ms (i = 0 through 22), about 11.5 s of
-                        // waiting for the reboot. The progress value goes past the 11000 total on
+                        // waiting for the reboot. The progress value reaches the 11000 total on
                         // the last step. CheckCancel after each sleep lets the user stop the wait.
                         for (int i = 0; i <= 11000 / inc; i++)
                         {
@@ -814,10 +807,10 @@ namespace CyvoVel.CAW.WPF.Worker
                 {
                     // Upload
                     mWorkerListener.ShowProgress(Resources.upgrading_knob_firmware_msg, "");
-                    var progressMade = await Task.Run(() =>
+                    var firmwareSent = await Task.Run(() =>
                         KnobHelper.SendFirmwarePacket(encoder, knobFile.GetFile(), this));
 
-                    if (progressMade)
+                    if (firmwareSent)
                     {
                         mWorkerListener.ShowProgress(Resources.rebooting_knob_msg, "");
                         int inc = 500;
@@ -903,8 +896,8 @@ namespace CyvoVel.CAW.WPF.Worker
             {
                 byte[] file = reportResult.GetFile(configFoundByte).GetFile();
                 // Config files that are null or empty are skipped and never sent to the lock.
-                // GetFile(configFoundByte) must return a file for every listed type, or this line
-                // throws.
+                // GetFile(configFoundByte) must return a file for every listed type, or the line
+                // above throws.
                 if (file != null && file.Length != 0)
                 {
                     configFiles.Add(file);
@@ -1097,9 +1090,9 @@ namespace CyvoVel.CAW.WPF.Worker
                         {
                             // Only the first 4 bytes of the access ID are compared, while all 8
                             // bytes of the code are compared. The loop stops at the first
-                            // mismatch, so both arrays must hold at least 8 bytes. A shorter array
-                            // throws IndexOutOfRangeException, which the DeviceCmdFailedEx handler
-                            // does not catch.
+                            // mismatch; until then the IDs must hold at least 4 bytes and the codes
+                            // 8. A shorter array throws IndexOutOfRangeException, which the
+                            // DeviceCmdFailedEx handler does not catch.
                             same = i >= 4 || currentAccessID[i] == serverAccessID[i];
                             same = same && currentAccessCode[i] == serverAccessCode[i];
                         }
@@ -1126,7 +1119,7 @@ namespace CyvoVel.CAW.WPF.Worker
                     {
                         bool verified = await Task.Run(
                             () => LockHelper.VerifyLockMPW(encoder, serverMaster, true));
-                        if (verified == true)
+                        if (verified)
                         {
                             break;
                         }
@@ -1220,9 +1213,8 @@ namespace CyvoVel.CAW.WPF.Worker
                     if (!loadedConfigFiles)
                     {
                         // All earlier flags are set before the files load, so a failed config file
-                        // retries only the file step. A file failure after the first pass sets
-                        // loadedConfigFiles false, and the next pass starts the files from the
-                        // first one again.
+                        // retries only the file step. A failed file sets loadedConfigFiles false,
+                        // and the next pass starts the files from the first one again.
                         setConfigId = setGroups = setBeep = setFlashBoxLED =
                             loadedConfigFiles = true;
                         List<byte[]> files = configuration.getConfigFiles();
